@@ -1,0 +1,20 @@
+#!/usr/bin/env bash
+# Builds every part and runs the tests under Mono inside xvfb-run; the last line is "N passed, N failed".
+set -euo pipefail
+cd "$(dirname "$0")"
+export MONO_IOMAP=all
+dotnet build Bralador.slnx -c Release -nologo -v q
+packages=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')
+runner="$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
+out=tests/Bralador.Tests/bin/Release/net48
+set +e
+xvfb-run -a mono "$runner" "$out/Bralador.Tests.dll" -noshadow -parallel none -xml "$out/results.xml" | tee "$out/results.txt"
+status=${PIPESTATUS[0]}
+set -e
+total=$(grep -o 'total="[0-9]*"' "$out/results.xml" | head -1 | tr -dc 0-9)
+failed=$(grep -o 'failed="[0-9]*"' "$out/results.xml" | head -1 | tr -dc 0-9)
+errors=$(grep -o 'errors="[0-9]*"' "$out/results.xml" | head -1 | tr -dc 0-9)
+skipped=$(grep -o 'skipped="[0-9]*"' "$out/results.xml" | head -1 | tr -dc 0-9)
+failed=$(( ${failed:-0} + ${errors:-0} ))
+echo "$(( ${total:-0} - failed - ${skipped:-0} )) passed, $failed failed"
+[ "$status" -eq 0 ] && [ "$failed" -eq 0 ]
