@@ -38,7 +38,7 @@ namespace Bralador.Model.Numerical
 			// A NaN F statistic never qualifies.
 			return fit != null
 				&& fit.Success
-				&& fit.Verdict == OccultationEventFitResult.EventVerdict.Unreliable
+				&& fit.Verdict == OccultationEventVerdict.Unreliable
 				&& !double.IsNaN(fit.FStatistic)
 				&& fit.FStatistic >= USER_EVENT_LIFT_MIN_F
 				&& fit.EventSNR < USER_EVENT_LIFT_MAX_SNR;

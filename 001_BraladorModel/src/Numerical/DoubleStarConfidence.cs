@@ -161,7 +161,7 @@ namespace Bralador.Model.Numerical
                         block = BLOCK_POINTS;
                         pool = poolOf[index];
                     }
-                    sim[index] = points[index].WithFlux(levels[index] + residuals[start], withPhot: true);
+                    sim[index] = points[index].WithFlux(levels[index] + residuals[start], isValid: true);
                     start++;
                     block--;
                 }
@@ -226,7 +226,7 @@ namespace Bralador.Model.Numerical
                 // This is the companion case: the fitted double-star model, with noise drawn from
                 // the pool of each point's own level. It measures how far a refit moves DB and RB.
                 resample(levelModel, levelOf);
-                var recovered = DoubleStarFit.RunWithHint(sim, fit, result.Hint, measurePhotometry: false, detectShape: false);
+                var recovered = DoubleStarFit.RunWithHint(sim, fit, result.Hint, withPhysical: false, withErrors: false);
                 if (recovered.Found)
                 {
                     dbShifts.Add(recovered.DB - ds.DB);
@@ -693,12 +693,12 @@ namespace Bralador.Model.Numerical
             // Only usable points are carried over, so the indexes in largePoints differ from those
             // in points.
             var largePoints = Enumerable.Range(0, points.Length).Where(usable)
-                .Select(i => points[i].WithFlux(large[i], withPhot: true)).ToArray();
-            var largeFit = OccultationEventFit.Locate(largePoints, FluxStatistic.Median, dValue: null, asPowerLaw: false);
+                .Select(i => points[i].WithFlux(large[i], isValid: true)).ToArray();
+            var largeFit = OccultationEventFit.Locate(largePoints, FluxStatistic.Median);
             if (largeFit == null || !largeFit.Success || !(largeFit.DPosition < ds.OuterR)
                 || !(largeFit.RPosition > ds.OuterD)) return; // the aperture has moved the star past an end
 
-            OccultationGradualFit.ApplyEdgeModel(largePoints, largeFit, EdgeModelChoice.Auto);
+            OccultationGradualFit.ApplyEdgeModel(largePoints, largeFit, EdgeModelChoice.Auto, FluxStatistic.Median);
             var hint = DoubleStarFit.HintOf(ds.Pattern);
             var refit = DoubleStarFit.RunWithHint(largePoints, largeFit, hint);
             bool failed;
@@ -811,12 +811,12 @@ namespace Bralador.Model.Numerical
                     }
                     // This is the no-companion case: everything inside sits at the bottom level,
                     // and no middle level is left in.
-                    trial[i] = points[i].WithFlux(observed.Bottom + residuals[start], withPhot: true);
+                    trial[i] = points[i].WithFlux(observed.Bottom + residuals[start], isValid: true);
                     start++;
                     block--;
                 }
 
-                var refit = DoubleStarFit.RunWithHint(trial, fit, hint, measurePhotometry: false, detectShape: false);
+                var refit = DoubleStarFit.RunWithHint(trial, fit, hint, withPhysical: false, withErrors: false);
                 if (refit != null && refit.Found)
                 {
                     var score = ContrastOf(trial, refit, edgeWidth);
