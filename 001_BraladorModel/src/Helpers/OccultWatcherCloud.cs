@@ -209,25 +209,37 @@ namespace Bralador.Model.Helpers
 	// OccultWatcher Cloud, authenticated with the agent's API key.
 	public static class OccultWatcherCloud
 	{
-		public const string WHOAMI_URL = "https://www.occultwatcher.net/api/ext/occrep/whoami";
-		public const string API_BASE_URL = "https://www.occultwatcher.net/api/";
+		// the environment variable that points the calls at another site (a stand-in on this machine)
+		public const string URL_SETTING = "BRALADOR_OWC_URL";
+
+		public static string Site
+		{
+			get
+			{
+				string site = Environment.GetEnvironmentVariable(URL_SETTING);
+				return string.IsNullOrWhiteSpace(site) ? "https://www.occultwatcher.net/" : site.Trim().TrimEnd('/') + "/";
+			}
+		}
+
+		public static string WHOAMI_URL { get { return Site + "api/ext/occrep/whoami"; } }
+		public static string API_BASE_URL { get { return Site + "api/"; } }
 
 		public const string OCCREP_ADMIN_ROLE = "OccRepAdmin";
 		public const string OBS_REVIEWER_ROLE = "ObsReviewer";
 
 		// the events of one asteroid whose time is within the buffer of the given UTC date
-		public const string EVENTS_URL = "https://www.occultwatcher.net/api/ext/bralador/find";
+		public static string EVENTS_URL { get { return Site + "api/ext/bralador/find"; } }
 		public const int DEFAULT_BUFFER_DAYS = 2;
 
 		// the event's full prediction as text
-		public const string PREDICTION_URL = "https://www.occultwatcher.net/api/ext/bralador/occelmnt";
+		public static string PREDICTION_URL { get { return Site + "api/ext/bralador/occelmnt"; } }
 
 		// the past events of the observer's stations
-		public const string MY_EVENTS_URL = "https://www.occultwatcher.net/api/ext/bralador/my-events";
+		public static string MY_EVENTS_URL { get { return Site + "api/ext/bralador/my-events"; } }
 		public const int MY_EVENTS_MAX_DAYS_BACK = 30;
 
 		// the observer's stations for one event
-		public const string MY_STATIONS_URL = "https://www.occultwatcher.net/api/ext/bralador/my-stations";
+		public static string MY_STATIONS_URL { get { return Site + "api/ext/bralador/my-stations"; } }
 
 		// the observation states recorded per station, in the "report" string
 		public const int REPORT_NOT_REPORTED = 0;
@@ -238,7 +250,7 @@ namespace Bralador.Model.Helpers
 		public const int REPORT_NOT_OBSERVED = 5;
 		public const int REPORT_NOT_REDUCED = 6;
 
-		public const string REPORT_OBSERVATION_URL = "https://www.occultwatcher.net/api/v1/owc/report-observation";
+		public static string REPORT_OBSERVATION_URL { get { return Site + "api/v1/owc/report-observation"; } }
 
 		/// <summary>
 		/// Blank input gives null rather than an exception. Malformed JSON still throws.
