@@ -49,7 +49,20 @@ namespace Bralador.Model.Helpers
             for (int i = 0; i + 1 < parameters.Length; i += 2)
                 url.Append('&').Append(parameters[i]).Append('=').Append(Uri.EscapeDataString("'" + parameters[i + 1] + "'"));
 
-            string json = HttpGet.GetString(url.ToString(), null);
+            string json;
+            try
+            {
+                json = HttpGet.GetString(url.ToString(), null);
+            }
+            catch (WebException ex)
+            {
+                // Horizons tells what was wrong with the request in the answer's error
+                var response = ex.Response as HttpWebResponse;
+                if (response == null || (int)response.StatusCode != 400)
+                    throw;
+                using (var reader = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
+                    json = reader.ReadToEnd();
+            }
             Reply reply;
             try
             {
