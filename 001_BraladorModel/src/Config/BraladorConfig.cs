@@ -7,7 +7,8 @@ namespace Bralador.Model.Config
     {
         /// <summary>
         /// How the times of a rolling-shutter camera are corrected. The values are stored, so
-        /// they stay as they are; the second names are those of another version of the code.
+        /// they stay as they are; the second names are those of another version of the code
+        /// (ordered so that ToString gives the first version's name).
         /// </summary>
         public enum RollingShutterCorrections
         {
@@ -22,8 +23,8 @@ namespace Bralador.Model.Config
             SeparateLineDelay = 3,
             FrameLineAcquisitionDelay = 3,
 
-            FrameCenter = 4,
             FrameCenterAcquisitionDelayAndReadout = 4,
+            FrameCenter = 4,
 
             ReadoutCorrection = 5,
             TruncatedFrame = 5

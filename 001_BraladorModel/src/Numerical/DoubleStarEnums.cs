@@ -1,5 +1,7 @@
 namespace Bralador.Model.Numerical
 {
+    // Where several names share a value, Enum.ToString finds one of them by a binary search over
+    // the values in declaration order: the first version's name is placed where that search lands.
     /// <summary>
     /// The arrangement a double-star fit is asked for. Auto and None both mean no arrangement
     /// asked for.
@@ -26,9 +28,9 @@ namespace Bralador.Model.Numerical
     {
         None = 0,
 
-        Separate = 1,
         AABB = 1,
         TwoDips = 1,
+        Separate = 1,
         LightBlocks = 1,
         ParentSubsidiary = 1,
 
@@ -37,13 +39,13 @@ namespace Bralador.Model.Numerical
 
         Overlapping = 3,
 
-        StepAtD = 4,
         TogetherAtR = 4,
         AtR = 4,
         NestedPluralised = 4,
+        StepAtD = 4,
 
-        StepAtR = 5,
         TogetherAtD = 5,
+        StepAtR = 5,
         AtD = 5,
         OverlappingInverted = 5
     }

@@ -1,5 +1,7 @@
 namespace Bralador.Model.Numerical
 {
+    // Where several names share a value, Enum.ToString finds one of them by a binary search over
+    // the values in declaration order: the first version's name is placed where that search lands.
     /// <summary>The shape of a gradual edge transition.</summary>
     public enum TransitionProfile
     {
@@ -14,11 +16,11 @@ namespace Bralador.Model.Numerical
     /// </summary>
     public enum OccultationEdgeModel
     {
-        InstantDisappearance = 0,
         Step = 0,
+        InstantDisappearance = 0,
 
-        StellarDiameter = 1,
         Box = 1,
+        StellarDiameter = 1,
 
         Diffraction = 2,
 
@@ -37,8 +39,8 @@ namespace Bralador.Model.Numerical
         EventTooShortToTest = 1,
         TooShortToFit = 1,
 
-        NotSignificant = 2,
         NotMeaningful = 2,
+        NotSignificant = 2,
 
         TooShortToResolve = 3,
         TooSmallToFind = 3,
@@ -58,9 +60,9 @@ namespace Bralador.Model.Numerical
         Auto = 0,
         Single = 0,
         SingleAuto = 0,
-        Automatic = 0,
         Gradual = 0,
         UvBrightnessProfile = 0,
+        Automatic = 0,
 
         InstantDisappearance = 1,
         Instant = 1,
