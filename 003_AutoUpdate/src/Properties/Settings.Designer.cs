@@ -13,5 +13,29 @@ namespace AutoUpdate.Properties
                 return defaultInstance;
             }
         }
+        
+        /// <summary>
+        ///   Where updates come from: a URL (http:// or https://) or a folder.
+        /// </summary>
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("http://127.0.0.1:8642/")]
+        public string UpdateLocation {
+            get {
+                return ((string)(this["UpdateLocation"]));
+            }
+        }
+        
+        /// <summary>
+        ///   The manifest's file name at the update location.
+        /// </summary>
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("manifest.xml")]
+        public string ManifestName {
+            get {
+                return ((string)(this["ManifestName"]));
+            }
+        }
     }
 }
