@@ -32,6 +32,11 @@ namespace AutoUpdate
 
         private static void Run(UpdaterOptions options)
         {
+            // When this returns true, this process does nothing more. The question below is left
+            // to the copy, so it is asked once.
+            if (options.BecomeBraladorUpdate(Application.ExecutablePath))
+                return;
+
             // Asks only when both Bralador.exe and the backup folder are missing. A backup folder
             // left by an interrupted update still needs recovery, even if Bralador.exe is absent.
             if (!File.Exists(Path.Combine(options.Folder, "Bralador.exe"))
@@ -42,10 +47,6 @@ namespace AutoUpdate
                     "Bralador Updater",
                     MessageBoxButtons.YesNo,
                     MessageBoxIcon.Question) != DialogResult.Yes)
-                return;
-
-            // When this returns true, this process does nothing more.
-            if (options.BecomeBraladorUpdate(Application.ExecutablePath))
                 return;
 
             options.CleanUp();

@@ -20,6 +20,7 @@ namespace AutoUpdate
         private readonly UpdateEngine m_Engine;
         private UpdateManifest m_Manifest;
         private UpdatePlan m_Plan;
+        private bool m_UpdaterUpdated;
 
         public frmBraladorUpdate(UpdaterOptions options)
         {
@@ -78,7 +79,7 @@ namespace AutoUpdate
                             "and run the updater again.");
 
                     m_Manifest = m_Engine.ReadManifest(Settings.Default.ManifestName);
-                    UpdateUpdater(m_Engine, m_Manifest, m_Options.Folder, Application.ExecutablePath);
+                    m_UpdaterUpdated = UpdateUpdater(m_Engine, m_Manifest, m_Options.Folder, Application.ExecutablePath);
                     m_Plan = m_Engine.MakePlan(m_Manifest);
                 },
                 () =>
@@ -107,6 +108,13 @@ namespace AutoUpdate
                 btnUpdate.Text = m_Plan.Installed == null ? "Install" : "Update";
                 btnUpdate.Enabled = true;
             }
+
+            lblStatus.Text += UpdaterNote;
+        }
+
+        private string UpdaterNote
+        {
+            get { return m_UpdaterUpdated ? "\r\nThe updater itself was updated." : string.Empty; }
         }
 
         private void btnUpdate_Click(object sender, EventArgs e)
@@ -131,7 +139,7 @@ namespace AutoUpdate
                 () =>
                 {
                     ShowPlan();
-                    lblStatus.Text = "Bralador " + m_Manifest.Main.Version + " was installed.";
+                    lblStatus.Text = "Bralador " + m_Manifest.Main.Version + " was installed." + UpdaterNote;
                 });
         }
 
