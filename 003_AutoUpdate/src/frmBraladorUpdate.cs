@@ -37,7 +37,7 @@ namespace AutoUpdate
         /// <summary>
         /// A URL gives an HttpUpdateSource, anything else a FolderUpdateSource.
         /// </summary>
-        internal static IUpdateSource CreateSource(string location)
+        private static IUpdateSource CreateSource(string location)
         {
             if (location.StartsWith("http://", StringComparison.OrdinalIgnoreCase)
              || location.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
