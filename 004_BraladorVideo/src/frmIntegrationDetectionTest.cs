@@ -11,6 +11,7 @@ using Bralador.Astrometry.Util;
 
 using Bralador.Calibration;
 using Bralador.Model.Context;
+using Bralador.Model.Numerical;
 using Bralador.PInvoke;
 using Bralador.Stars;
 
