@@ -163,7 +163,7 @@ namespace Bralador.Video
 				List = m_Averages2,
 				TitleLabel = lblTitle2,
 				SigmaLabel = lblVariance2,
-				TitleFormatStr = string.Format("Last 2 Frames ({0} - {1})", m_Host.FramePlayer.Video.FirstFrame + m_FramesToProcess - 1 - 2, m_Host.FramePlayer.Video.FirstFrame + m_FramesToProcess - 1)
+				TitleFormatStr = string.Format("Last 2 Frames ({0} - {1})", m_Host.FramePlayer.Video.FirstFrame + m_FramesToProcess - 2, m_Host.FramePlayer.Video.FirstFrame + m_FramesToProcess - 1)
 			};
 
 			IntegrationIntervalTestContext ctx4 = new IntegrationIntervalTestContext
@@ -172,7 +172,7 @@ namespace Bralador.Video
 				List = m_Averages4,
 				TitleLabel = lblTitle4,
 				SigmaLabel = lblVariance4,
-				TitleFormatStr = string.Format("Last 4 Frames ({0} - {1})", m_Host.FramePlayer.Video.FirstFrame + m_FramesToProcess - 1 - 4, m_Host.FramePlayer.Video.FirstFrame + m_FramesToProcess - 1)
+				TitleFormatStr = string.Format("Last 4 Frames ({0} - {1})", m_Host.FramePlayer.Video.FirstFrame + m_FramesToProcess - 4, m_Host.FramePlayer.Video.FirstFrame + m_FramesToProcess - 1)
 			};
 
 			IntegrationIntervalTestContext ctx8 = new IntegrationIntervalTestContext
@@ -181,7 +181,7 @@ namespace Bralador.Video
 				List = m_Averages8,
 				TitleLabel = lblTitle8,
 				SigmaLabel = lblVariance8,
-				TitleFormatStr = string.Format("Last 8 Frames ({0} - {1})", m_Host.FramePlayer.Video.FirstFrame + m_FramesToProcess - 1 - 8, m_Host.FramePlayer.Video.FirstFrame + m_FramesToProcess - 1)
+				TitleFormatStr = string.Format("Last 8 Frames ({0} - {1})", m_Host.FramePlayer.Video.FirstFrame + m_FramesToProcess - 8, m_Host.FramePlayer.Video.FirstFrame + m_FramesToProcess - 1)
 			};
 
 			IntegrationIntervalTestContext ctx16 = new IntegrationIntervalTestContext
@@ -190,7 +190,7 @@ namespace Bralador.Video
 				List = m_Averages16,
 				TitleLabel = lblTitle16,
 				SigmaLabel = lblVariance16,
-				TitleFormatStr = string.Format("Last 16 Frames ({0} - {1})", m_Host.FramePlayer.Video.FirstFrame + m_FramesToProcess - 1 - 16, m_Host.FramePlayer.Video.FirstFrame + m_FramesToProcess - 1)
+				TitleFormatStr = string.Format("Last 16 Frames ({0} - {1})", m_Host.FramePlayer.Video.FirstFrame + m_FramesToProcess - 16, m_Host.FramePlayer.Video.FirstFrame + m_FramesToProcess - 1)
 			};
 
 			IntegrationIntervalTestContext ctx32 = new IntegrationIntervalTestContext
@@ -199,7 +199,7 @@ namespace Bralador.Video
 				List = m_Averages32,
 				TitleLabel = lblTitle32,
 				SigmaLabel = lblVariance32,
-				TitleFormatStr = string.Format("Last 32 Frames ({0} - {1})", m_Host.FramePlayer.Video.FirstFrame + m_FramesToProcess - 1 - 32, m_Host.FramePlayer.Video.FirstFrame + m_FramesToProcess - 1)
+				TitleFormatStr = string.Format("Last 32 Frames ({0} - {1})", m_Host.FramePlayer.Video.FirstFrame + m_FramesToProcess - 32, m_Host.FramePlayer.Video.FirstFrame + m_FramesToProcess - 1)
 			};
 
 			IntegrationIntervalTestContext ctx64 = new IntegrationIntervalTestContext
@@ -208,7 +208,7 @@ namespace Bralador.Video
 				List = m_Averages64,
 				TitleLabel = lblTitle64,
 				SigmaLabel = lblVariance64,
-				TitleFormatStr = string.Format("Last 64 Frames ({0} - {1})", m_Host.FramePlayer.Video.FirstFrame + m_FramesToProcess - 1 - 64, m_Host.FramePlayer.Video.FirstFrame + m_FramesToProcess - 1)
+				TitleFormatStr = string.Format("Last 64 Frames ({0} - {1})", m_Host.FramePlayer.Video.FirstFrame + m_FramesToProcess - 64, m_Host.FramePlayer.Video.FirstFrame + m_FramesToProcess - 1)
 			};
 
 			lblFrames.Text = m_FramesToProcess.ToString();
