@@ -27,8 +27,8 @@ namespace Bralador.Model.Helpers
     /// <summary>What a file's path tells of the event: a date, the local time the recording started, the objects.</summary>
     public class VideoPathInfo
     {
-        private static readonly Regex s_Date = new Regex(@"(?<!\d)(?<y>(19|20)\d{2})([-_.]?)(?<m>0[1-9]|1[0-2])\3(?<d>0[1-9]|[12]\d|3[01])(?!\d)");
-        private static readonly Regex s_Time = new Regex(@"(?<!\d)(?<h>[01]\d|2[0-3])([-_.:h]?)(?<m>[0-5]\d)\2(?<s>[0-5]\d)(?!\d)");
+        private static readonly Regex s_Date = new Regex(@"(?<!\d)(?<y>(?:19|20)\d{2})(?<sep>[-_.]?)(?<m>0[1-9]|1[0-2])\k<sep>(?<d>0[1-9]|[12]\d|3[01])(?!\d)");
+        private static readonly Regex s_Time = new Regex(@"(?<!\d)(?<h>[01]\d|2[0-3])(?<sep>[-_.:h]?)(?<m>[0-5]\d)\k<sep>(?<s>[0-5]\d)(?!\d)");
         private static readonly Regex s_NumberAndName = new Regex(@"^\(?(?<number>\d{1,7})\)?[ _-]+(?<name>[A-Za-z][A-Za-z'-]{1,})(?![A-Za-z])");
 
         public DateTime? Date;
@@ -70,6 +70,12 @@ namespace Bralador.Model.Helpers
                     info.Names = names;
                 }
             }
+
+            // with the date in a folder, the file name may still tell the time the recording started
+            Match started = s_Time.Match(s_Date.Replace(Path.GetFileNameWithoutExtension(parts[0]), " "));
+            if (info.Date != null && info.LocalTime == null && started.Success)
+                info.LocalTime = new TimeSpan(int.Parse(started.Groups["h"].Value, CultureInfo.InvariantCulture),
+                    int.Parse(started.Groups["m"].Value, CultureInfo.InvariantCulture), int.Parse(started.Groups["s"].Value, CultureInfo.InvariantCulture));
             return info;
         }
     }
