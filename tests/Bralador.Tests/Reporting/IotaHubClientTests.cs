@@ -48,6 +48,19 @@ namespace Bralador.Tests.Reporting
         }
 
         [Fact]
+        public void TheSentFilesAreKeptBesideTheLightCurveUnderTheirUploadNames()
+        {
+            IotaHubReport report = Bundle("Kept");
+            string lc = Path.Combine(m_Folder, "kept", "curve.lc");
+            Directory.CreateDirectory(Path.GetDirectoryName(lc));
+            string kept = SubmittedReportFiles.Save(lc, report.Files.Select(f => new System.Collections.Generic.KeyValuePair<string, string>(f.Path, f.UploadName)),
+                new DateTime(2024, 3, 15, 9, 30, 0));
+
+            Assert.Equal(Path.Combine(m_Folder, "kept", "curve submitted 2024-03-15 093000"), kept);
+            Assert.Equal(report.Files.Select(f => f.UploadName).OrderBy(x => x), Directory.GetFiles(kept).Select(Path.GetFileName).OrderBy(x => x));
+        }
+
+        [Fact]
         public void AKeyOfTheLinkedAccountSendsTheReportThenAnAmendment()
         {
             IotaHubKey key = new IotaHubClient(m_Hub.Url, null).Connect("OWC-ADMIN-KEY", signIn => { throw new InvalidOperationException("no sign-in"); }, null, null, false);
