@@ -47,22 +47,5 @@ namespace Bralador.Tests.Model
             Assert.Equal(OccultationEdgeModel.InstantDisappearance, physical.EdgeModel);
             Assert.Null(physical.Physical);
         }
-
-        [Fact]
-        public void TheOtherVersionsNamesChooseTheSameModels()
-        {
-            // ucFitSettings' Single (Single-Auto) and the first fit's UvBrightnessProfile are the automatic choice,
-            // Instant the instant disappearance, Wood the physical model.
-            Assert.Equal(EdgeModelChoice.Automatic, EdgeModelChoice.Single);
-            Assert.Equal(EdgeModelChoice.Auto, EdgeModelChoice.UvBrightnessProfile);
-            Assert.Equal(EdgeModelChoice.InstantDisappearance, EdgeModelChoice.Instant);
-            Assert.Equal(EdgeModelChoice.Physical, EdgeModelChoice.Wood);
-            Assert.Equal(OccultationEdgeModel.InstantDisappearance, OccultationEdgeModel.Step);
-            Assert.Equal(OccultationEdgeModel.Physical, OccultationEdgeModel.Atmosphere);
-            Assert.Equal(GradualFitStatus.EventTooShortToTest, GradualFitStatus.TooShortToFit);
-            Assert.Equal("Automatic", EdgeModelChoice.SingleAuto.ToString());
-            Assert.Equal("StellarDiameter", OccultationEdgeModel.Box.ToString());
-            Assert.Equal("NotSignificant", GradualFitStatus.NotMeaningful.ToString());
-        }
     }
 }

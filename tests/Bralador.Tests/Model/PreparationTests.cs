@@ -82,5 +82,19 @@ namespace Bralador.Tests.Model
             Assert.InRange(jitter.Value, 1.8, 2.2);
             Assert.Equal(1998, used);
         }
+
+        [Fact]
+        public void ALinearFitToTheComparisonTakesOutASteadyFade()
+        {
+            // Both stars fade by 30% over the run; the comparison's fitted line, not its noise, is divided out.
+            var random = new Random(55);
+            FluxPoint[] target = Enumerable.Range(0, 400).Select(i => new FluxPoint(i, 1000 * (1 - 0.3 * i / 400.0) + 5 * LightCurves.Gauss(random), true)).ToArray();
+            FluxPoint[] comparison = Enumerable.Range(0, 400).Select(i => new FluxPoint(i, 2000 * (1 - 0.3 * i / 400.0) + 40 * LightCurves.Gauss(random), true)).ToArray();
+
+            FluxPoint[] normalised = LightCurveNormalisation.Normalise(target, comparison, NormalisationMethod.LinearFit, false);
+
+            Assert.InRange(normalised.Skip(350).Average(p => p.Flux) / normalised.Take(50).Average(p => p.Flux), 0.98, 1.02);
+            Assert.InRange(normalised[0].Flux, 985, 1015);
+        }
     }
 }

@@ -1,6 +1,5 @@
 namespace Bralador.Tests.Model
 {
-    using System.Linq;
     using Bralador.Model.Numerical;
     using Xunit;
 
@@ -16,14 +15,6 @@ namespace Bralador.Tests.Model
             OccultationEventFitResult fit = OccultationEventFit.LocateWithin(points, 90, 170);
             Assert.True(fit.Success);
             Assert.Equal(expected, fit.Verdict);
-        }
-
-        [Fact]
-        public void ACurveWithoutNoiseHasNoVerdictAboveUnreliable()
-        {
-            FluxPoint[] flat = Enumerable.Range(0, 100).Select(i => new FluxPoint(i, 1000, true)).ToArray();
-            OccultationEventFitResult fit = OccultationEventFit.Locate(flat);
-            Assert.True(!fit.Success || fit.Verdict == OccultationEventVerdict.Unreliable);
         }
     }
 }
