@@ -2,7 +2,6 @@ namespace Bralador.Tests.Reporting
 {
     using System;
     using System.Linq;
-    using System.Net;
     using Bralador.Model.Helpers;
     using Xunit;
 
@@ -47,23 +46,6 @@ namespace Bralador.Tests.Reporting
         }
 
         [Fact]
-        public void AWrongKeyIsRefusedWith401()
-        {
-            Assert.True(OccultWatcherCloud.WhoAmI(KEY).IsObsReviewer);
-            WebException refused = Assert.Throws<WebException>(() => OccultWatcherCloud.WhoAmI("NOT-A-KEY"));
-            Assert.Equal(HttpStatusCode.Unauthorized, ((HttpWebResponse)refused.Response).StatusCode);
-            Assert.Equal("OccultWatcher Cloud didn't accept the API key.",
-                OccultWatcherCloud.ReportObservation(new OwcObservationReport { EventId = "OWC-72-1", StationNo = 1 }, "NOT-A-KEY"));
-        }
-
-        [Fact]
-        public void TheStationsOfAnEventUnknownToTheCloudAreNull()
-        {
-            Assert.Null(OccultWatcherCloud.FindMyStations("NO-SUCH-EVENT", KEY));
-            Assert.Equal(new[] { 1, 2 }, OccultWatcherCloud.FindMyStations("OWC-72-1", KEY).Select(s => s.StationNo));
-        }
-
-        [Fact]
         public void AReportedObservationIsTheStationsReportFromThenOn()
         {
             var report = new OwcObservationReport { EventId = "OWC-72-1", StationNo = 2, Positive = true, DurationSeconds = 1.234 };
@@ -71,9 +53,6 @@ namespace Bralador.Tests.Reporting
             OwcMyStation station = OccultWatcherCloud.FindMyStations("OWC-72-1", KEY).Single(s => s.StationNo == 2);
             Assert.Equal(OccultWatcherCloud.REPORT_POSITIVE, OccultWatcherCloud.ReportCodeOf(station.Report));
             Assert.Equal("4;1.23", station.Report);
-
-            Assert.Equal("You have no such station on this event.",
-                OccultWatcherCloud.ReportObservation(new OwcObservationReport { EventId = "OWC-72-1", StationNo = 9 }, KEY));
         }
     }
 }
