@@ -29,6 +29,31 @@ namespace Bralador.Tests.Reporting
         }
 
         [Fact]
+        public void OccultIsFoundWhereTheOccultToolsSettingsPoint()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "Bralador.Tests." + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            try
+            {
+                string settings = "<OccultToolsSettings><OccultPath>" + folder + "</OccultPath></OccultToolsSettings>";
+                Assert.False(Bralador.Model.Helpers.LocalOccult.OccultInstallation.Find(settings, null).IsAvailable);
+
+                File.WriteAllText(Path.Combine(folder, "OccultUtilities.dll"), string.Empty);
+                var found = Bralador.Model.Helpers.LocalOccult.OccultInstallation.Find(settings, null);
+                Assert.True(found.IsAvailable);
+                Assert.Equal(folder, found.Location);
+
+                var missing = Bralador.Model.Helpers.LocalOccult.OccultInstallation.Find(null, null);
+                Assert.False(missing.IsAvailable);
+                Assert.Contains("OccultUtilities.dll", missing.Reason);
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
+            }
+        }
+
+        [Fact]
         public void TheElementsAreFetchedKeptBesideTheLightCurveAndMadeAnOccultLine()
         {
             string folder = Path.Combine(Path.GetTempPath(), "Bralador.Tests." + Guid.NewGuid().ToString("N"));
