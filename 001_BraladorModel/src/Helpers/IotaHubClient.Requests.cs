@@ -15,7 +15,7 @@ namespace Bralador.Model.Helpers
     /// </summary>
     public class IotaHubClient
     {
-        public const string CLIENT_NAME = "Bralador";
+        private const string CLIENT_NAME = "Bralador";
 
         private readonly string m_BaseUrl;
 

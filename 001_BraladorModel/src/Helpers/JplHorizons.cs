@@ -20,7 +20,7 @@ namespace Bralador.Model.Helpers
         private static readonly Regex s_Numbered = new Regex(@"JPL/HORIZONS\s+(?<number>\d+)\s+(?<name>[^\r\n(]*?)\s*(\(|\s{2,}|$)", RegexOptions.Multiline);
         private static readonly Regex s_TargetNumbered = new Regex(@"Target body name:\s*(?<number>\d+)\s+(?<name>[^\r\n(]*?)\s*(\(|\s{2,}|$)", RegexOptions.Multiline);
 
-        public static string ApiUrl
+        internal static string ApiUrl
         {
             get
             {
@@ -43,7 +43,7 @@ namespace Bralador.Model.Helpers
         /// Asks Horizons with the parameters given (name, value; each value sent quoted) and returns the result text.
         /// Throws WebException when Horizons can't be reached, InvalidOperationException when it answers with an error.
         /// </summary>
-        public static string Query(params string[] parameters)
+        internal static string Query(params string[] parameters)
         {
             var url = new StringBuilder(ApiUrl).Append("?format=json");
             for (int i = 0; i + 1 < parameters.Length; i += 2)
@@ -116,7 +116,7 @@ namespace Bralador.Model.Helpers
         }
 
         /// <summary>The number and name of the one numbered body that Horizons' text is about.</summary>
-        public static bool TryReadNumber(string result, out int number, out string name)
+        internal static bool TryReadNumber(string result, out int number, out string name)
         {
             number = 0;
             name = string.Empty;
@@ -164,7 +164,7 @@ namespace Bralador.Model.Helpers
     {
         private const string ELLIPSE_MARK = "=== plane-of-sky error ellipse ===";
 
-        public static string CacheFileName(int number, DateTime date)
+        private static string CacheFileName(int number, DateTime date)
         {
             return string.Format(CultureInfo.InvariantCulture, "({0}) {1:yyyy-MM-dd} JPL Horizons.txt", number, date);
         }
@@ -233,7 +233,7 @@ namespace Bralador.Model.Helpers
         }
 
         /// <summary>Reads Horizons' ELEMENTS answer (CSV) and, when given, its OBSERVER quantity 37 answer (CSV).</summary>
-        public static HorizonsElements Parse(string elementsResult, string ellipseResult)
+        private static HorizonsElements Parse(string elementsResult, string ellipseResult)
         {
             var elements = new HorizonsElements();
             if (!JplHorizonsLookup.TryReadNumber(elementsResult, out elements.Number, out elements.Name))

@@ -16,9 +16,9 @@ namespace Bralador.Model.Helpers
     public static class TotaReportJson
     {
         // the choices as the report dialogue lists them, and their tokens in the file, index for index
-        public static readonly string[] STABILITY_ITEMS = { "Steady", "Slight flickering", "Strong flickering" };
+        private static readonly string[] STABILITY_ITEMS = { "Steady", "Slight flickering", "Strong flickering" };
         public static readonly string[] STABILITY_TOKENS = { "Steady", "SlightFlickering", "StrongFlickering" };
-        public static readonly string[] TRANSPARENCY_ITEMS = { "Clear", "Fog", "Thin cloud < 2", "Thick cloud > 2", "Broken cloud", "Star faint", "Averted vision" };
+        private static readonly string[] TRANSPARENCY_ITEMS = { "Clear", "Fog", "Thin cloud < 2", "Thick cloud > 2", "Broken cloud", "Star faint", "Averted vision" };
         public static readonly string[] TRANSPARENCY_TOKENS = { "Clear", "Fog", "ThinCloud", "ThickCloud", "BrokenCloud", "StarFaint", "AvertedVision" };
         // index for index with OwReportingConfig.DATUMS, TELESCOPE_TYPES and TIMINGS
         public static readonly string[] DATUM_TOKENS = { "NAD1927", "WGS84", "EP1950", "Tokyo", "GBSN80", "Other" };

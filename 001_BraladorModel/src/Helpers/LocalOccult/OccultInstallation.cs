@@ -18,7 +18,7 @@ namespace Bralador.Model.Helpers.LocalOccult
     /// <summary>Where the Occult program is on this computer - the folder holding its OccultUtilities.dll.</summary>
     public class OccultInstallation
     {
-        public const string LIBRARY = "OccultUtilities.dll";
+        private const string LIBRARY = "OccultUtilities.dll";
 
         // the folders Occult installs to by default
         private static readonly string[] DEFAULT_FOLDERS = { @"C:\Occult 4", @"C:\Program Files (x86)\Occult 4", @"C:\Program Files\Occult 4" };
