@@ -399,11 +399,19 @@ namespace Bralador.Addins.OccultationFitting.Reporting
         private void DragWindow(object sender, MouseEventArgs e)
         {
             if (e.Button != MouseButtons.Left) return;
-            // The mouse capture taken by the pressed control must be released, or Windows will not
-            // start the move.
-            ReleaseCapture();
-            // HTCAPTION: Windows drags the form as if by its caption.
-            SendMessage(Handle, /*WM_NCLBUTTONDOWN*/0xA1, (IntPtr)/*HTCAPTION*/2, IntPtr.Zero);
+            try
+            {
+                // The mouse capture taken by the pressed control must be released, or Windows will not
+                // start the move.
+                ReleaseCapture();
+                // HTCAPTION: Windows drags the form as if by its caption.
+                SendMessage(Handle, /*WM_NCLBUTTONDOWN*/0xA1, (IntPtr)/*HTCAPTION*/2, IntPtr.Zero);
+            }
+            catch (Exception ex)
+            {
+                // As in the other reporting forms: where user32 isn't there (Mono), the window stays put.
+                System.Diagnostics.Trace.WriteLine(ex);
+            }
         }
 
         private static decimal ClampTo(NumericUpDown box, double value)
