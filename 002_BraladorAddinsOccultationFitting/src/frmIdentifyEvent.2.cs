@@ -438,7 +438,7 @@ namespace Bralador.Addins.OccultationFitting
 			                 ? IdentifiedFrom.MyEvents
 			                 : m_Page == SEARCH_PAGE
 			                   ? IdentifiedFrom.OwcSearch
-			                   : ev != null ? IdentifiedFrom.Occult : IdentifiedFrom.Typed;
+			                   : ev != null ? IdentifiedFrom.Occult : IdentifiedFrom.Manual;
 			DialogResult = DialogResult.OK;
 			Close();
 		}

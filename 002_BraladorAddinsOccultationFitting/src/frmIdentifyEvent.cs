@@ -133,7 +133,7 @@ namespace Bralador.Addins.OccultationFitting
 				{
 					case IdentifiedFrom.OwcSearch: m_StartPage = SEARCH_PAGE; break;
 					case IdentifiedFrom.Occult:
-					case IdentifiedFrom.Typed: m_StartPage = MANUAL_PAGE; break;
+					case IdentifiedFrom.Manual: m_StartPage = MANUAL_PAGE; break;
 					default: m_StartPage = FIRST_PAGE; break;
 				}
 

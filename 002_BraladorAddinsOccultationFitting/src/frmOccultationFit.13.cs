@@ -15,8 +15,6 @@ namespace Bralador.Addins.OccultationFitting
 {
 	public partial class frmOccultationFit : Form
 	{
-		internal Bralador.SDK.IBraladorHost3 OwcHost { get; set; }
-
 		// What OWC says about the stations already made for the event on the light curve; null when there are none (or they can't be looked up).
 		private OwcMyStation[] LookUpMyStations(string eventId)
 		{

@@ -146,7 +146,7 @@ namespace Bralador.Addins.OccultationFitting
 				if (!b.Item2.HasValue)
 					continue;
 
-				var hint = TotaReportMagnitudeHint.From(b.Item1, b.Item2.Value, starV, dropA, dropB, ingressError, egressError, ref aIsStar1);
+				var hint = TotaReportMagnitudeHint.From(b.Item1, b.Item2.Value, starV, dropA, dropB, ingressError, egressError, out aIsStar1);
 				if (hint != null)
 					hints.Add(hint);
 			}

@@ -10,7 +10,6 @@ using Bralador.Model.Astro;
 using Bralador.Model.Config;
 using Bralador.Model.Helpers;
 using Bralador.Model.Numerical;
-using Bralador.Model.Image;
 using FluxPoint = Bralador.Model.Numerical.FluxPoint;
 
 namespace Bralador.Addins.OccultationFitting
@@ -55,7 +54,7 @@ namespace Bralador.Addins.OccultationFitting
 
             // Only a test that completed with NoDetection drops the dip. A test that did not
             // complete keeps it.
-            return !shortEvent.Completed || shortEvent.Verdict != OccultationEventVerdict.NoDetection;
+            return !shortEvent.Completed || (shortEvent.Verdict != ShortEventTestVerdict.Noise && shortEvent.Verdict != ShortEventTestVerdict.Fail);
         }
 
         private ShortEventTestResult ShortEventTestOfDip(FitArgs args, FluxPoint[] points, int[] eventFrames)
@@ -98,7 +97,7 @@ namespace Bralador.Addins.OccultationFitting
 
             // The edge model is applied in both branches, so a located result and a windowed one
             // are refined the same way.
-            OccultationGradualFit.ApplyEdgeModel(points, result, args.EdgeModel, args.Statistic, physical: args.Physical);
+            OccultationGradualFit.ApplyEdgeModel(points, result, args.EdgeModel, args.Statistic, physicalParameters: args.Physical);
             return result;
         }
 
@@ -553,7 +552,7 @@ namespace Bralador.Addins.OccultationFitting
             if (ev.DoubleStar == null || (!ev.DoubleStar.UserPlaced && !ReferenceEquals(ev.DoubleStarFor, ev.Result)))
             {
                 // An event without its own points uses the whole curve.
-                ev.DoubleStar = DoubleStarFit.Run(ev.Points ?? m_Points, ev.Result, userPlaced: false);
+                ev.DoubleStar = DoubleStarFit.Run(ev.Points ?? m_Points, ev.Result);
                 ev.DoubleStarFor = ev.Result;
                 ev.DoubleStarActive = false;
             }
@@ -571,7 +570,7 @@ namespace Bralador.Addins.OccultationFitting
             {
                 // The statistic selected at fit time is kept. A change of statistic alone does not
                 // refit.
-                ev.WideFit = WideDoubleStar.Fit(ev.Points ?? m_Points, ev.Result, SelectedStatistic, userPlaced: false);
+                ev.WideFit = WideDoubleStar.Fit(ev.Points ?? m_Points, ev.Result, SelectedStatistic, userAsked: false);
                 ev.WideFitFor = ev.Result;
             }
 
