@@ -317,7 +317,7 @@ namespace Bralador.Addins.OccultationFitting
 
 			TotaEventRecord record = TotaEventStore.Load(dataProvider.FileName);
 			m_RememberedCamera = record != null ? record.CameraModel : null;
-			m_EventIdentity = OccultationEventIdentity.From(dataProvider.FileName);
+			m_EventIdentity = OccultationEventIdentity.Find(null, dataProvider.FileName, null);
 
 			m_Settings = new ucFitSettings(dataProvider.GetInstrumentalDelayCameras(), dataProvider.VideoCameraName,
 				m_RememberedCamera, m_InstrumentalDelayStatus == DELAYS_NOT_APPLIED)
