@@ -360,10 +360,35 @@ namespace Bralador.Addins.OccultationFitting
 			};
 			miFit.DropDownItems.Add(miShowZeroLevel);
 
-			ReloadData(dataProvider);
+			LoadData(dataProvider);
 		}
 
-		private static bool IsAnalogueVideoSystem(string videoSystem)
+		/// <summary>The light curve's data as the first fit, run when the window loads, needs it.</summary>
+		private void LoadData(ILightCurveDataProvider dataProvider)
+		{
+			m_Points = dataProvider.GetOccultedStarFluxPoints(out m_OccultedStarObjectIndex) ?? new FluxPoint[0];
+			m_Processing = dataProvider.GetLightCurveProcessing();
+			m_Series = m_Processing != null && m_Processing.IsBinned ? IntegratedFluxSeries.FromProcessing(m_Points, m_Processing) : null;
+			m_ComparisonPoints = m_ComparisonObjectIndexes.Select(i => dataProvider.GetObjectFluxPoints(i) ?? new FluxPoint[0]).ToArray();
+			LoadBackgrounds(dataProvider);
+			if (m_Points.Length > 0)
+			{
+				m_MinFrame = m_Series != null ? m_Series.MinFrameNo : m_Points.Min(p => p.FrameNo);
+				m_MaxFrame = m_Series != null ? m_Series.MaxFrameNo : m_Points.Max(p => p.FrameNo);
+			}
+			if (m_Processing != null && m_Processing.IsNormalised)
+			{
+				m_NormalisationObjectIndex = m_Processing.NormalisationObjectIndex;
+				m_NormalisationMethod = m_Processing.NormalisationMethod;
+				string[] names = dataProvider.GetObjectNames() ?? new string[0];
+				m_NormalisedBy = m_NormalisationObjectIndex < names.Length ? names[m_NormalisationObjectIndex] : "object " + m_NormalisationObjectIndex;
+			}
+			m_ShowZeroLevel = ReadShowZeroLevel(dataProvider);
+			miShowZeroLevel.Checked = m_ShowZeroLevel;
+			m_ChkZeroLevel.Checked = m_ShowZeroLevel;
+		}
+
+		internal static bool IsAnalogueVideoSystem(string videoSystem)
 		{
 			return videoSystem != null && (videoSystem.StartsWith("PAL", StringComparison.OrdinalIgnoreCase)
 				|| videoSystem.StartsWith("NTSC", StringComparison.OrdinalIgnoreCase));
