@@ -1,9 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Windows.Forms;
 using Bralador.Model.Numerical;
 using Bralador.SDK;
+
+[assembly: InternalsVisibleTo("Bralador.Tests")]
 
 namespace Bralador.Addins.OccultationFitting
 {

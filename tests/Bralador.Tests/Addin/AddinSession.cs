@@ -1,0 +1,196 @@
+namespace Bralador.Tests.Addin
+{
+	using System;
+	using System.Collections;
+	using System.Collections.Generic;
+	using System.ComponentModel;
+	using System.Drawing;
+	using System.Globalization;
+	using System.IO;
+	using System.Linq;
+	using System.Reflection;
+	using System.Text;
+	using System.Windows.Forms;
+
+	using Bralador.Addins.OccultationFitting;
+	using BraladorHost;
+	using ZedGraph;
+
+	/// <summary>
+	/// The host stand-in's main window on a light curve in a folder of its own, with the add-in run
+	/// from it as the user runs it, and the means to wait for the fit and to press what a user presses.
+	/// </summary>
+	internal sealed class AddinSession : IDisposable
+	{
+		public readonly string Folder;
+		public readonly string LightCurvePath;
+		public readonly HostSettings Settings;
+		public readonly frmMain Main;
+
+		public AddinSession(string lightCurveText = null)
+		{
+			Folder = Path.Combine(Path.GetTempPath(), "bralador-addin-" + Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(Folder);
+			LightCurvePath = Path.Combine(Folder, "event.lc");
+			string sample = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Samples", "occultation.lc");
+			File.WriteAllText(LightCurvePath, lightCurveText ?? File.ReadAllText(sample));
+			Settings = HostSettings.Load(Path.Combine(Folder, "settings.xml"));
+			var delays = new CameraDelays(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "camera-delays.txt"));
+			frmMain main = null;
+			var host = new Host(Settings, () => main.LightCurve.GetInstrumentalDelayCameras());
+			Main = main = new frmMain(host, delays);
+			Main.Show();
+			Main.OpenLightCurve(LightCurvePath);
+		}
+
+		public frmOccultationFit Fit
+		{
+			get { return Main.Addin == null ? null : ((OccultationFittingAddin)Main.Addin).FitWindow; }
+		}
+
+		/// <summary>Runs the add-in from the host's menu and waits for its first fit.</summary>
+		public AddinSession Run()
+		{
+			Main.RunAddin();
+			WaitForFit();
+			return this;
+		}
+
+		public void WaitForFit()
+		{
+			Pump(() => Fit == null || (!Get<BackgroundWorker>("m_FitWorker").IsBusy && !Get<BackgroundWorker>("m_MonteCarloWorker").IsBusy
+				&& Get<int>("m_ShortEventTestRefreshes") == 0));
+			Pump(null, 200);
+		}
+
+		/// <summary>Handles the window messages until the condition holds (or for the time given).</summary>
+		public static void Pump(Func<bool> until, int milliseconds = 120000)
+		{
+			DateTime end = DateTime.UtcNow.AddMilliseconds(milliseconds);
+			while (DateTime.UtcNow < end && (until == null || !until()))
+			{
+				Application.DoEvents();
+				System.Threading.Thread.Sleep(5);
+			}
+			if (until != null && !until())
+				throw new TimeoutException("The fit window didn't get there in time.");
+		}
+
+		/// <summary>Answers the next modal dialog of the type with the button of that text.</summary>
+		public static void Answer<TForm>(string button) where TForm : Form
+		{
+			var timer = new Timer { Interval = 100 };
+			timer.Tick += (s, e) =>
+			{
+				TForm dialog = Application.OpenForms.OfType<TForm>().FirstOrDefault(f => f.Visible);
+				if (dialog == null)
+					return;
+				timer.Stop();
+				timer.Dispose();
+				dialog.Controls.OfType<Button>().Single(b => b.Text == button).PerformClick();
+			};
+			timer.Start();
+		}
+
+		public T Get<T>(string field)
+		{
+			return (T)typeof(frmOccultationFit).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Fit);
+		}
+
+		public T Control<T>(string name) where T : Control
+		{
+			return (T)Fit.Controls.Find(name, true).Single();
+		}
+
+		public string Text(string name)
+		{
+			return Fit.Controls.Find(name, true).Single().Text;
+		}
+
+		public ToolStripMenuItem MenuItem(string text)
+		{
+			return Fit.MainMenuStrip.Items.OfType<ToolStripMenuItem>().SelectMany(AllItems).Single(i => i.Text == text);
+		}
+
+		private static IEnumerable<ToolStripMenuItem> AllItems(ToolStripMenuItem item)
+		{
+			return new[] { item }.Concat(item.DropDownItems.OfType<ToolStripMenuItem>().SelectMany(AllItems));
+		}
+
+		public T ChartControl<T>(Func<T, bool> which) where T : Control
+		{
+			return AllControls(Fit).OfType<T>().Single(which);
+		}
+
+		private static IEnumerable<Control> AllControls(Control parent)
+		{
+			return parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(AllControls(c)));
+		}
+
+		public string FitLog
+		{
+			get { return Fit.OwnedForms.OfType<frmFitLog>().Single().LogText; }
+		}
+
+		public int EventCount
+		{
+			get { return ((IList)Get<object>("m_Events")).Count; }
+		}
+
+		/// <summary>The chart's point of the light curve's index-th data point.</summary>
+		public Point PointOf(int index)
+		{
+			GraphPane pane = Control<ZedGraphControl>("zgcChart").GraphPane;
+			PointPair p = pane.CurveList["Flux"].Points[index];
+			PointF at = pane.GeneralTransform(p.X, p.Y, CoordType.AxisXYScale);
+			return new Point((int)Math.Round(at.X), (int)Math.Round(at.Y));
+		}
+
+		/// <summary>A press at one data point and a release at another, as the mouse gives them to the chart.</summary>
+		public void Drag(int fromIndex, int toIndex)
+		{
+			var chart = Control<ZedGraphControl>("zgcChart");
+			Point from = PointOf(fromIndex), to = PointOf(toIndex);
+			Mouse(chart, "OnMouseDown", from);
+			Mouse(chart, "OnMouseUp", to);
+			Pump(null, 100);
+		}
+
+		public void Click(int index)
+		{
+			Drag(index, index);
+		}
+
+		private static void Mouse(Control control, string method, Point at)
+		{
+			typeof(Control).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance)
+				.Invoke(control, new object[] { new MouseEventArgs(MouseButtons.Left, 1, at.X, at.Y, 0) });
+		}
+
+		/// <summary>A light curve file: each frame's target and two comparison stars' fluxes, 25 frames a second.</summary>
+		public static string LightCurve(int frames, Func<int, double> target, Func<int, double> comparison = null,
+			Func<int, double> seconds = null, string videoSystem = "PAL")
+		{
+			var random = new Random(7);
+			Func<double> noise = () => (random.NextDouble() + random.NextDouble() + random.NextDouble() - 1.5) * 40;
+			comparison = comparison ?? (f => 1);
+			seconds = seconds ?? (f => 0.04 * f);
+			var text = new StringBuilder("Objects: Target; Comp 1; Comp 2\nVideoSystem: " + videoSystem + "\nExposure: 0.04\n");
+			var start = new DateTime(2026, 11, 3, 2, 14, 5, DateTimeKind.Utc);
+			for (int f = 0; f < frames; f++)
+				text.AppendFormat(CultureInfo.InvariantCulture, "{0} {1:yyyy-MM-ddTHH:mm:ss.fff} {2:0.0} 100 {3:0.0} 100 {4:0.0} 100\n",
+					f, start.AddTicks((long)(seconds(f) * TimeSpan.TicksPerSecond)), target(f) + noise(), 800 * comparison(f) + noise(), 600 * comparison(f) + noise());
+			return text.ToString();
+		}
+
+		public void Dispose()
+		{
+			foreach (Form form in Application.OpenForms.Cast<Form>().ToList())
+				form.Close();
+			Pump(null, 100);
+			Main.Dispose();
+			try { Directory.Delete(Folder, true); }
+			catch (IOException) { }
+		}
+	}
+}
