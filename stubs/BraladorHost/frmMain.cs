@@ -27,8 +27,9 @@ namespace BraladorHost
 			m_Host = host;
 			m_Delays = delays;
 			Text = "Bralador (host stand-in)";
-			Width = 760;
-			Height = 520;
+			Width = 1000;
+			Height = 700;
+			StartPosition = FormStartPosition.CenterScreen;
 
 			var menu = new MenuStrip();
 			var miFile = new ToolStripMenuItem("&File");

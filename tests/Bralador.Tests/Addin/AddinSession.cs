@@ -146,6 +146,17 @@ namespace Bralador.Tests.Addin
 			return new Point((int)Math.Round(at.X), (int)Math.Round(at.Y));
 		}
 
+		/// <summary>The whole light curve in the chart, as the user zooms out to it.</summary>
+		public void ShowWholeLightCurve()
+		{
+			var chart = Control<ZedGraphControl>("zgcChart");
+			IPointList points = chart.GraphPane.CurveList["Flux"].Points;
+			chart.GraphPane.XAxis.Scale.Min = points[0].X;
+			chart.GraphPane.XAxis.Scale.Max = points[points.Count - 1].X;
+			chart.Invalidate();
+			Pump(null, 50);
+		}
+
 		/// <summary>A press at one data point and a release at another, as the mouse gives them to the chart.</summary>
 		public void Drag(int fromIndex, int toIndex)
 		{
@@ -167,19 +178,25 @@ namespace Bralador.Tests.Addin
 				.Invoke(control, new object[] { new MouseEventArgs(MouseButtons.Left, 1, at.X, at.Y, 0) });
 		}
 
-		/// <summary>A light curve file: each frame's target and two comparison stars' fluxes, 25 frames a second.</summary>
+		/// <summary>
+		/// A light curve file: each frame's target and two comparison stars' fluxes, 25 frames a second,
+		/// with noise that stays the same over each block of frames (a camera integrating that many).
+		/// </summary>
 		public static string LightCurve(int frames, Func<int, double> target, Func<int, double> comparison = null,
-			Func<int, double> seconds = null, string videoSystem = "PAL")
+			Func<int, double> seconds = null, int blockFrames = 1)
 		{
 			var random = new Random(7);
-			Func<double> noise = () => (random.NextDouble() + random.NextDouble() + random.NextDouble() - 1.5) * 40;
+			double[] noise = Enumerable.Range(0, 3 * frames).Select(_ => (random.NextDouble() + random.NextDouble() + random.NextDouble() - 1.5) * 40).ToArray();
 			comparison = comparison ?? (f => 1);
 			seconds = seconds ?? (f => 0.04 * f);
-			var text = new StringBuilder("Objects: Target; Comp 1; Comp 2\nVideoSystem: " + videoSystem + "\nExposure: 0.04\n");
+			var text = new StringBuilder("Objects: Target; Comp 1; Comp 2\nVideoSystem: PAL\nExposure: 0.04\n");
 			var start = new DateTime(2026, 11, 3, 2, 14, 5, DateTimeKind.Utc);
 			for (int f = 0; f < frames; f++)
+			{
+				int b = 3 * (f / blockFrames);
 				text.AppendFormat(CultureInfo.InvariantCulture, "{0} {1:yyyy-MM-ddTHH:mm:ss.fff} {2:0.0} 100 {3:0.0} 100 {4:0.0} 100\n",
-					f, start.AddTicks((long)(seconds(f) * TimeSpan.TicksPerSecond)), target(f) + noise(), 800 * comparison(f) + noise(), 600 * comparison(f) + noise());
+					f, start.AddTicks((long)(seconds(f) * TimeSpan.TicksPerSecond)), target(f) + noise[b], 800 * comparison(f) + noise[b + 1], 600 * comparison(f) + noise[b + 2]);
+			}
 			return text.ToString();
 		}
 
