@@ -281,6 +281,8 @@ namespace Bralador.Addins.OccultationFitting
 		private ToolStripMenuItem m_MiRunArv;
 		private ToolStripMenuItem m_MiDoubleStar;
 		private ToolStripMenuItem miShowZeroLevel;
+		private ToolStripMenuItem miCustomize;
+		private ToolStripMenuItem miFitInFrames;
 		private Bitmap m_ReviewerIcon;
 		private Bitmap m_SaveJsonIcon;
 		private Panel m_PnlHints;
@@ -359,6 +361,11 @@ namespace Bralador.Addins.OccultationFitting
 					SetShowZeroLevel(miShowZeroLevel.Checked, true);
 			};
 			miFit.DropDownItems.Add(miShowZeroLevel);
+			miFitInFrames = new ToolStripMenuItem("Fit in &Frames") { ToolTipText = "Fit against frame numbers rather than the frames' times." };
+			miFitInFrames.Click += (s, e) => ChooseFitInFrames(!m_FitInFramesChosen);
+			miCustomize = new ToolStripMenuItem("&Customize");
+			miCustomize.DropDownItems.Add(miFitInFrames);
+			msMain.Items.Add(miCustomize);
 
 			LoadData(dataProvider);
 		}
@@ -466,7 +473,23 @@ namespace Bralador.Addins.OccultationFitting
 
 		private void UpdateFitInTimeMenu()
 		{
-			m_ShowTheoretical = m_FitInTime && m_Settings.EdgeModel == EdgeModelChoice.Physical;
+			miFitInFrames.Checked = m_FitInFramesChosen;
+			// Only a light curve with frame times can be fitted in time.
+			miFitInFrames.Enabled = m_FitInFramesChosen || m_FitInTime;
+		}
+
+		/// <summary>The Customize menu's choice of fitting in frames, kept in the add-in's settings; the light curve is fitted again.</summary>
+		private void ChooseFitInFrames(bool inFrames)
+		{
+			if (m_FitWorker.IsBusy || MonteCarloInTheWay())
+				return;
+			m_FitInFramesChosen = inFrames;
+			TotaAddinSettings settings = TotaAddinSettings.Load(SettingsProvider);
+			settings.FitInFrames = inFrames;
+			settings.Save(SettingsProvider);
+			ApplyTiming();
+			UpdateFitInTimeMenu();
+			StartFreshFit();
 		}
 
 		/// <summary>One star's D and R of a double star, with errors of at least half a point.</summary>
@@ -529,10 +552,10 @@ namespace Bralador.Addins.OccultationFitting
 			return Math.Round(exposures[exposures.Length / 2] * FramesPerFitPoint, 4);
 		}
 
+		/// <summary>The recording's file format; the host hands in no video file, so it is not known here.</summary>
 		private string VideoFileFormat()
 		{
-			string extension = m_DataProvider.FileName != null ? System.IO.Path.GetExtension(m_DataProvider.FileName) : null;
-			return string.IsNullOrEmpty(extension) ? null : extension.TrimStart('.').ToUpperInvariant();
+			return null;
 		}
 
 		/// <summary>The instrumental-delay status as a report token: "ID: Acquisition Delay Applied" gives "AcquisitionDelayApplied".</summary>

@@ -14,6 +14,7 @@ namespace Bralador.Tests.Addin
 	using Xunit;
 
 	/// <summary>The jobs of the fit window, each from the host stand-in's start on a light curve.</summary>
+	[Collection(AddinSession.COLLECTION)]
 	public class AddinJobTests
 	{
 		// Two events: frames 150-174 down to 15% and frames 400-419 down to 40%.

@@ -22,6 +22,9 @@ namespace Bralador.Tests.Addin
 	/// </summary>
 	internal sealed class AddinSession : IDisposable
 	{
+		// The windows of one test at a time: Mono's drawing isn't safe from two threads at once.
+		public const string COLLECTION = "The fit window";
+
 		public readonly string Folder;
 		public readonly string LightCurvePath;
 		public readonly HostSettings Settings;

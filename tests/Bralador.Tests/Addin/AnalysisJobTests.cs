@@ -6,6 +6,7 @@ namespace Bralador.Tests.Addin
 	using Xunit;
 
 	/// <summary>The fit window's analysis jobs, each from the host stand-in's start on a light curve.</summary>
+	[Collection(AddinSession.COLLECTION)]
 	public class AnalysisJobTests
 	{
 		private static string StatusText(AddinSession session, string item)
