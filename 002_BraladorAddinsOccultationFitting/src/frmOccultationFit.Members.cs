@@ -446,17 +446,20 @@ namespace Bralador.Addins.OccultationFitting
 
 		private void ApplyTheme(TotaChartTheme theme, bool redraw)
 		{
+			// A theme that takes its colours from Bralador's own settings leaves them empty; the host
+			// hands in none, so the system's window colours stand in for them.
+			Func<Color, Color, Color> or = (colour, fallback) => colour.IsEmpty ? fallback : colour;
 			m_Theme = theme;
-			m_BackgroundColor = theme.Background;
-			m_GridColor = theme.Grid;
-			m_LabelColor = theme.Labels;
-			m_FluxColor = theme.Data;
+			m_BackgroundColor = or(theme.Background, SystemColors.Window);
+			m_GridColor = or(theme.Grid, SystemColors.ControlLight);
+			m_LabelColor = Blend(or(theme.Labels, SystemColors.WindowText), m_BackgroundColor, theme.LabelStrength);
+			m_FluxColor = or(theme.Data, SystemColors.WindowText);
 			m_FitColor = theme.Fit;
 			m_OtherFitColor = theme.OtherFit;
 			m_TheoreticalColor = theme.Theoretical;
 			m_SelectorColor = theme.Selector;
-			m_MagnitudeColor = theme.Magnitude;
-			m_DroppedFramesColor = theme.DroppedFrames;
+			m_MagnitudeColor = or(theme.Magnitude, SystemColors.GrayText);
+			m_DroppedFramesColor = or(theme.DroppedFrames, SystemColors.ControlDark);
 			if (m_FitAtClickCursor != null && m_FitAtClickCursor != Cursors.Cross)
 				m_FitAtClickCursor.Dispose();
 			m_FitAtClickCursor = null;
