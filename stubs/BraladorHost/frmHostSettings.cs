@@ -24,7 +24,7 @@ namespace BraladorHost
 			m_Settings = settings;
 			Text = "Settings - Analysis and Reporting";
 			FormBorderStyle = FormBorderStyle.FixedDialog;
-			StartPosition = FormStartPosition.CenterParent;
+			StartPosition = FormStartPosition.CenterScreen;
 			MaximizeBox = false;
 			MinimizeBox = false;
 			ShowInTaskbar = false;
