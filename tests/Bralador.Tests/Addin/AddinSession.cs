@@ -90,7 +90,7 @@ namespace Bralador.Tests.Addin
 					return;
 				timer.Stop();
 				timer.Dispose();
-				dialog.Controls.OfType<Button>().Single(b => b.Text == button).PerformClick();
+				AllControls(dialog).OfType<Button>().Single(b => b.Text == button).PerformClick();
 			};
 			timer.Start();
 		}

@@ -15,6 +15,24 @@ namespace Bralador.Tests.Addin
 		}
 
 		[Fact]
+		public void ANestedDoubleStarIsFittedWithBothStarsTimes()
+		{
+			// Star 1 (60% of the light) is covered over frames 200-249, star 2 over frames 215-234.
+			using (var session = new AddinSession(AddinSession.LightCurve(450,
+				f => 1000 - (f >= 200 && f < 250 ? 600 : 0) - (f >= 215 && f < 235 ? 400 : 0))).Run())
+			{
+				AddinSession.Answer<Bralador.Addins.OccultationFitting.frmDoubleStarFit>("Fit");
+				session.MenuItem("Fit as &Double Star...").PerformClick();
+				Assert.StartsWith("Fitted as a double star", StatusText(session, "lblProgressStatus"));
+				Assert.StartsWith("D  02 14 12.98", session.Text("txtDTime"));
+				var star2 = session.ChartControl<CheckBox>(c => c.Visible && (c.Text == "Star 2" || c.Text == "2"));
+				typeof(Control).GetMethod("OnClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(star2, new object[] { System.EventArgs.Empty });
+				Assert.StartsWith("D  02 14 13.58", session.Text("txtDTime"));
+				Assert.StartsWith("R  02 14 14.38", session.Text("txtRTime"));
+			}
+		}
+
+		[Fact]
 		public void MonteCarloRunsInTheBackgroundWithProgressAndGivesTheTimeErrors()
 		{
 			using (var session = new AddinSession().Run())
