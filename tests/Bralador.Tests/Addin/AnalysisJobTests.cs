@@ -33,6 +33,40 @@ namespace Bralador.Tests.Addin
 		}
 
 		[Fact]
+		public void TheSavedEventAndCameraComeBackAndAFitIsCheckedAgainstThePrediction()
+		{
+			using (var session = new AddinSession())
+			{
+				// What an earlier visit kept beside the light curve: the event's prediction (at 02:14:13.5) and the camera.
+				var record = new Bralador.Addins.OccultationFitting.TotaEventRecord
+				{
+					IdentifiedFrom = Bralador.Addins.OccultationFitting.IdentifiedFrom.Manual,
+					CameraModel = "Stand-in camera PAL",
+					PredictionElements = "<Event>\r\n<Elements>Occult,2026,11,3,2.2370833,0.051,0.612,-0.3990,0.2210</Elements>\r\n" +
+						"<Star>TYC 0624-00519-1,9.1215,8.5523,,11.2,,0.12</Star>\r\n<Object>1038,Tuckia,15.1,38.2,2.118</Object>\r\n<Errors>2.5,0</Errors>\r\n<ID>E-1</ID>\r\n</Event>"
+				};
+				using (var file = System.IO.File.CreateText(System.IO.Path.ChangeExtension(session.LightCurvePath, ".tota.xml")))
+					new System.Xml.Serialization.XmlSerializer(record.GetType()).Serialize(file, record);
+				session.Run();
+				ComboBox[] combos = session.ChartControl<UserControl>(c => c.GetType().Name == "ucFitSettings").Controls.OfType<ComboBox>().ToArray();
+				ComboBox model = combos.Single(c => c.Items.Contains("Physical"));
+				Assert.Equal("Stand-in camera PAL", combos.Single(c => c.Items.Contains("Stand-in camera PAL")).SelectedItem);
+
+				// The Physical model takes the event kept for the light curve.
+				model.SelectedItem = "Physical";
+				AddinSession.Pump(() => session.Get<object>("m_Prediction") != null, 20000);
+				session.WaitForFit();
+				Assert.Contains("Prediction", session.FitLog);
+				Assert.Null(session.Get<object>("m_PredictionCheck"));
+
+				// The check against the prediction comes with the Single-Auto model.
+				model.SelectedItem = "Single-Auto";
+				session.WaitForFit();
+				Assert.NotNull(session.Get<object>("m_PredictionCheck"));
+			}
+		}
+
+		[Fact]
 		public void MonteCarloRunsInTheBackgroundWithProgressAndGivesTheTimeErrors()
 		{
 			using (var session = new AddinSession().Run())
