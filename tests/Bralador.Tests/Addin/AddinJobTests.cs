@@ -205,5 +205,26 @@ namespace Bralador.Tests.Addin
 				Assert.Equal(50, session.Get<FluxPoint[]>("m_Points").Length);
 			}
 		}
+
+		[Fact]
+		public void DroppedFramesAreReportedFirstThenShownOnTheChart()
+		{
+			// The time runs on by two frames between frames 99 and 100: a frame was dropped.
+			using (var session = new AddinSession(AddinSession.LightCurve(400, f => f >= 200 && f < 225 ? 150 : 1000,
+				seconds: f => 0.04 * (f < 100 ? f : f + 1))))
+			{
+				AddinSession.Answer<frmDataPreparation>("OK");
+				session.Run();
+				var droppedFrames = session.Get<CheckBox>("m_ChkDroppedFrames");
+				Assert.True(droppedFrames.Visible && droppedFrames.Checked);
+				Assert.Contains("Dropped frames:", session.FitLog);
+				// The band at frame 100 is drawn when the chart shows it.
+				session.ShowWholeLightCurve();
+				droppedFrames.Checked = false;
+				Assert.Empty(session.Get<System.Collections.Generic.List<GraphObj>>("m_DroppedFrameObjs"));
+				droppedFrames.Checked = true;
+				Assert.NotEmpty(session.Get<System.Collections.Generic.List<GraphObj>>("m_DroppedFrameObjs"));
+			}
+		}
 	}
 }
