@@ -14,6 +14,7 @@ namespace Bralador.Tests.Addin
 	using Xunit;
 
 	/// <summary>The jobs of the fit window, each from the host stand-in's start on a light curve.</summary>
+	[Collection(AddinSession.COLLECTION)]
 	public class AddinJobTests
 	{
 		// Two events: frames 150-174 down to 15% and frames 400-419 down to 40%.
@@ -202,6 +203,27 @@ namespace Bralador.Tests.Addin
 				session.WaitForFit();
 				Assert.Equal(8, session.Main.LightCurve.GetLightCurveProcessing().Binning);
 				Assert.Equal(50, session.Get<FluxPoint[]>("m_Points").Length);
+			}
+		}
+
+		[Fact]
+		public void DroppedFramesAreReportedFirstThenShownOnTheChart()
+		{
+			// The time runs on by two frames between frames 99 and 100: a frame was dropped.
+			using (var session = new AddinSession(AddinSession.LightCurve(400, f => f >= 200 && f < 225 ? 150 : 1000,
+				seconds: f => 0.04 * (f < 100 ? f : f + 1))))
+			{
+				AddinSession.Answer<frmDataPreparation>("OK");
+				session.Run();
+				var droppedFrames = session.Get<CheckBox>("m_ChkDroppedFrames");
+				Assert.True(droppedFrames.Visible && droppedFrames.Checked);
+				Assert.Contains("Dropped frames:", session.FitLog);
+				// The band at frame 100 is drawn when the chart shows it.
+				session.ShowWholeLightCurve();
+				droppedFrames.Checked = false;
+				Assert.Empty(session.Get<System.Collections.Generic.List<GraphObj>>("m_DroppedFrameObjs"));
+				droppedFrames.Checked = true;
+				Assert.NotEmpty(session.Get<System.Collections.Generic.List<GraphObj>>("m_DroppedFrameObjs"));
 			}
 		}
 	}
