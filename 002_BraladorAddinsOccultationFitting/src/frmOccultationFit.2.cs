@@ -15,6 +15,7 @@ using SymbolType = ZedGraph.SymbolType;
 using Bralador.Addins.OccultationFitting.Reporting;
 using Bralador.Model.Helpers;
 using Bralador.Model.Numerical;
+using Bralador.Model.Video;
 using Bralador.SDK;
 using Timer = System.Windows.Forms.Timer;
 

@@ -3,7 +3,10 @@ using System.Collections.Generic;
 using System.Drawing.Drawing2D;
 using System.Linq;
 using System.Windows.Forms;
+using Bralador.Model.Context;
+using Bralador.Model.ImageTools;
 using Bralador.Model.Numerical;
+using Bralador.Model.VideoOperations;
 using ZedGraph;
 
 namespace Bralador.Addins.OccultationFitting

@@ -10,6 +10,7 @@ using Bralador.Model.Astro;
 using Bralador.Model.Config;
 using Bralador.Model.Helpers;
 using Bralador.Model.Numerical;
+using Bralador.Model.Image;
 using FluxPoint = Bralador.Model.Numerical.FluxPoint;
 
 namespace Bralador.Addins.OccultationFitting

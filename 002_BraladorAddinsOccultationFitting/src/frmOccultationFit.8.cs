@@ -13,7 +13,9 @@ using Bralador.Addins;
 using Bralador.Addins.OccultationFitting;
 using Bralador.Model.Astro;
 using Bralador.Model.Config;
+using Bralador.Model.Context;
 using Bralador.Model.Helpers;
+using Bralador.Model.Image;
 using Bralador.Model.Numerical;
 using ZedGraph;
 

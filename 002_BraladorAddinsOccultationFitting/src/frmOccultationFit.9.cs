@@ -4,6 +4,7 @@ using System.Linq;
 using System.Windows.Forms;
 using Bralador.Model.Astro;
 using Bralador.Model.Numerical;
+using Bralador.Model.Video;
 using System.Diagnostics;
 using Bralador.SDK;
 using Bralador.Model.Config;
