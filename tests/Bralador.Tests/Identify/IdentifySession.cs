@@ -157,6 +157,7 @@ namespace Bralador.Tests.Identify
 			int next = 0;
 			bool inStep = false;
 			Exception failure = null;
+			DateTime end = DateTime.UtcNow.AddMinutes(1);
 			using (var timer = new Timer { Interval = 50 })
 			{
 				timer.Tick += (s, e) =>
@@ -168,6 +169,9 @@ namespace Bralador.Tests.Identify
 					{
 						if (steps[next]())
 							next++;
+						else if (DateTime.UtcNow > end)
+							throw new TimeoutException("it didn't get there in time (" + string.Join(" | ", Application.OpenForms.Cast<Form>()
+								.Where(f => f.Modal).SelectMany(AllControls).OfType<Label>().Where(l => l.Visible).Select(l => l.Text)) + ")");
 					}
 					catch (Exception ex)
 					{
@@ -178,14 +182,7 @@ namespace Bralador.Tests.Identify
 					inStep = false;
 				};
 				timer.Start();
-				try
-				{
-					AddinSession.Pump(() => next == steps.Length || failure != null, 60000);
-				}
-				catch (TimeoutException)
-				{
-					throw new TimeoutException("Step " + next + " of the walk didn't get there in time.");
-				}
+				AddinSession.Pump(() => next == steps.Length || failure != null);
 			}
 			if (failure != null)
 				throw new InvalidOperationException("Step " + next + " failed: " + failure.Message, failure);
