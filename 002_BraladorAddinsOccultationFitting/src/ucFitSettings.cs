@@ -67,7 +67,11 @@ namespace Bralador.Addins.OccultationFitting
         /// <summary>
         /// The event id is escaped with Uri.EscapeDataString before it is appended to this URL.
         /// </summary>
-        internal const string OWC_EVENT_PAGE_URL = "https://cloud.occultwatcher.net/event/";
+        // The site of OccultWatcherCloud.URL_SETTING when it is set (a stand-in on this machine).
+        internal static string OWC_EVENT_PAGE_URL
+        {
+            get { return Environment.GetEnvironmentVariable(OccultWatcherCloud.URL_SETTING) == null ? "https://cloud.occultwatcher.net/event/" : OccultWatcherCloud.Site + "event/"; }
+        }
         private bool m_CanSubmitReport;
         private bool m_Loading;
         /// <summary>

@@ -16,8 +16,11 @@ namespace Bralador.Tests.Identify
 	{
 		private const int MY_EVENTS = 0, OWC_SEARCH = 1, OCCELMNTS = 2;
 
+		private readonly IdentifyStandIns m_StandIns;
+
 		public IdentifyJobTests(IdentifyStandIns standIns)
 		{
+			m_StandIns = standIns;
 			standIns.PointAtThem();
 		}
 
@@ -48,7 +51,9 @@ namespace Bralador.Tests.Identify
 				Assert.Contains("OWC-72-1", session.Session.FitLog);
 				var link = IdentifySession.Field<LinkLabel>(session.Get<ucFitSettings>("m_Settings"), "m_LnkOwcEvent");
 				Assert.True(link.Visible);
-				Assert.EndsWith("/event/OWC-72-1", (string)link.Tag);
+				Assert.Equal(m_StandIns.Owc.Url + "event/OWC-72-1", link.Tag);
+				// the key's roles (an observation reviewer) show the Save JSON button
+				Assert.True(IdentifySession.Field<Button>(session.Get<ucFitSettings>("m_Settings"), "m_BtnSaveJson").Visible);
 				Assert.Equal("OWC-72-1", TotaEventStore.Load(session.LightCurvePath).Event.Id);
 			}
 		}
