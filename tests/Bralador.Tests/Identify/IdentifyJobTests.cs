@@ -6,6 +6,7 @@ namespace Bralador.Tests.Identify
 
 	using Bralador.Addins.OccultationFitting;
 	using Bralador.Model.Helpers;
+	using Bralador.Model.Numerical;
 	using Xunit;
 
 	/// <summary>
@@ -184,6 +185,33 @@ namespace Bralador.Tests.Identify
 
 				Assert.Equal("OWC-1038-1", session.Get<OwcEvent>("m_OwcEvent").Id);
 				Assert.Equal("OWC-TEST-KEY", session.Session.Settings.OwcApiKey);
+			}
+		}
+
+		[Fact]
+		public void AnEventWithoutAPredictionIsNotTakenAndCancelGoesBackToTheModelBefore()
+		{
+			using (var session = new IdentifySession("2024-02-10", new DateTime(2024, 2, 10, 9, 12, 30), "OWC-TEST-KEY"))
+			{
+				IdentifySession.Walk(
+					() => session.ChooseModel("Physical"),
+					() => IdentifySession.PressTab(OWC_SEARCH),
+					() =>
+					{
+						IdentifySession.Of<TextBox>("m_TbxAsteroid").Text = "2002";
+						return IdentifySession.Press(IdentifySession.Of<Button>("m_BtnSearch"));
+					},
+					() => IdentifySession.Of<ListView>("m_LvEvents").Items.Count == 1,
+					() => IdentifySession.Press(IdentifySession.Of<Button>("m_BtnUseEvent")),
+					// OccultWatcher Cloud answers 404 for its prediction
+					() => IdentifySession.Of<Label>("m_LblStatus").Text.StartsWith("OccultWatcher Cloud has no prediction for this event"),
+					() => IdentifySession.Press(IdentifySession.Of<Button>("m_BtnCancel")),
+					// no event chosen: the Physical model, which needs one, gives way to the model before
+					() => IdentifySession.Dialog == null);
+				session.Session.WaitForFit();
+
+				Assert.Null(session.Get<OccelmntPrediction>("m_Prediction"));
+				Assert.NotEqual(EdgeModelChoice.Physical, session.Get<ucFitSettings>("m_Settings").EdgeModel);
 			}
 		}
 	}
