@@ -19,6 +19,8 @@ namespace BraladorHost
 	public class HostSettings
 	{
 		public const string OCCULTATION_FITTING_ADDIN = "Bralador.Addins.OccultationFitting";
+		// the Occult Tools add-in, whose settings tell where Occult is (read by the fitting add-in)
+		public const string OCCULT_TOOLS_ADDIN = "Bralador.OccultTools.OccultToolsAddin";
 
 		private static readonly XmlSerializer s_Serializer = new XmlSerializer(typeof(HostSettings));
 

@@ -18,6 +18,7 @@ namespace BraladorHost
 		private readonly ComboBox m_CbxModel = new ComboBox { Width = 320, DropDownStyle = ComboBoxStyle.DropDownList };
 		private readonly CheckBox m_ChkSaveSubmitted = new CheckBox { Text = "Keep the files of submitted reports", AutoSize = true };
 		private readonly TextBox m_TbxAddinSettings = new TextBox { Width = 320, Height = 120, Multiline = true, ScrollBars = ScrollBars.Both, WordWrap = false };
+		private readonly TextBox m_TbxOccultToolsSettings = new TextBox { Width = 320, Height = 56, Multiline = true, ScrollBars = ScrollBars.Both, WordWrap = false };
 
 		public frmHostSettings(HostSettings settings, string[] cameras)
 		{
@@ -43,6 +44,7 @@ namespace BraladorHost
 			m_CbxModel.SelectedItem = settings.TotaModelSelection.ToString();
 			m_ChkSaveSubmitted.Checked = settings.TotaSaveSubmittedFiles;
 			m_TbxAddinSettings.Text = settings.AddinSettingsOf(HostSettings.OCCULTATION_FITTING_ADDIN) ?? string.Empty;
+			m_TbxOccultToolsSettings.Text = settings.AddinSettingsOf(HostSettings.OCCULT_TOOLS_ADDIN) ?? string.Empty;
 
 			var table = new TableLayoutPanel { ColumnCount = 2, AutoSize = true, Padding = new Padding(8), Dock = DockStyle.Fill };
 			Action<string, Control> add = (label, control) =>
@@ -57,6 +59,7 @@ namespace BraladorHost
 			add("Model selection", m_CbxModel);
 			add(string.Empty, m_ChkSaveSubmitted);
 			add("Add-in settings (XML)", m_TbxAddinSettings);
+			add("Occult Tools settings (XML)", m_TbxOccultToolsSettings);
 
 			var btnOk = new Button { Text = "OK", DialogResult = DialogResult.OK };
 			var btnCancel = new Button { Text = "Cancel", DialogResult = DialogResult.Cancel };
@@ -80,6 +83,7 @@ namespace BraladorHost
 			m_Settings.TotaModelSelection = (TotaModelSelection)Enum.Parse(typeof(TotaModelSelection), (string)m_CbxModel.SelectedItem ?? TotaModelSelection.Automatic.ToString());
 			m_Settings.TotaSaveSubmittedFiles = m_ChkSaveSubmitted.Checked;
 			m_Settings.SetAddinSettings(HostSettings.OCCULTATION_FITTING_ADDIN, m_TbxAddinSettings.Text.Trim().Length > 0 ? m_TbxAddinSettings.Text : null);
+			m_Settings.SetAddinSettings(HostSettings.OCCULT_TOOLS_ADDIN, m_TbxOccultToolsSettings.Text.Trim().Length > 0 ? m_TbxOccultToolsSettings.Text : null);
 			m_Settings.Save();
 		}
 	}

@@ -29,7 +29,7 @@ namespace Bralador.Stubs
             // the event's page, for a browser
             string[] page = Data.Of("event").FirstOrDefault(e => "event/" + e[1] == path);
             if (page != null)
-                return new StandInReply { ContentType = "text/html", Body = "<html><body><h1>OccultWatcher Cloud stand-in</h1><p>" + WebUtility.HtmlEncode(page[4] + " occults " + page[5] + ", " + page[2]) + "</p></body></html>" };
+                return new StandInReply { ContentType = "text/html", Body = "<html><body><h1>OccultWatcher Cloud stand-in</h1><p>" + WebUtility.HtmlEncode(page[4] + " occults " + page[5] + ", " + StandInData.Time(page[2]).ToString("yyyy-MMM-dd, HH:mm:ss", CultureInfo.InvariantCulture) + " UT") + "</p></body></html>" };
             string key = request.Headers[API_KEY_HEADER];
             string[] user = Data.Of("key").FirstOrDefault(k => k[1] == key);
             if (user == null)

@@ -93,7 +93,7 @@ namespace Bralador.Tests.Identify
 		}
 
 		[Fact]
-		public void TypedElementsAreReadAndUsedAndUnreadableOnesAreRefusedWithTheReason()
+		public void TypedElementsAreReadUsedAndKeptForTheLightCurveAndUnreadableOnesAreRefusedWithTheReason()
 		{
 			const string ELEMENTS = "<Occultations>\r\n<Event>\r\n<Elements>OWC,2024,3,14,11.755556,0.051,0.612,-0.3990,0.2210,0,0,0,0</Elements>\r\n" +
 				"<Star>TYC 0624-00519-1,9.1215,8.5523,,11.2,,0.12</Star>\r\n<Object>1038,Tuckia,15.1,38.2,2.1180</Object>\r\n<Errors>2.5,0</Errors>\r\n</Event>\r\n</Occultations>";
@@ -124,6 +124,13 @@ namespace Bralador.Tests.Identify
 				Assert.False(IdentifySession.Field<LinkLabel>(session.Get<ucFitSettings>("m_Settings"), "m_LnkOwcEvent").Visible);
 				// kept in XML, whose line ends read back as LF
 				Assert.Equal(ELEMENTS.Replace("\r\n", "\n"), TotaEventStore.Load(session.LightCurvePath).PredictionElements);
+
+				// a new fit window on the light curve takes the event kept for it, without asking
+				session.Fit.Close();
+				session.Session.Run();
+				IdentifySession.Walk(() => session.ChooseModel("Physical"), () => session.Get<OccelmntPrediction>("m_Prediction") != null);
+				Assert.Equal(IdentifiedFrom.Manual, session.Get<IdentifiedFrom>("m_IdentifiedFrom"));
+				Assert.Null(IdentifySession.Dialog);
 			}
 		}
 

@@ -45,7 +45,7 @@ namespace Bralador.Tests.Identify
 			Session = new AddinSession();
 			Session.Settings.OwcApiKey = apiKey;
 			if (occult)
-				Session.Settings.SetAddinSettings("Bralador.OccultTools.OccultToolsAddin",
+				Session.Settings.SetAddinSettings(BraladorHost.HostSettings.OCCULT_TOOLS_ADDIN,
 					"<OccultToolsSettings><OccultPath>" + MakeOccultFolder(Path.Combine(Session.Folder, "occult")) + "</OccultPath></OccultToolsSettings>");
 			string folder = Path.Combine(Session.Folder, folderName);
 			Directory.CreateDirectory(folder);
