@@ -319,7 +319,8 @@ namespace Bralador.Addins.OccultationFitting
 
 			TotaEventRecord record = TotaEventStore.Load(dataProvider.FileName);
 			m_RememberedCamera = record != null ? record.CameraModel : null;
-			m_EventIdentity = OccultationEventIdentity.Find(null, dataProvider.FileName, null);
+			string[] objectNames = dataProvider.GetObjectNames() ?? new string[0];
+			m_EventIdentity = OccultationEventIdentity.Find(occultedStarIndex >= 0 && occultedStarIndex < objectNames.Length ? objectNames[occultedStarIndex] : null, dataProvider.FileName, null);
 
 			m_Settings = new ucFitSettings(dataProvider.GetInstrumentalDelayCameras(), dataProvider.VideoCameraName,
 				m_RememberedCamera, m_InstrumentalDelayStatus == DELAYS_NOT_APPLIED)

@@ -198,16 +198,12 @@ namespace Bralador.Tests.Identify
 		[Fact]
 		public void AnEventWithoutAPredictionIsNotTakenAndCancelGoesBackToTheModelBefore()
 		{
-			using (var session = new IdentifySession("2024-02-10", new DateTime(2024, 2, 10, 9, 12, 30), "OWC-TEST-KEY"))
+			using (var session = new IdentifySession("2024-02-10", new DateTime(2024, 2, 10, 9, 12, 30), "OWC-TEST-KEY", target: "(2002) Euler"))
 			{
 				IdentifySession.Walk(
 					() => session.ChooseModel("Physical"),
+					// searched at once: the asteroid is the one the light curve file names, the date its folder's
 					() => IdentifySession.PressTab(OWC_SEARCH),
-					() =>
-					{
-						IdentifySession.Of<TextBox>("m_TbxAsteroid").Text = "2002";
-						return IdentifySession.Press(IdentifySession.Of<Button>("m_BtnSearch"));
-					},
 					() => IdentifySession.Of<ListView>("m_LvEvents").Items.Count == 1,
 					() => IdentifySession.Press(IdentifySession.Of<Button>("m_BtnUseEvent")),
 					// OccultWatcher Cloud answers 404 for its prediction

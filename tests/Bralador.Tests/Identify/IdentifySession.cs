@@ -40,7 +40,8 @@ namespace Bralador.Tests.Identify
 		public readonly AddinSession Session;
 		public readonly string LightCurvePath;
 
-		public IdentifySession(string folderName, DateTime startUtc, string apiKey, bool occult = false)
+		/// <param name="target">the occulted star's name in the light curve file, in place of the sample's "Target"</param>
+		public IdentifySession(string folderName, DateTime startUtc, string apiKey, bool occult = false, string target = "Target")
 		{
 			Session = new AddinSession();
 			Session.Settings.OwcApiKey = apiKey;
@@ -51,7 +52,7 @@ namespace Bralador.Tests.Identify
 			Directory.CreateDirectory(folder);
 			LightCurvePath = Path.Combine(folder, "event.lc");
 			// The sample starts at 02:14:05 on 2026-11-03.
-			string shifted = string.Join("\n", File.ReadAllLines(Session.LightCurvePath).Select(line => !char.IsDigit(line.FirstOrDefault()) ? line
+			string shifted = string.Join("\n", File.ReadAllLines(Session.LightCurvePath).Select(line => !char.IsDigit(line.FirstOrDefault()) ? line.Replace(": Target", ": " + target)
 				: line.Replace(line.Split(' ')[1], (startUtc + (DateTime.Parse(line.Split(' ')[1], CultureInfo.InvariantCulture) - new DateTime(2026, 11, 3, 2, 14, 5)))
 					.ToString("yyyy-MM-ddTHH:mm:ss.fff", CultureInfo.InvariantCulture))));
 			File.WriteAllText(LightCurvePath, shifted);
