@@ -70,7 +70,7 @@ namespace Bralador.Addins.OccultationFitting
         // The site of OccultWatcherCloud.URL_SETTING when it is set (a stand-in on this machine).
         internal static string OWC_EVENT_PAGE_URL
         {
-            get { return Environment.GetEnvironmentVariable(OccultWatcherCloud.URL_SETTING) == null ? "https://cloud.occultwatcher.net/event/" : OccultWatcherCloud.Site + "event/"; }
+            get { return string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable(OccultWatcherCloud.URL_SETTING)) ? "https://cloud.occultwatcher.net/event/" : OccultWatcherCloud.Site + "event/"; }
         }
         private bool m_CanSubmitReport;
         private bool m_Loading;
