@@ -35,6 +35,45 @@ namespace Bralador.Model.Helpers
             return ReadResponse(request);
         }
 
+        /// <summary>
+        /// Sends the body (none when null) and reads the answer, whatever its status: returns the status and
+        /// gives the Retry-After header and the body. Throws only where no answer came.
+        /// </summary>
+        public static int Exchange(HttpWebRequest request, byte[] body, string contentType, out string retryAfter, out string text)
+        {
+            if (body != null)
+            {
+                request.ContentType = contentType;
+                request.ContentLength = body.Length;
+                using (Stream stream = request.GetRequestStream())
+                    stream.Write(body, 0, body.Length);
+            }
+
+            HttpWebResponse answer = null;
+            try
+            {
+                try
+                {
+                    answer = (HttpWebResponse)request.GetResponse();
+                }
+                catch (WebException ex)
+                {
+                    answer = ex.Response as HttpWebResponse;
+                    if (answer == null)
+                        throw;
+                }
+                retryAfter = answer.Headers["Retry-After"];
+                using (var reader = new StreamReader(answer.GetResponseStream(), Encoding.UTF8))
+                    text = reader.ReadToEnd();
+                return (int)answer.StatusCode;
+            }
+            finally
+            {
+                if (answer != null)
+                    answer.Close();
+            }
+        }
+
         private static HttpWebRequest Create(string url, string apiKey)
         {
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);

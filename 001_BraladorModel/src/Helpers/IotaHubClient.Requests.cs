@@ -209,38 +209,8 @@ namespace Bralador.Model.Helpers
             request.Timeout = 120000;
             if (withKey && !string.IsNullOrEmpty(ApiKey))
                 request.Headers[HttpRequestHeader.Authorization] = "Bearer " + ApiKey.Trim();
-            if (body != null)
-            {
-                request.ContentType = contentType;
-                request.ContentLength = body.Length;
-                using (Stream stream = request.GetRequestStream())
-                    stream.Write(body, 0, body.Length);
-            }
-
             var response = new IotaHubResponse();
-            HttpWebResponse answer = null;
-            try
-            {
-                try
-                {
-                    answer = (HttpWebResponse)request.GetResponse();
-                }
-                catch (WebException ex)
-                {
-                    answer = ex.Response as HttpWebResponse;
-                    if (answer == null)
-                        throw;
-                }
-                response.Status = (int)answer.StatusCode;
-                response.RetryAfter = answer.Headers["Retry-After"];
-                using (var reader = new StreamReader(answer.GetResponseStream(), Encoding.UTF8))
-                    response.Body = reader.ReadToEnd();
-            }
-            finally
-            {
-                if (answer != null)
-                    answer.Close();
-            }
+            response.Status = HttpGet.Exchange(request, body, contentType, out response.RetryAfter, out response.Body);
             if (response.Status >= 200 && response.Status < 300)
                 return response;
 

@@ -150,38 +150,8 @@ namespace Bralador.Model.Helpers
             request.Accept = "application/json";
             request.Headers[HttpGet.API_KEY_HEADER] = m_ApiKey;
             request.Timeout = 120000;
-            if (body != null)
-            {
-                request.ContentType = contentType;
-                request.ContentLength = body.Length;
-                using (Stream stream = request.GetRequestStream())
-                    stream.Write(body, 0, body.Length);
-            }
-
             var response = new OccRepResponse();
-            HttpWebResponse answer = null;
-            try
-            {
-                try
-                {
-                    answer = (HttpWebResponse)request.GetResponse();
-                }
-                catch (WebException ex)
-                {
-                    answer = ex.Response as HttpWebResponse;
-                    if (answer == null)
-                        throw;
-                }
-                response.Status = (int)answer.StatusCode;
-                response.RetryAfter = answer.Headers["Retry-After"];
-                using (var reader = new StreamReader(answer.GetResponseStream(), Encoding.UTF8))
-                    response.Body = reader.ReadToEnd();
-            }
-            finally
-            {
-                if (answer != null)
-                    answer.Close();
-            }
+            response.Status = HttpGet.Exchange(request, body, contentType, out response.RetryAfter, out response.Body);
 
             if (response.Status >= 200 && response.Status < 300)
                 return response;
