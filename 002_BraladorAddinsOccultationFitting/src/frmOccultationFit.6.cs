@@ -433,7 +433,7 @@ namespace Bralador.Addins.OccultationFitting
 				case DoubleStarPattern.NestedPluralised:
 					arrangement = "1-2-(1+2): Star 1 goes, then\r\n" + new string(' ', 16) + "Star 2; both back together";
 					break;
-				case DoubleStarPattern.Overlapping:
+				case DoubleStarPattern.OverlappingInverted:
 					arrangement = "(1+2)-2-1: both go together;\r\n" + new string(' ', 16) + "Star 2 back, then Star 1";
 					break;
 				case DoubleStarPattern.Nested:
