@@ -92,6 +92,30 @@ namespace Bralador.Tests.Analysis
 		}
 
 		[Fact]
+		public void TheOtherStarsDipOfAWidePairIsMarkedWithADrag()
+		{
+			// A dip 60% deep; the other star's dip is looked for elsewhere (1-1 2-2)
+			using (var session = new AddinSession(AddinSession.LightCurve(400, f => f >= 150 && f < 170 ? 400 : 1000)).Run())
+			{
+				ToolStripMenuItem doubleStar = session.MenuItem("Fit as &Double Star...");
+				Choose("1-1 2-2", "Fit");
+				doubleStar.PerformClick();
+				WaitForStar2Test(session);
+				Assert.Equal("Fitted as a double star, 1-1 2-2 as asked - see the Fit Log.", Status(session));
+
+				// Fit at Click, then a drag over the dip chosen instead, with the view zoomed out to it
+				session.Get<CheckBox>("m_BtnFitAtClick").Checked = true;
+				ShowFrames(session, 100, 350);
+				session.Drag(300, 309);
+				WaitForStar2Test(session);
+				Assert.Matches(@"^The other star's dip: your choice, frames 3(0\d|10)-3(0\d|10) - see the Fit Log\.$", Status(session));
+				Assert.Contains("Star 1: D:      149.51", session.FitLog);
+				Assert.Contains("Star 2: D:      30", session.FitLog);
+				Assert.StartsWith("D  02 14 17.", session.Text("txtDTime"));
+			}
+		}
+
+		[Fact]
 		public void MonteCarloRunsInTheBackgroundShowsTheTimeErrorsAndStopsWhenTheWindowCloses()
 		{
 			using (var session = new AddinSession().Run())
@@ -212,6 +236,15 @@ namespace Bralador.Tests.Analysis
 				Assert.Equal("Stand-in camera PAL", SettingsControl<ComboBox>(session, "m_CbxCamera").SelectedItem);
 				Assert.Equal("ID: Applied by TOTA", session.Get<ToolStripStatusLabel>("tsslDelayStatus").Text);
 			}
+		}
+
+		private static void ShowFrames(AddinSession session, int from, int to)
+		{
+			var chart = session.Control<ZedGraph.ZedGraphControl>("zgcChart");
+			ZedGraph.IPointList points = chart.GraphPane.CurveList["Flux"].Points;
+			chart.GraphPane.XAxis.Scale.Min = points[from].X;
+			chart.GraphPane.XAxis.Scale.Max = points[to].X;
+			chart.AxisChange();
 		}
 
 		private static string Status(AddinSession session)
