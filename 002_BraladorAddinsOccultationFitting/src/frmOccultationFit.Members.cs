@@ -281,6 +281,8 @@ namespace Bralador.Addins.OccultationFitting
 		private ToolStripMenuItem m_MiRunArv;
 		private ToolStripMenuItem m_MiDoubleStar;
 		private ToolStripMenuItem miShowZeroLevel;
+		private ToolStripMenuItem miCustomize;
+		private ToolStripMenuItem miFitInFrames;
 		private Bitmap m_ReviewerIcon;
 		private Bitmap m_SaveJsonIcon;
 		private Panel m_PnlHints;
@@ -359,6 +361,11 @@ namespace Bralador.Addins.OccultationFitting
 					SetShowZeroLevel(miShowZeroLevel.Checked, true);
 			};
 			miFit.DropDownItems.Add(miShowZeroLevel);
+			miFitInFrames = new ToolStripMenuItem("Fit in &Frames") { ToolTipText = "Fit against frame numbers rather than the frames' times." };
+			miFitInFrames.Click += (s, e) => ChooseFitInFrames(!m_FitInFramesChosen);
+			miCustomize = new ToolStripMenuItem("&Customize");
+			miCustomize.DropDownItems.Add(miFitInFrames);
+			msMain.Items.Add(miCustomize);
 
 			LoadData(dataProvider);
 		}
@@ -439,17 +446,20 @@ namespace Bralador.Addins.OccultationFitting
 
 		private void ApplyTheme(TotaChartTheme theme, bool redraw)
 		{
+			// A theme that takes its colours from Bralador's own settings leaves them empty; the host
+			// hands in none, so the system's window colours stand in for them.
+			Func<Color, Color, Color> or = (colour, fallback) => colour.IsEmpty ? fallback : colour;
 			m_Theme = theme;
-			m_BackgroundColor = theme.Background;
-			m_GridColor = theme.Grid;
-			m_LabelColor = theme.Labels;
-			m_FluxColor = theme.Data;
+			m_BackgroundColor = or(theme.Background, SystemColors.Window);
+			m_GridColor = or(theme.Grid, SystemColors.ControlLight);
+			m_LabelColor = Blend(or(theme.Labels, SystemColors.WindowText), m_BackgroundColor, theme.LabelStrength);
+			m_FluxColor = or(theme.Data, SystemColors.WindowText);
 			m_FitColor = theme.Fit;
 			m_OtherFitColor = theme.OtherFit;
 			m_TheoreticalColor = theme.Theoretical;
 			m_SelectorColor = theme.Selector;
-			m_MagnitudeColor = theme.Magnitude;
-			m_DroppedFramesColor = theme.DroppedFrames;
+			m_MagnitudeColor = or(theme.Magnitude, SystemColors.GrayText);
+			m_DroppedFramesColor = or(theme.DroppedFrames, SystemColors.ControlDark);
 			if (m_FitAtClickCursor != null && m_FitAtClickCursor != Cursors.Cross)
 				m_FitAtClickCursor.Dispose();
 			m_FitAtClickCursor = null;
@@ -466,7 +476,23 @@ namespace Bralador.Addins.OccultationFitting
 
 		private void UpdateFitInTimeMenu()
 		{
-			m_ShowTheoretical = m_FitInTime && m_Settings.EdgeModel == EdgeModelChoice.Physical;
+			miFitInFrames.Checked = m_FitInFramesChosen;
+			// Only a light curve with frame times can be fitted in time.
+			miFitInFrames.Enabled = m_FitInFramesChosen || m_FitInTime;
+		}
+
+		/// <summary>The Customize menu's choice of fitting in frames, kept in the add-in's settings; the light curve is fitted again.</summary>
+		private void ChooseFitInFrames(bool inFrames)
+		{
+			if (m_FitWorker.IsBusy || MonteCarloInTheWay())
+				return;
+			m_FitInFramesChosen = inFrames;
+			TotaAddinSettings settings = TotaAddinSettings.Load(SettingsProvider);
+			settings.FitInFrames = inFrames;
+			settings.Save(SettingsProvider);
+			ApplyTiming();
+			UpdateFitInTimeMenu();
+			StartFreshFit();
 		}
 
 		/// <summary>One star's D and R of a double star, with errors of at least half a point.</summary>
@@ -529,10 +555,10 @@ namespace Bralador.Addins.OccultationFitting
 			return Math.Round(exposures[exposures.Length / 2] * FramesPerFitPoint, 4);
 		}
 
+		/// <summary>The recording's file format; the host hands in no video file, so it is not known here.</summary>
 		private string VideoFileFormat()
 		{
-			string extension = m_DataProvider.FileName != null ? System.IO.Path.GetExtension(m_DataProvider.FileName) : null;
-			return string.IsNullOrEmpty(extension) ? null : extension.TrimStart('.').ToUpperInvariant();
+			return null;
 		}
 
 		/// <summary>The instrumental-delay status as a report token: "ID: Acquisition Delay Applied" gives "AcquisitionDelayApplied".</summary>
