@@ -14,6 +14,7 @@ namespace Bralador.Tests.Analysis
 	using Xunit;
 
 	/// <summary>The fit window's analysis jobs, each from the host stand-in's start on a light curve.</summary>
+	[Collection(AddinSession.COLLECTION)]
 	public class AnalysisJobTests
 	{
 		// A double star, 1-2-1-2: Star 1 (60% of the light) goes at 200, Star 2 (40%) at 210, Star 1 is back at 230, Star 2 at 240.
