@@ -119,7 +119,8 @@ namespace Bralador.Tests.Analysis
 		[Fact]
 		public void MonteCarloRunsInTheBackgroundShowsTheTimeErrorsAndStopsWhenTheWindowCloses()
 		{
-			using (var session = new AddinSession().Run())
+			// A shallow event (4% for 20 frames): its Monte Carlo spread is wider than half a frame
+			using (var session = new AddinSession(AddinSession.LightCurve(400, f => f >= 200 && f < 220 ? 960 : 1000)).Run())
 			{
 				var worker = session.Get<BackgroundWorker>("m_MonteCarloWorker");
 				session.MenuItem("Re-run &Monte Carlo").PerformClick();
@@ -127,11 +128,11 @@ namespace Bralador.Tests.Analysis
 				AddinSession.Pump(() => Status(session) != "Running Monte Carlo (0/5000)...");
 				Assert.Matches(@"^Running Monte Carlo \(\d+/5000\)\.\.\.$", Status(session));
 				// No error is shown while its run is on
-				Assert.Equal("D  02 14 12.98", session.Text("txtDTime"));
+				Assert.Equal("D  02 14 13.00", session.Text("txtDTime"));
 				session.WaitForFit();
 				Assert.Contains("--- Monte Carlo (5000/5000 trials) ---", session.FitLog);
-				Assert.Contains("Ingress (D):    199.6 ± 0.5", session.FitLog);
-				Assert.Equal("D  02 14 12.98 ± 0.02", session.Text("txtDTime"));
+				Assert.Contains("Ingress (D):    200.3 ± 0.8\r\n  68%: [199.3, 200.8]", session.FitLog);
+				Assert.Equal("D  02 14 13.00 ± 0.03", session.Text("txtDTime"));
 
 				// Stopped at its next trial when the window closes
 				Bralador.Model.Numerical.OccultationMonteCarloResult stopped = null;
