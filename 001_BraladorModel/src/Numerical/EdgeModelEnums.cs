@@ -35,9 +35,8 @@ namespace Bralador.Model.Numerical
     public enum GradualFitStatus
     {
         NotChosen = 0,
-
-        EventTooShortToTest = 1,
-        TooShortToFit = 1,
+        EventTooShortToTest = 0,
+        TooShortToFit = 0,
 
         NotMeaningful = 2,
         NotSignificant = 2,

@@ -209,6 +209,9 @@ namespace Bralador.Tests.Analysis
 				AddinSession.Pump(null, 300);
 				session.WaitForFit();
 				Assert.Contains("Prediction:     (1038) Tuckia occults TYC 0624-00519-1", session.FitLog);
+				// Its edges, too slow for a 1 s chord of a 38 km body to fit, leave the event's own
+				Assert.Contains("Physical:       event too short", session.FitLog);
+				Assert.StartsWith("D  02 14 12.98", session.Text("txtDTime"));
 				model.SelectedIndex = 0;
 				session.WaitForFit();
 
