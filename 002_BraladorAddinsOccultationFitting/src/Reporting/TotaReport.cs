@@ -229,7 +229,11 @@ namespace Bralador.Addins.OccultationFitting.Reporting
                     // The verification location comes from the service, so it is only opened
                     // when it is a web address.
                     if (IotaHubClient.IsWebUrl(signIn.VerificationUrl))
-                        Process.Start(signIn.VerificationUrl);
+                    {
+                        // Where no browser opens (Mono without one), the address is told instead, as OpenLink does.
+                        try { Process.Start(signIn.VerificationUrl); }
+                        catch (Exception ex) { progress(string.Format("{0} could not be opened: {1}", signIn.VerificationUrl, ex.Message)); }
+                    }
                 },
                 cancelled, progress, false);
             // A null key stores nothing, so the host's key is left as it was.

@@ -1,0 +1,142 @@
+namespace Bralador.Tests.Submission
+{
+	using System;
+	using System.Globalization;
+	using System.IO;
+	using System.Linq;
+	using System.Reflection;
+	using System.Text.RegularExpressions;
+	using System.Windows.Forms;
+
+	using Bralador.Addins.OccultationFitting;
+	using Bralador.Addins.OccultationFitting.Reporting;
+	using Bralador.Model.Helpers;
+	using Bralador.Tests.Addin;
+	using Bralador.Tests.Reporting;
+
+	/// <summary>
+	/// The stand-ins of OccultWatcher Cloud, OccRep and the IOTA Hub, and the host stand-in's window on the
+	/// sample light curve moved to the day of (72) Feronia's event OWC-72-1, identified on an earlier visit.
+	/// </summary>
+	internal sealed class ReportSession : IDisposable
+	{
+		public const string EVENT_ID = "OWC-72-1";
+		private static readonly object s_Lock = new object();
+		private static OwcFixture s_Owc;
+		private static OccRepFixture s_OccRep;
+		private static IotaHubFixture s_Hub;
+		private readonly OwReportingDetails m_SavedDetails;
+
+		public readonly AddinSession Addin;
+
+		public ReportSession(bool identified = true)
+		{
+			lock (s_Lock)
+			{
+				s_Owc = s_Owc ?? new OwcFixture();
+				s_OccRep = s_OccRep ?? new OccRepFixture();
+				s_Hub = s_Hub ?? new IotaHubFixture();
+			}
+			Environment.SetEnvironmentVariable(OccultWatcherCloud.URL_SETTING, s_Owc.Url);
+			Environment.SetEnvironmentVariable(OccRepClient.URL_SETTING, s_OccRep.Url);
+			m_SavedDetails = OwReportingConfig.Read();
+			OwReportingConfig.Write(new OwReportingDetails());
+
+			OwcEvent owcEvent = OccultWatcherCloud.FindEvents(72, DateTime.UtcNow.Date.AddDays(-3), 2, false, "OWC-TEST-KEY").Single(e => e.Id == EVENT_ID);
+			DateTime start = DateTime.UtcNow.Date.AddDays(-3).Add(new TimeSpan(14, 22, 0));
+			string sample = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Samples", "occultation.lc"));
+			Addin = new AddinSession(sample.Replace("2026-11-03T02:14:", start.ToString("yyyy-MM-dd'T'HH:mm:", CultureInfo.InvariantCulture)));
+			Addin.Settings.OwcApiKey = "OWC-TEST-KEY";
+			Addin.Settings.IotaHubUrl = s_Hub.Url;
+			if (identified)
+				TotaEventStore.Save(Addin.LightCurvePath, new TotaEventRecord
+				{
+					Event = owcEvent,
+					IdentifiedFrom = IdentifiedFrom.MyEvents,
+					PredictionElements = OccultWatcherCloud.GetEventPrediction(owcEvent, "OWC-TEST-KEY")
+				});
+			Addin.Run();
+		}
+
+		public string HubUrl
+		{
+			get { return s_Hub.Url; }
+		}
+
+		public frmOccultationFit Fit
+		{
+			get { return Addin.Fit; }
+		}
+
+		/// <summary>Presses Submit Report in the settings panel; returns once the job is over.</summary>
+		public void SubmitReport(DialogScript script)
+		{
+			Button submit = DialogScript.All(Fit).OfType<Button>().Single(b => b.Text == "Submit Report");
+			submit.PerformClick();
+			AddinSession.Pump(() => script.Done || script.Failure != null);
+			if (script.Failure != null)
+				throw new Xunit.Sdk.XunitException(script.Failure);
+		}
+
+		public static T Field<T>(object owner, string name)
+		{
+			return (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public).GetValue(owner);
+		}
+
+		public static frmSubmitReport Wizard
+		{
+			get { return DialogScript.Top<frmSubmitReport>(); }
+		}
+
+		public static void Next()
+		{
+			Field<Button>(Wizard, "m_BtnNext").PerformClick();
+		}
+
+		/// <summary>The details page: the observer, and a new configuration of that name with a permanent site.</summary>
+		public static void FillDetails(DialogScript script, string configuration)
+		{
+			script.When(() => Wizard != null && Field<Panel>(Wizard, "pnlControls").Visible, () =>
+			{
+				frmSubmitReport w = Wizard;
+				Field<TextBox>(w, "tbxObserver").Text = "Pat Example";
+				Field<TextBox>(w, "tbxEmail").Text = "observer@example.org";
+				ComboBox configurations = Field<ComboBox>(w, "cbxConfiguration");
+				configurations.SelectedIndex = configurations.Items.Count - 1;
+				Field<ComboBox>(w, "cbxTelescopeType").SelectedIndex = 1;
+				Field<TextBox>(w, "tbxAperture").Text = "20";
+				Field<ComboBox>(w, "cbxCmIn").SelectedIndex = 0;
+				Field<ComboBox>(w, "cbxTiming").SelectedIndex = 0;
+				Field<ComboBox>(w, "cbxCamera").SelectedIndex = 0;
+				Field<ComboBox>(w, "cbxTimingDevice").SelectedIndex = 0;
+				Field<CheckBox>(w, "cbxPermanent").Checked = true;
+				Field<TextBox>(w, "tbxLong").Text = "170 30 16";
+				Field<ComboBox>(w, "cbxEW").SelectedIndex = 0;
+				Field<TextBox>(w, "tbxLat").Text = "45 52 43";
+				Field<ComboBox>(w, "cbNS").SelectedIndex = 1;
+				Field<TextBox>(w, "tbxAltitude").Text = "120";
+				Field<ComboBox>(w, "cbxMFt").SelectedIndex = 0;
+				Field<ComboBox>(w, "cbxAltType").SelectedIndex = 0;
+				Field<TextBox>(w, "tbxNearestCity").Text = "Dunedin, Otago, New Zealand";
+				Next();
+			}).On<frmSaveConfigAs>(d => { d.tbxName.Text = configuration; DialogScript.Press(d, "OK"); });
+		}
+
+		/// <summary>The conditions page, then Submit.</summary>
+		public static void FillConditionsAndSubmit(DialogScript script)
+		{
+			script.When(() => Wizard != null && Field<Panel>(Wizard, "m_PnlConditions").Visible && Field<Button>(Wizard, "btnOK").Enabled, () =>
+			{
+				Field<ComboBox>(Wizard, "m_CbxClouds").SelectedIndex = 0;
+				Field<ComboBox>(Wizard, "m_CbxStability").SelectedIndex = 0;
+				Field<Button>(Wizard, "btnOK").PerformClick();
+			});
+		}
+
+		public void Dispose()
+		{
+			Addin.Dispose();
+			OwReportingConfig.Write(m_SavedDetails ?? new OwReportingDetails());
+		}
+	}
+}

@@ -1,0 +1,107 @@
+namespace Bralador.Tests.Submission
+{
+	using System;
+	using System.Collections.Generic;
+	using System.IO;
+	using System.Linq;
+	using System.Net;
+	using System.Text.RegularExpressions;
+	using System.Windows.Forms;
+
+	using Bralador.Addins.OccultationFitting;
+	using Bralador.Addins.OccultationFitting.Reporting;
+	using Bralador.Model.Helpers;
+	using Xunit;
+
+	/// <summary>The report's jobs, from Submit Report in the fit window's settings panel.</summary>
+	public class SubmitReportJobTests
+	{
+		private static T W<T>(string field)
+		{
+			return ReportSession.Field<T>(ReportSession.Wizard, field);
+		}
+
+		/// <summary>The delays warning answered, the region chosen and the station named on the events page.</summary>
+		private static void Region(DialogScript script, int item, string station)
+		{
+			script.Answer("instrumental delays", "OK");
+			script.When(() => ReportSession.Wizard != null, () => W<ComboBox>("cbxRegion").SelectedIndex = item);
+			script.When(() => W<Button>("m_BtnNext").Enabled && W<ComboBox>("m_CbxStation").Items.Count > 0, () => W<ComboBox>("m_CbxStation").Text = station);
+		}
+
+		private static OwcMyStation Station(string name)
+		{
+			return OccultWatcherCloud.FindMyStations(ReportSession.EVENT_ID, "OWC-TEST-KEY").Single(s => s.Name == name);
+		}
+
+		[Fact]
+		public void APositiveIsSubmittedToOccRepAndReportedToOccultWatcherCloud()
+		{
+			using (var session = new ReportSession())
+			using (var script = new DialogScript())
+			{
+				session.Addin.Settings.TotaSaveSubmittedFiles = true;
+				Region(script, 0, "Dunedin fixed");
+				script.When(() => W<Button>("m_BtnNext").Enabled && W<CheckBox>("m_ChkOwcSubmit").Checked, ReportSession.Next);
+				ReportSession.FillDetails(script, "Home scope");
+				ReportSession.FillConditionsAndSubmit(script);
+				script.Answer("submitted to OccRep", "OK");
+				session.SubmitReport(script);
+
+				string lc = session.Addin.LightCurvePath;
+				OccRepObservation sent = TotaEventStore.Load(lc).ReportedObservation;
+				Assert.Equal("Dunedin fixed", sent.SiteName);
+				Assert.True(new OccRepClient("Australasia", "OWC-TEST-KEY", null).Check(sent).HasStatus("Submitted"));
+				Assert.Contains(new SubmittedReports(null).Load(), r => r.LcPath == lc && r.System == SubmittedReport.OCCREP && r.Result == "Positive");
+				// The report beside the light curve, read back, holds the fit's times.
+				TotaReport report = TotaEventStore.LoadReport(lc);
+				var fitted = (List<TotaReportEvent>)typeof(frmOccultationFit).GetMethod("FittedReportEvents", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(session.Fit, null);
+				Assert.True(report.Positive);
+				Assert.DoesNotContain(TotaReportJson.CheckAgainstFit(report, fitted, 0.5), c => c.Changed);
+				// OccultWatcher Cloud has the station's positive with the event's duration (1 s).
+				Assert.Equal(OccultWatcherCloud.REPORT_POSITIVE, OccultWatcherCloud.ReportCodeOf(Station("Dunedin fixed").Report));
+				Assert.Matches(@"^4;(0\.9\d*|1(\.0\d*)?)$", Station("Dunedin fixed").Report);
+				// The files sent, kept beside the light curve: the report, the light curve, its image and TOTA's screenshot.
+				string kept = Directory.GetDirectories(session.Addin.Folder, "event submitted *").Single();
+				Assert.Equal(new[] { ".json", ".lc", ".lc.png", ".tota.png", ".tota.txt", ".tota.xml" },
+					Directory.GetFiles(kept).Select(f => Path.GetFileName(f).Substring(Path.GetFileName(f).IndexOf('.'))).OrderBy(x => x));
+			}
+		}
+
+		[Fact]
+		public void ANegativeIsSubmittedToTheIotaHubAfterTheBrowserSignIn()
+		{
+			using (var session = new ReportSession())
+			using (var script = new DialogScript())
+			{
+				Region(script, 2, "Dunedin mobile");
+				script.When(() => W<Button>("m_BtnNext").Enabled, () =>
+				{
+					W<TabControl>("m_TabsResult").SelectedIndex = 1;
+					ReportSession.Next();
+				});
+				script.Answer("as a Miss?", "Yes");
+				ReportSession.FillDetails(script, "Mobile scope");
+				ReportSession.FillConditionsAndSubmit(script);
+				// The user's browser, where Bralador's couldn't open it.
+				script.When(() => Regex.IsMatch(W<TextBox>("m_TbxLog").Text, @"(http\S+) could not be opened"), () =>
+				{
+					string url = Regex.Match(W<TextBox>("m_TbxLog").Text, @"(http\S+) could not be opened").Groups[1].Value;
+					using (var browser = new WebClient())
+						browser.DownloadString(url);
+				});
+				script.Answer("IOTA Hub", "OK");
+				session.SubmitReport(script);
+
+				Assert.StartsWith("HUB-", session.Addin.Settings.IotaHubApiKey);
+				Assert.Equal("observer@example.org", session.Addin.Settings.IotaHubEmail);
+				OccRepObservation sent = TotaEventStore.Load(session.Addin.LightCurvePath).ReportedObservation;
+				var identity = (IotaHubReport)typeof(frmSubmitReport).GetMethod("HubIdentityOf", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, new object[] { sent });
+				IotaHubCheck held = new IotaHubClient(session.HubUrl, session.Addin.Settings.IotaHubApiKey).CheckObservation(identity);
+				Assert.True(held.IsYours && held.Observation.Status == "submitted");
+				Assert.Equal(OccultWatcherCloud.REPORT_MISS, OccultWatcherCloud.ReportCodeOf(Station("Dunedin mobile").Report));
+				Assert.Contains(new SubmittedReports(null).Load(), r => r.LcPath == session.Addin.LightCurvePath && r.System == SubmittedReport.IOTA_HUB && r.Result == "Negative");
+			}
+		}
+	}
+}
