@@ -110,6 +110,14 @@ namespace BraladorHost
 			}
 			else
 				m_Processing.NoFrameTimesReason = m_Times == null ? "the light curve file has no frame times" : "the light curve file's frames are not consecutive";
+			// How the times were taken, as the main program's measurement records it: a header named after a timing field
+			foreach (var field in typeof(LightCurveProcessing).GetFields().Where(f => f.Name == "WindowsClockTimes" || f.Name == "OtherTimestamping" || f.Name.EndsWith("Ms") || f.Name == "RollingCorrections" || f.Name == "StarLine" || f.Name == "FrameHeight" || f.Name == "ShutterType"))
+			{
+				string value = HeaderValue(field.Name);
+				Type type = Nullable.GetUnderlyingType(field.FieldType) ?? field.FieldType;
+				if (value != null)
+					field.SetValue(m_Processing, type == typeof(bool) ? HeaderFlag(field.Name) : type.IsEnum ? Enum.Parse(type, value, true) : Convert.ChangeType(value, type, CultureInfo.InvariantCulture));
+			}
 		}
 
 		private static double ParseValue(string text)

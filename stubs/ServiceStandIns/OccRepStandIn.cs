@@ -44,9 +44,12 @@ namespace Bralador.Stubs
             {
                 var q = request.QueryString;
                 List<Report> held = Of(q["region"], q["astNo"], q["astName"], q["star"], q["site"], q["date"]);
+                // the sites the observer reported the same event from
+                var sites = new Json.Raw(Json.Array(m_Reports.Where(r => r.Owner == key && Of(q["region"], q["astNo"], q["astName"], q["star"], r.Site, q["date"]).Contains(r))
+                    .Select(r => Json.Quote(r.Site)).Distinct()));
                 return StandInReply.Json(200, held.Count == 0
-                    ? Json.Object("Status", "None", "Yours", true, "YourReports", 0)
-                    : ReportJson(held.Last(), key, held.Count(r => r.Owner == key)));
+                    ? Json.Object("Status", "None", "Yours", true, "YourReports", 0, "YourSites", sites)
+                    : ReportJson(held.Last(), key, held.Count(r => r.Owner == key), sites));
             }
             if (path == "api/uploads" && request.HttpMethod == "POST")
             {
@@ -120,10 +123,10 @@ namespace Bralador.Stubs
             return StandInReply.Json(200, ReportJson(report, key, m_Reports.Count(r => r.Id == report.Id && r.Owner == key)));
         }
 
-        private string ReportJson(Report report, string key, int yours)
+        private string ReportJson(Report report, string key, int yours, Json.Raw sites = null)
         {
             return Json.Object("Id", report.Id, "Status", report.Status, "SubmissionNo", report.SubmissionNo, "SubmittedUtc", report.SubmittedUtc,
-                "ViewUrl", "reports/" + report.Id, "Yours", report.Owner == key, "YourReports", yours);
+                "ViewUrl", "reports/" + report.Id, "Yours", report.Owner == key, "YourReports", yours, "YourSites", sites);
         }
     }
 }

@@ -14,6 +14,7 @@ namespace Bralador.Tests.Submission
 	internal sealed class DialogScript : IDisposable
 	{
 		private readonly List<KeyValuePair<Func<bool>, Action>> m_Steps = new List<KeyValuePair<Func<bool>, Action>>();
+		private readonly List<KeyValuePair<string, string>> m_Always = new List<KeyValuePair<string, string>>();
 		private readonly Timer m_Timer = new Timer { Interval = 50 };
 		private readonly DateTime m_Deadline;
 		private int m_Next;
@@ -43,6 +44,20 @@ namespace Bralador.Tests.Submission
 		public DialogScript On<TForm>(Action<TForm> action) where TForm : Form
 		{
 			return When(() => Top<TForm>() != null, () => action(Top<TForm>()));
+		}
+
+		/// <summary>Once a form of the type named (a private one) shows, the action on it.</summary>
+		public DialogScript On(string typeName, Action<Form> action)
+		{
+			Func<Form> form = () => Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Visible && f.GetType().Name == typeName);
+			return When(() => form() != null, () => action(form()));
+		}
+
+		/// <summary>Whenever a message box holding the words shows, the button of that text, whatever step is next.</summary>
+		public DialogScript Always(string words, string button)
+		{
+			m_Always.Add(new KeyValuePair<string, string>(words, button));
+			return this;
 		}
 
 		/// <summary>Once a message box holding the words shows, the button of that text.</summary>
@@ -90,8 +105,14 @@ namespace Bralador.Tests.Submission
 				Failure = Failure ?? "Stuck before step " + m_Next + "; the message boxes said: " + string.Join(" / ", Messages)
 					+ "; open: " + string.Join(", ", Application.OpenForms.Cast<Form>().Select(f => f.GetType().Name + (f.Visible ? "" : " (hidden)")));
 				foreach (Form form in Application.OpenForms.Cast<Form>().Where(f => f.Modal || f.GetType().Name == "MessageBoxForm").Reverse().ToList())
-					form.BeginInvoke(new Action(() => { form.DialogResult = DialogResult.Abort; form.Close(); form.Dispose(); }));
+					form.BeginInvoke(form.GetType().Name == "MessageBoxForm" ? new Action(form.Close) : form.Dispose);
 				return;
+			}
+			foreach (KeyValuePair<string, string> always in m_Always)
+			{
+				Form box = MessageBoxSaying(always.Key);
+				if (box != null)
+					box.BeginInvoke(new Action(() => Press(box, always.Value)));
 			}
 			if (Done || !m_Steps[m_Next].Key())
 				return;

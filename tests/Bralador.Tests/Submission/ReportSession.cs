@@ -21,46 +21,37 @@ namespace Bralador.Tests.Submission
 	internal sealed class ReportSession : IDisposable
 	{
 		public const string EVENT_ID = "OWC-72-1";
-		private static readonly object s_Lock = new object();
-		private static OwcFixture s_Owc;
-		private static OccRepFixture s_OccRep;
-		private static IotaHubFixture s_Hub;
+		private readonly OwcFixture m_Owc = new OwcFixture();
+		private readonly OccRepFixture m_OccRep = new OccRepFixture();
+		private readonly IotaHubFixture m_Hub = new IotaHubFixture();
 		private readonly OwReportingDetails m_SavedDetails;
 
 		public readonly AddinSession Addin;
 
-		public ReportSession(bool identified = true)
+		public ReportSession(string header = null)
 		{
-			lock (s_Lock)
-			{
-				s_Owc = s_Owc ?? new OwcFixture();
-				s_OccRep = s_OccRep ?? new OccRepFixture();
-				s_Hub = s_Hub ?? new IotaHubFixture();
-			}
-			Environment.SetEnvironmentVariable(OccultWatcherCloud.URL_SETTING, s_Owc.Url);
-			Environment.SetEnvironmentVariable(OccRepClient.URL_SETTING, s_OccRep.Url);
 			m_SavedDetails = OwReportingConfig.Read();
 			OwReportingConfig.Write(new OwReportingDetails());
 
 			OwcEvent owcEvent = OccultWatcherCloud.FindEvents(72, DateTime.UtcNow.Date.AddDays(-3), 2, false, "OWC-TEST-KEY").Single(e => e.Id == EVENT_ID);
 			DateTime start = DateTime.UtcNow.Date.AddDays(-3).Add(new TimeSpan(14, 22, 0));
 			string sample = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Samples", "occultation.lc"));
-			Addin = new AddinSession(sample.Replace("2026-11-03T02:14:", start.ToString("yyyy-MM-dd'T'HH:mm:", CultureInfo.InvariantCulture)));
+			sample = sample.Replace("2026-11-03T02:14:", start.ToString("yyyy-MM-dd'T'HH:mm:", CultureInfo.InvariantCulture));
+			Addin = new AddinSession(header == null ? sample : sample.Replace("Exposure:", header + "\nExposure:"));
 			Addin.Settings.OwcApiKey = "OWC-TEST-KEY";
-			Addin.Settings.IotaHubUrl = s_Hub.Url;
-			if (identified)
-				TotaEventStore.Save(Addin.LightCurvePath, new TotaEventRecord
-				{
-					Event = owcEvent,
-					IdentifiedFrom = IdentifiedFrom.MyEvents,
-					PredictionElements = OccultWatcherCloud.GetEventPrediction(owcEvent, "OWC-TEST-KEY")
-				});
+			Addin.Settings.IotaHubUrl = m_Hub.Url;
+			TotaEventStore.Save(Addin.LightCurvePath, new TotaEventRecord
+			{
+				Event = owcEvent,
+				IdentifiedFrom = IdentifiedFrom.MyEvents,
+				PredictionElements = OccultWatcherCloud.GetEventPrediction(owcEvent, "OWC-TEST-KEY")
+			});
 			Addin.Run();
 		}
 
 		public string HubUrl
 		{
-			get { return s_Hub.Url; }
+			get { return m_Hub.Url; }
 		}
 
 		public frmOccultationFit Fit
@@ -137,6 +128,9 @@ namespace Bralador.Tests.Submission
 		{
 			Addin.Dispose();
 			OwReportingConfig.Write(m_SavedDetails ?? new OwReportingDetails());
+			m_Owc.Dispose();
+			m_OccRep.Dispose();
+			m_Hub.Dispose();
 		}
 	}
 }

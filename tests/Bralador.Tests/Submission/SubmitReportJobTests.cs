@@ -24,7 +24,7 @@ namespace Bralador.Tests.Submission
 		/// <summary>The delays warning answered, the region chosen and the station named on the events page.</summary>
 		private static void Region(DialogScript script, int item, string station)
 		{
-			script.Answer("instrumental delays", "OK");
+			script.Always("instrumental delays", "OK");
 			script.When(() => ReportSession.Wizard != null, () => W<ComboBox>("cbxRegion").SelectedIndex = item);
 			script.When(() => W<Button>("m_BtnNext").Enabled && W<ComboBox>("m_CbxStation").Items.Count > 0, () => W<ComboBox>("m_CbxStation").Text = station);
 		}
@@ -101,6 +101,51 @@ namespace Bralador.Tests.Submission
 				Assert.True(held.IsYours && held.Observation.Status == "submitted");
 				Assert.Equal(OccultWatcherCloud.REPORT_MISS, OccultWatcherCloud.ReportCodeOf(Station("Dunedin mobile").Report));
 				Assert.Contains(new SubmittedReports(null).Load(), r => r.LcPath == session.Addin.LightCurvePath && r.System == SubmittedReport.IOTA_HUB && r.Result == "Negative");
+			}
+		}
+
+		[Fact]
+		public void TheTimesAreCorrectedByTheDelayEnteredAndAStationsReportIsAmended()
+		{
+			// Times from the PC's clock with no acquisition delay: the corrections dialog asks for it.
+			using (var session = new ReportSession("WindowsClockTimes: yes"))
+			{
+				using (var script = new DialogScript())
+				{
+					Region(script, 0, "Dunedin fixed");
+					script.When(() => W<Button>("m_BtnNext").Enabled, ReportSession.Next);
+					script.On<frmTimingCorrections>(d =>
+					{
+						ReportSession.Field<TextBox>(d, "m_TbxAcquisitionDelay").Text = "20";
+						DialogScript.Press(d, "OK");
+					});
+					ReportSession.FillDetails(script, "Home scope");
+					ReportSession.FillConditionsAndSubmit(script);
+					script.Answer("submitted to OccRep", "OK");
+					session.SubmitReport(script);
+				}
+				TotaReport first = TotaEventStore.LoadReport(session.Addin.LightCurvePath);
+				var fitted = (List<TotaReportEvent>)typeof(frmOccultationFit).GetMethod("FittedReportEvents", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(session.Fit, null);
+				Assert.Equal(20, first.TimingCorrections.AcquisitionDelayMs);
+				Assert.Equal(-0.020, (first.Events[0].DTimeUtc - fitted[0].DTimeUtc).TotalSeconds, 3);
+
+				// Again from another station's name: the wizard offers the station reported, whose report is amended.
+				using (var script = new DialogScript())
+				{
+					script.Always("instrumental delays", "OK").Always("from the predicted time", "Yes");
+					script.When(() => ReportSession.Wizard != null && W<Button>("m_BtnNext").Enabled, () => W<ComboBox>("m_CbxStation").Text = "Dunedin mobile");
+					script.When(() => W<Button>("m_BtnNext").Enabled && W<Label>("m_LblStatus").Text == "Not submitted", ReportSession.Next);
+					script.On("frmStationChoice", d =>
+					{
+						DialogScript.All(d).OfType<ListBox>().Single().SelectedIndex = 0;
+						DialogScript.Press(d, "Update Its Report");
+					});
+					script.When(() => W<Panel>("pnlControls").Visible, ReportSession.Next);
+					script.When(() => W<Panel>("m_PnlConditions").Visible && W<Button>("btnOK").Text == "Amend Report" && W<Button>("btnOK").Enabled, () => W<Button>("btnOK").PerformClick());
+					script.Answer("amending the earlier one (submission 2)", "OK");
+					session.SubmitReport(script);
+				}
+				Assert.Equal("Dunedin fixed", TotaEventStore.Load(session.Addin.LightCurvePath).ReportedObservation.SiteName);
 			}
 		}
 	}
