@@ -20,6 +20,7 @@ namespace Bralador.Tests.Submission
 		private int m_Next;
 		public readonly List<string> Messages = new List<string>();
 		public string Failure;
+		public Func<string> State = () => string.Empty;
 
 		public DialogScript(int seconds = 20)
 		{
@@ -103,7 +104,7 @@ namespace Bralador.Tests.Submission
 			if (DateTime.UtcNow > m_Deadline)
 			{
 				Failure = Failure ?? "Stuck before step " + m_Next + "; the message boxes said: " + string.Join(" / ", Messages)
-					+ "; open: " + string.Join(", ", Application.OpenForms.Cast<Form>().Select(f => f.GetType().Name + (f.Visible ? "" : " (hidden)")));
+					+ "; " + State() + "; open: " + string.Join(", ", Application.OpenForms.Cast<Form>().Select(f => f.GetType().Name + (f.Visible ? "" : " (hidden)")));
 				foreach (Form form in Application.OpenForms.Cast<Form>().Where(f => f.Modal || f.GetType().Name == "MessageBoxForm").Reverse().ToList())
 					form.BeginInvoke(form.GetType().Name == "MessageBoxForm" ? new Action(form.Close) : form.Dispose);
 				return;

@@ -89,28 +89,28 @@ namespace Bralador.Tests.Submission
 		{
 			script.When(() => Wizard != null && Field<Panel>(Wizard, "pnlControls").Visible, () =>
 			{
-				frmSubmitReport w = Wizard;
-				Field<TextBox>(w, "tbxObserver").Text = "Pat Example";
-				Field<TextBox>(w, "tbxEmail").Text = "observer@example.org";
-				ComboBox configurations = Field<ComboBox>(w, "cbxConfiguration");
-				configurations.SelectedIndex = configurations.Items.Count - 1;
-				Field<ComboBox>(w, "cbxTelescopeType").SelectedIndex = 1;
-				Field<TextBox>(w, "tbxAperture").Text = "20";
-				Field<ComboBox>(w, "cbxCmIn").SelectedIndex = 0;
-				Field<ComboBox>(w, "cbxTiming").SelectedIndex = 0;
-				Field<ComboBox>(w, "cbxCamera").SelectedIndex = 0;
-				Field<ComboBox>(w, "cbxTimingDevice").SelectedIndex = 0;
-				Field<CheckBox>(w, "cbxPermanent").Checked = true;
-				Field<TextBox>(w, "tbxLong").Text = "170 30 16";
-				Field<ComboBox>(w, "cbxEW").SelectedIndex = 0;
-				Field<TextBox>(w, "tbxLat").Text = "45 52 43";
-				Field<ComboBox>(w, "cbNS").SelectedIndex = 1;
-				Field<TextBox>(w, "tbxAltitude").Text = "120";
-				Field<ComboBox>(w, "cbxMFt").SelectedIndex = 0;
-				Field<ComboBox>(w, "cbxAltType").SelectedIndex = 0;
-				Field<TextBox>(w, "tbxNearestCity").Text = "Dunedin, Otago, New Zealand";
+				FillEquipment(Wizard, 20);
 				Next();
 			}).On<frmSaveConfigAs>(d => { d.tbxName.Text = configuration; DialogScript.Press(d, "OK"); });
+		}
+
+		/// <summary>The observer, and "New Configuration" filled in: a telescope of that aperture at a permanent site.</summary>
+		public static void FillEquipment(frmSubmitReport w, int aperture)
+		{
+			Field<TextBox>(w, "tbxObserver").Text = "Pat Example";
+			Field<TextBox>(w, "tbxEmail").Text = "observer@example.org";
+			ComboBox configurations = Field<ComboBox>(w, "cbxConfiguration");
+			configurations.SelectedIndex = configurations.Items.Count - 1;
+			Field<ComboBox>(w, "cbxTelescopeType").SelectedIndex = 1;
+			Field<TextBox>(w, "tbxAperture").Text = aperture.ToString(CultureInfo.InvariantCulture);
+			foreach (string box in new[] { "cbxCmIn", "cbxTiming", "cbxCamera", "cbxTimingDevice", "cbxEW", "cbxMFt", "cbxAltType" })
+				Field<ComboBox>(w, box).SelectedIndex = 0;
+			Field<CheckBox>(w, "cbxPermanent").Checked = true;
+			Field<TextBox>(w, "tbxLong").Text = "170 30 16";
+			Field<TextBox>(w, "tbxLat").Text = "45 52 43";
+			Field<ComboBox>(w, "cbNS").SelectedIndex = 1;
+			Field<TextBox>(w, "tbxAltitude").Text = "120";
+			Field<TextBox>(w, "tbxNearestCity").Text = "Dunedin, Otago, New Zealand";
 		}
 
 		/// <summary>The conditions page, then Submit.</summary>

@@ -148,5 +148,71 @@ namespace Bralador.Tests.Submission
 				Assert.Equal("Dunedin fixed", TotaEventStore.Load(session.Addin.LightCurvePath).ReportedObservation.SiteName);
 			}
 		}
+
+		[Fact]
+		public void ConfigurationsAreSavedRenamedAndDeletedAndAFileIsAttached()
+		{
+			using (var session = new ReportSession())
+			using (var script = new DialogScript())
+			{
+				session.Addin.Settings.TotaSaveSubmittedFiles = true;
+				string notes = Path.Combine(session.Addin.Folder, "notes.txt");
+				File.WriteAllText(notes, "Seeing poor.");
+				script.State = () => string.Join(",", W<ComboBox>("cbxConfiguration").Items.Cast<object>()) + " sel " + W<ComboBox>("cbxConfiguration").SelectedIndex + " rename " + W<Button>("btnRename").Enabled + W<Button>("btnRename").CanSelect;
+				Func<string, Action<frmSaveConfigAs>> named = name => d => { d.tbxName.Text = name; DialogScript.Press(d, "OK"); };
+				Region(script, 0, "Dunedin mobile");
+				script.When(() => W<Button>("m_BtnNext").Enabled, ReportSession.Next);
+				script.When(() => W<Panel>("pnlControls").Visible, () => { ReportSession.FillEquipment(ReportSession.Wizard, 20); W<Button>("btnSave").PerformClick(); });
+				script.On(named("Scope A"));
+				script.When(() => W<ComboBox>("cbxConfiguration").Items.Count == 2, () => { ReportSession.FillEquipment(ReportSession.Wizard, 35); W<Button>("btnSave").PerformClick(); });
+				// A name taken already is refused.
+				script.On<frmSaveConfigAs>(d => { d.tbxName.Text = "scope a "; DialogScript.Press(d, "OK"); });
+				script.When(() => DialogScript.All(DialogScript.Top<frmSaveConfigAs>()).OfType<Label>().Any(l => l.Text.Contains("already")), () => named("Scope B")(DialogScript.Top<frmSaveConfigAs>()));
+				script.When(() => DialogScript.Top<frmSaveConfigAs>() == null && W<ComboBox>("cbxConfiguration").Items.Count == 3, () =>
+				{
+					// Under Mono the new set takes the index "< New Configuration >" had, so it is chosen again for Rename.
+					W<ComboBox>("cbxConfiguration").SelectedIndex = 0;
+					W<ComboBox>("cbxConfiguration").SelectedIndex = 1;
+					W<Button>("btnRename").PerformClick();
+				});
+				script.On(named("Scope C"));
+				script.When(() => DialogScript.Top<frmSaveConfigAs>() == null, () =>
+				{
+					W<ComboBox>("cbxConfiguration").SelectedIndex = 0;
+					W<Button>("btnDel").PerformClick();
+				});
+				script.Answer("Delete 'Scope A'?", "Yes");
+				script.When(() => W<ComboBox>("cbxConfiguration").Items.Count == 2, () =>
+				{
+					W<ComboBox>("cbxConfiguration").SelectedIndex = 0;
+					ReportSession.Next();
+				});
+				// On the conditions page a file is attached, removed and attached again.
+				script.When(() => W<Panel>("m_PnlConditions").Visible, () => W<Button>("m_BtnAttachFile").PerformClick());
+				script.On("DialogForm", d =>
+				{
+					DialogScript.All(d).OfType<ComboBox>().Single(c => c.DropDownStyle == ComboBoxStyle.DropDown && c.GetType() == typeof(ComboBox)).Text = notes;
+					DialogScript.Press(d, "Open");
+				});
+				script.When(() => W<Label>("m_LblAttachedFile").Text == "notes.txt", () => W<Button>("m_BtnAttachFile").PerformClick());
+				script.When(() => W<Button>("m_BtnAttachFile").Text == "Attach File...", () => W<Button>("m_BtnAttachFile").PerformClick());
+				script.On("DialogForm", d =>
+				{
+					DialogScript.All(d).OfType<ComboBox>().Single(c => c.DropDownStyle == ComboBoxStyle.DropDown && c.GetType() == typeof(ComboBox)).Text = notes;
+					DialogScript.Press(d, "Open");
+				});
+				ReportSession.FillConditionsAndSubmit(script);
+				script.Answer("submitted to OccRep", "OK");
+				session.SubmitReport(script);
+
+				OwReportingDetails details = OwReportingConfig.Read();
+				Assert.Equal(new[] { "Scope C" }, details.Configurations.Select(c => c.Name));
+				Assert.Equal(35, details.Configurations[0].Aperture);
+				Assert.Equal("Scope C", details.CurrentConfigurationName, ignoreCase: true);
+				Assert.Equal("Pat Example", details.Observers);
+				string kept = Directory.GetDirectories(session.Addin.Folder, "event submitted *").Single();
+				Assert.Equal("Seeing poor.", File.ReadAllText(Directory.GetFiles(kept, "*notes.txt").Single()));
+			}
+		}
 	}
 }
