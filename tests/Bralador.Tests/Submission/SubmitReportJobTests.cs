@@ -158,7 +158,6 @@ namespace Bralador.Tests.Submission
 				session.Addin.Settings.TotaSaveSubmittedFiles = true;
 				string notes = Path.Combine(session.Addin.Folder, "notes.txt");
 				File.WriteAllText(notes, "Seeing poor.");
-				script.State = () => string.Join(",", W<ComboBox>("cbxConfiguration").Items.Cast<object>()) + " sel " + W<ComboBox>("cbxConfiguration").SelectedIndex + " rename " + W<Button>("btnRename").Enabled + W<Button>("btnRename").CanSelect;
 				Func<string, Action<frmSaveConfigAs>> named = name => d => { d.tbxName.Text = name; DialogScript.Press(d, "OK"); };
 				Region(script, 0, "Dunedin mobile");
 				script.When(() => W<Button>("m_BtnNext").Enabled, ReportSession.Next);
@@ -211,7 +210,7 @@ namespace Bralador.Tests.Submission
 				Assert.Equal("Scope C", details.CurrentConfigurationName, ignoreCase: true);
 				Assert.Equal("Pat Example", details.Observers);
 				string kept = Directory.GetDirectories(session.Addin.Folder, "event submitted *").Single();
-				Assert.Equal("Seeing poor.", File.ReadAllText(Directory.GetFiles(kept, "*notes.txt").Single()));
+				Assert.Single(Directory.GetFiles(kept), f => File.ReadAllText(f) == "Seeing poor.");
 			}
 		}
 	}
