@@ -206,8 +206,9 @@ namespace Bralador.Model.Helpers
                 var check = new TotaReportEventCheck { ReportedIndex = i, Fitted = nearest };
                 if (nearest != null)
                 {
-                    check.DTimeChanged = Math.Abs((nearest.DTimeUtc - reported.DTimeUtc).TotalSeconds) >= 0.0005;
-                    check.RTimeChanged = Math.Abs((nearest.RTimeUtc - reported.RTimeUtc).TotalSeconds) >= 0.0005;
+                    // times are shown and edited to the millisecond, cut rather than rounded
+                    check.DTimeChanged = Math.Abs((nearest.DTimeUtc - reported.DTimeUtc).TotalSeconds) >= 0.001;
+                    check.RTimeChanged = Math.Abs((nearest.RTimeUtc - reported.RTimeUtc).TotalSeconds) >= 0.001;
                     check.DErrorChanged = Math.Abs(nearest.DErrorSeconds - reported.DErrorSeconds) >= 0.0005;
                     check.RErrorChanged = Math.Abs(nearest.RErrorSeconds - reported.RErrorSeconds) >= 0.0005;
                     check.SnrChanged = nearest.Snr.HasValue != reported.Snr.HasValue

@@ -28,7 +28,7 @@ namespace Bralador.Tests.Submission
 
 		public readonly AddinSession Addin;
 
-		public ReportSession(string header = null)
+		public ReportSession(string header = null, string apiKey = "OWC-TEST-KEY", Action<string> beforeRun = null)
 		{
 			m_SavedDetails = OwReportingConfig.Read();
 			OwReportingConfig.Write(new OwReportingDetails());
@@ -38,7 +38,7 @@ namespace Bralador.Tests.Submission
 			string sample = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Samples", "occultation.lc"));
 			sample = sample.Replace("2026-11-03T02:14:", start.ToString("yyyy-MM-dd'T'HH:mm:", CultureInfo.InvariantCulture));
 			Addin = new AddinSession(header == null ? sample : sample.Replace("Exposure:", header + "\nExposure:"));
-			Addin.Settings.OwcApiKey = "OWC-TEST-KEY";
+			Addin.Settings.OwcApiKey = apiKey;
 			Addin.Settings.IotaHubUrl = m_Hub.Url;
 			TotaEventStore.Save(Addin.LightCurvePath, new TotaEventRecord
 			{
@@ -46,6 +46,8 @@ namespace Bralador.Tests.Submission
 				IdentifiedFrom = IdentifiedFrom.MyEvents,
 				PredictionElements = OccultWatcherCloud.GetEventPrediction(owcEvent, "OWC-TEST-KEY")
 			});
+			if (beforeRun != null)
+				beforeRun(Addin.LightCurvePath);
 			Addin.Run();
 		}
 
@@ -59,11 +61,11 @@ namespace Bralador.Tests.Submission
 			get { return Addin.Fit; }
 		}
 
-		/// <summary>Presses Submit Report in the settings panel; returns once the job is over.</summary>
-		public void SubmitReport(DialogScript script)
+		/// <summary>Presses Submit Report (or another button of the settings panel); returns once the job is over.</summary>
+		public void SubmitReport(DialogScript script, string button = "Submit Report")
 		{
-			Button submit = DialogScript.All(Fit).OfType<Button>().Single(b => b.Text == "Submit Report");
-			submit.PerformClick();
+			AddinSession.Pump(() => DialogScript.All(Fit).OfType<Button>().Any(b => b.Text == button && b.Visible));
+			DialogScript.All(Fit).OfType<Button>().Single(b => b.Text == button).PerformClick();
 			AddinSession.Pump(() => script.Done || script.Failure != null);
 			if (script.Failure != null)
 				throw new Xunit.Sdk.XunitException(script.Failure);

@@ -213,5 +213,48 @@ namespace Bralador.Tests.Submission
 				Assert.Single(Directory.GetFiles(kept), f => File.ReadAllText(f) == "Seeing poor.");
 			}
 		}
+
+		[Fact]
+		public void AnAdminUpdatesTheReportFromTheFitAndSavesTheFitForReview()
+		{
+			DateTime start = DateTime.UtcNow.Date.AddDays(-3).Add(new TimeSpan(14, 22, 5));
+			var observers = new TotaReport
+			{
+				AsteroidNumber = 72, AsteroidName = "Feronia", StarCatalogue = "TYC", StarNumber = "1868-01187-1", EventDate = start.Date,
+				ObserverNames = { "Pat Example" }, Events = { new TotaReportEvent { DTimeUtc = start.AddSeconds(8.5), RTimeUtc = start.AddSeconds(9.5), DErrorSeconds = 0.1, RErrorSeconds = 0.1 } }
+			};
+			using (var session = new ReportSession(null, "OWC-ADMIN-KEY", lc => TotaEventStore.SaveReport(lc, TotaReportJson.Write(observers))))
+			{
+				var fitted = (List<TotaReportEvent>)typeof(frmOccultationFit).GetMethod("FittedReportEvents", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(session.Fit, null);
+				string review = Path.Combine(session.Addin.Folder, "review.json");
+				using (var script = new DialogScript())
+				{
+					script.On<frmSaveReviewJson>(d => DialogScript.Press(d, "Save..."));
+					script.On("DialogForm", d =>
+					{
+						DialogScript.All(d).OfType<ComboBox>().Single(c => c.DropDownStyle == ComboBoxStyle.DropDown && c.GetType() == typeof(ComboBox)).Text = review;
+						DialogScript.Press(d, "Save");
+					});
+					session.SubmitReport(script, "Save JSON");
+				}
+				TotaReport saved = TotaReportJson.Read(File.ReadAllText(review));
+				Assert.Equal("Feronia", saved.AsteroidName);
+				Assert.Equal(fitted[0].DTimeUtc, saved.Events.Single().DTimeUtc);
+
+				// The report's D, half a second off the fit, is flagged; the fit's values are taken and saved.
+				using (var script = new DialogScript())
+				{
+					script.On<frmUpdateReportJson>(d =>
+					{
+						DialogScript.Press(d, "Use the Fit's Values");
+						DialogScript.Press(d, "Save");
+					});
+					session.SubmitReport(script, "Update JSON");
+				}
+				TotaReport updated = TotaEventStore.LoadReport(session.Addin.LightCurvePath);
+				Assert.DoesNotContain(TotaReportJson.CheckAgainstFit(updated, fitted, 10), c => c.Changed);
+				Assert.Equal(new[] { "Pat Example" }, updated.ObserverNames);
+			}
+		}
 	}
 }
