@@ -256,5 +256,32 @@ namespace Bralador.Tests.Submission
 				Assert.Equal(new[] { "Pat Example" }, updated.ObserverNames);
 			}
 		}
+
+		[Fact]
+		public void TheEventIsChangedFromTheWizardAndTheReportLeftForLater()
+		{
+			using (var session = new ReportSession())
+			using (var script = new DialogScript())
+			{
+				OwcEvent other = OccultWatcherCloud.FindEvents(72, DateTime.UtcNow.Date.AddDays(-40), 2, false, "OWC-TEST-KEY").Single(e => e.Id == "OWC-72-2");
+				string title = null;
+				Region(script, 0, "Dunedin fixed");
+				script.When(() => W<Label>("m_LblOwcStatus").Text == "Not reported", () =>
+				{
+					title = W<LinkLabel>("m_LblEventTitle").Text;
+					W<Button>("m_BtnChangeEvent").PerformClick();
+				});
+				// The event chosen in Identify the Event, as its list would hand it over.
+				script.On<frmIdentifyEvent>(d => typeof(frmIdentifyEvent).GetMethod("Use", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+					.Invoke(d, new object[] { other, OccultWatcherCloud.GetEventPrediction(other, "OWC-TEST-KEY"), new Label() }));
+				script.When(() => W<Label>("m_LblOwcStatus").Text == "no station announced on the event" && W<LinkLabel>("m_LblEventTitle").Text != title,
+					() => W<Button>("btnCancel").PerformClick());
+				script.Answer("submit the report later", "OK");
+				session.SubmitReport(script);
+
+				Assert.Equal("OWC-72-2", TotaEventStore.Load(session.Addin.LightCurvePath).Event.Id);
+				Assert.Null(TotaEventStore.Load(session.Addin.LightCurvePath).ReportedObservation);
+			}
+		}
 	}
 }
