@@ -29,6 +29,16 @@ namespace Bralador.Tests.Submission
 			script.When(() => W<Button>("m_BtnNext").Enabled && W<ComboBox>("m_CbxStation").Items.Count > 0, () => W<ComboBox>("m_CbxStation").Text = station);
 		}
 
+		/// <summary>The user's browser on the sign-in page, where Bralador's couldn't open it.</summary>
+		private static void Browser(DialogScript script)
+		{
+			script.When(() => Regex.IsMatch(W<TextBox>("m_TbxLog").Text, @"(http\S+) could not be opened"), () =>
+			{
+				using (var browser = new WebClient())
+					browser.DownloadString(Regex.Match(W<TextBox>("m_TbxLog").Text, @"(http\S+) could not be opened").Groups[1].Value);
+			});
+		}
+
 		private static OwcMyStation Station(string name)
 		{
 			return OccultWatcherCloud.FindMyStations(ReportSession.EVENT_ID, "OWC-TEST-KEY").Single(s => s.Name == name);
@@ -83,13 +93,7 @@ namespace Bralador.Tests.Submission
 				script.Answer("as a Miss?", "Yes");
 				ReportSession.FillDetails(script, "Mobile scope");
 				ReportSession.FillConditionsAndSubmit(script);
-				// The user's browser, where Bralador's couldn't open it.
-				script.When(() => Regex.IsMatch(W<TextBox>("m_TbxLog").Text, @"(http\S+) could not be opened"), () =>
-				{
-					string url = Regex.Match(W<TextBox>("m_TbxLog").Text, @"(http\S+) could not be opened").Groups[1].Value;
-					using (var browser = new WebClient())
-						browser.DownloadString(url);
-				});
+				Browser(script);
 				script.Answer("IOTA Hub", "OK");
 				session.SubmitReport(script);
 
@@ -281,6 +285,50 @@ namespace Bralador.Tests.Submission
 
 				Assert.Equal("OWC-72-2", TotaEventStore.Load(session.Addin.LightCurvePath).Event.Id);
 				Assert.Null(TotaEventStore.Load(session.Addin.LightCurvePath).ReportedObservation);
+			}
+		}
+
+		[Fact]
+		public void TheIotaHubKeyIsRenewedAndAnAmendmentDeclinedThenSent()
+		{
+			using (var session = new ReportSession())
+			{
+				session.Addin.Settings.IotaHubApiKey = "HUB-EXPIRED-KEY";
+				using (var script = new DialogScript())
+				{
+					Region(script, 2, "Dunedin fixed");
+					script.When(() => W<Label>("m_LblStatus").Text.StartsWith("Not checked (the IOTA Hub key is renewed"), ReportSession.Next);
+					ReportSession.FillDetails(script, "Home scope");
+					ReportSession.FillConditionsAndSubmit(script);
+					Browser(script);
+					script.Answer("submitted to IOTA Hub", "OK");
+					session.SubmitReport(script);
+				}
+				string renewed = session.Addin.Settings.IotaHubApiKey;
+				Assert.StartsWith("HUB-", renewed);
+				Assert.NotEqual("HUB-EXPIRED-KEY", renewed);
+
+				// The key runs out again: the status can't tell that the hub holds the report, so sending asks before amending.
+				session.Addin.Settings.IotaHubApiKey = "HUB-EXPIRED-KEY";
+				using (var script = new DialogScript())
+				{
+					script.Always("instrumental delays", "OK").Always("from the predicted time", "Yes");
+					script.When(() => ReportSession.Wizard != null && W<Label>("m_LblStatus").Text.StartsWith("Not checked"), ReportSession.Next);
+					script.When(() => W<Panel>("pnlControls").Visible, ReportSession.Next);
+					script.When(() => W<Panel>("m_PnlConditions").Visible && W<Button>("btnOK").Enabled, () => W<Button>("btnOK").PerformClick());
+					Browser(script);
+					script.Answer("Send this report as an amendment of it?", "No");
+					// Declined: the status, checked again with the new key, now expects the amendment.
+					script.When(() => W<Label>("m_LblStatus").Text.StartsWith("Submitted on") && W<Button>("m_BtnPrevious").Enabled, () => W<Button>("m_BtnPrevious").PerformClick());
+					script.When(() => W<Button>("btnOK").Text == "Amend Report" && W<Button>("btnOK").Enabled, () => W<Button>("btnOK").PerformClick());
+					script.Answer("as an amendment of your earlier one", "OK");
+					session.SubmitReport(script);
+				}
+				var identity = (IotaHubReport)typeof(frmSubmitReport).GetMethod("HubIdentityOf", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)
+					.Invoke(null, new object[] { TotaEventStore.Load(session.Addin.LightCurvePath).ReportedObservation });
+				IotaHubObservation held = new IotaHubClient(session.HubUrl, session.Addin.Settings.IotaHubApiKey).CheckObservation(identity).Observation;
+				Assert.Equal("amended", held.Status);
+				Assert.Equal(1, held.AmendmentCount);
 			}
 		}
 	}
