@@ -26,7 +26,8 @@ namespace Bralador.Tests.Submission
 		{
 			script.Always("instrumental delays", "OK");
 			script.When(() => ReportSession.Wizard != null, () => W<ComboBox>("cbxRegion").SelectedIndex = item);
-			script.When(() => W<Button>("m_BtnNext").Enabled && W<ComboBox>("m_CbxStation").Items.Count > 0, () => W<ComboBox>("m_CbxStation").Text = station);
+			if (station != null)
+				script.When(() => W<Button>("m_BtnNext").Enabled && W<ComboBox>("m_CbxStation").Items.Count > 0, () => W<ComboBox>("m_CbxStation").Text = station);
 		}
 
 		/// <summary>The user's browser on the sign-in page, where Bralador's couldn't open it.</summary>
@@ -329,6 +330,26 @@ namespace Bralador.Tests.Submission
 				IotaHubObservation held = new IotaHubClient(session.HubUrl, session.Addin.Settings.IotaHubApiKey).CheckObservation(identity).Observation;
 				Assert.Equal("amended", held.Status);
 				Assert.Equal(1, held.AmendmentCount);
+			}
+		}
+
+		[Fact]
+		public void AKeyOccRepRefusesIsToldAndNothingIsSent()
+		{
+			using (var session = new ReportSession(null, "OWC-UNKNOWN-KEY"))
+			using (var script = new DialogScript())
+			{
+				Region(script, 0, null);
+				script.When(() => W<Label>("m_LblStatus").Text == "Could not be checked - OccRep didn't accept your OWC API key.", ReportSession.Next);
+				ReportSession.FillDetails(script, "Home scope");
+				ReportSession.FillConditionsAndSubmit(script);
+				script.Answer("The report could not be sent to OccRep:\r\n\r\nOccRep didn't accept your OWC API key.", "OK");
+				script.When(() => W<Button>("btnCancel").Enabled && !W<Button>("btnOK").Enabled, () => W<Button>("btnCancel").PerformClick());
+				script.Answer("submit the report later", "OK");
+				session.SubmitReport(script);
+
+				Assert.Null(TotaEventStore.Load(session.Addin.LightCurvePath).ReportedObservation);
+				Assert.DoesNotContain(new SubmittedReports(null).Load(), r => r.LcPath == session.Addin.LightCurvePath);
 			}
 		}
 	}
