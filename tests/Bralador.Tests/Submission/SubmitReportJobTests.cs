@@ -106,6 +106,8 @@ namespace Bralador.Tests.Submission
 				Assert.True(held.IsYours && held.Observation.Status == "submitted");
 				Assert.Equal(OccultWatcherCloud.REPORT_MISS, OccultWatcherCloud.ReportCodeOf(Station("Dunedin mobile").Report));
 				Assert.Contains(new SubmittedReports(null).Load(), r => r.LcPath == session.Addin.LightCurvePath && r.System == SubmittedReport.IOTA_HUB && r.Result == "Negative");
+				// The files sent are kept only when the host's setting asks for them.
+				Assert.Empty(Directory.GetDirectories(session.Addin.Folder, "event submitted *"));
 			}
 		}
 
