@@ -596,7 +596,27 @@ namespace Bralador.Addins.OccultationFitting
 		{
 			var bitmap = new Bitmap(Width, Height);
 			DrawToBitmap(bitmap, new Rectangle(0, 0, Width, Height));
+			// Mono's DrawToBitmap draws the window without its controls: each is painted over it where it is.
+			if (Type.GetType("Mono.Runtime") != null)
+				using (Graphics g = Graphics.FromImage(bitmap))
+					PaintControls(g, this);
 			return bitmap;
+		}
+
+		private void PaintControls(Graphics g, Control parent)
+		{
+			// The last control is the bottom one.
+			foreach (Control child in parent.Controls.Cast<Control>().Reverse().Where(c => c.Visible && c.Width > 0 && c.Height > 0))
+			{
+				Point at = parent.PointToScreen(child.Location) - new Size(Location);
+				g.ResetTransform();
+				g.SetClip(new Rectangle(at, child.Size));
+				g.TranslateTransform(at.X, at.Y);
+				var paint = new PaintEventArgs(g, new Rectangle(Point.Empty, child.Size));
+				InvokePaintBackground(child, paint);
+				InvokePaint(child, paint);
+				PaintControls(g, child);
+			}
 		}
 
 		private void RefitBeforeReport()

@@ -76,6 +76,9 @@ namespace Bralador.Tests.Submission
 				string kept = Directory.GetDirectories(session.Addin.Folder, "event submitted *").Single();
 				Assert.Equal(new[] { ".json", ".lc", ".lc.png", ".tota.png", ".tota.txt", ".tota.xml" },
 					Directory.GetFiles(kept).Select(f => Path.GetFileName(f).Substring(Path.GetFileName(f).IndexOf('.'))).OrderBy(x => x));
+				// TOTA's screenshot shows the window's chart and controls, not the bare window.
+				using (var shot = new System.Drawing.Bitmap(Directory.GetFiles(kept, "*.tota.png").Single()))
+					Assert.True(Enumerable.Range(0, shot.Width * shot.Height / 97).Select(i => shot.GetPixel(i * 97 % shot.Width, i * 97 / shot.Width)).Distinct().Count() > 5);
 			}
 		}
 
