@@ -109,5 +109,23 @@ namespace Bralador.Tests.Submission
 			// One inside the other: neither is ticked at first.
 			Assert.Equal("False False / 1 2", ticked(new[] { ev(1, 100, 200, false), ev(2, 120, 150, false) }));
 		}
+
+		[Fact]
+		public void WhatOccRepHoldsDecidesBetweenSubmitAmendAndNothing()
+		{
+			using (var wizard = new frmSubmitReport(new ReportedOccultation(), new ReportedEvent[0]))
+			{
+				Func<string, bool, string> shown = (state, yours) =>
+				{
+					typeof(frmSubmitReport).GetMethod("ShowStatus", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(wizard, new object[] { new OccRepReport { Status = state, Yours = yours }, null, null });
+					return ReportSession.Field<Label>(wizard, "m_LblStatus").Text + " / " + ReportSession.Field<Button>(wizard, "btnOK").Text + " / " + ReportSession.Field<string>(wizard, "m_CannotSendReason");
+				};
+				Assert.Equal("Not submitted / Submit Report / ", shown("None", true));
+				Assert.Equal("Submitted / Amend Report / ", shown("Submitted", true));
+				Assert.Equal("Submitted by another observer / Submit Report / The observation was reported by another observer.", shown("Submitted", false));
+				Assert.Equal("Processed / Submit Report / The observation has been processed - it can't be changed.", shown("Processed", true));
+				Assert.Equal("In review / Submit Report / ", shown("InReview", true));
+			}
+		}
 	}
 }
