@@ -106,7 +106,7 @@ namespace Bralador.Tests.Submission
 				Failure = Failure ?? "Stuck before step " + m_Next + "; the message boxes said: " + string.Join(" / ", Messages)
 					+ "; " + State() + "; open: " + string.Join(", ", Application.OpenForms.Cast<Form>().Select(f => f.GetType().Name + (f.Visible ? "" : " (hidden)")));
 				foreach (Form form in Application.OpenForms.Cast<Form>().Where(f => f.Modal || f.GetType().Name == "MessageBoxForm").Reverse().ToList())
-					form.BeginInvoke(form.GetType().Name == "MessageBoxForm" ? new Action(form.Close) : form.Dispose);
+					form.BeginInvoke(form.GetType().Name == "MessageBoxForm" || form.GetType().Name == "DialogForm" ? new Action(form.Close) : form.Dispose);
 				return;
 			}
 			foreach (KeyValuePair<string, string> always in m_Always)

@@ -40,6 +40,17 @@ namespace Bralador.Tests.Submission
 			});
 		}
 
+		/// <summary>Mono's file dialog: what is typed in its file name box, then its button, for each text.</summary>
+		private static void FileDialog(DialogScript script, string button, params string[] texts)
+		{
+			foreach (string typed in texts)
+				script.On("DialogForm", d =>
+				{
+					DialogScript.All(d).OfType<ComboBox>().Single(c => c.DropDownStyle == ComboBoxStyle.DropDown && c.GetType() == typeof(ComboBox)).Text = typed;
+					DialogScript.Press(d, button);
+				});
+		}
+
 		private static OwcMyStation Station(string name)
 		{
 			return OccultWatcherCloud.FindMyStations(ReportSession.EVENT_ID, "OWC-TEST-KEY").Single(s => s.Name == name);
@@ -198,18 +209,11 @@ namespace Bralador.Tests.Submission
 				});
 				// On the conditions page a file is attached, removed and attached again.
 				script.When(() => W<Panel>("m_PnlConditions").Visible, () => W<Button>("m_BtnAttachFile").PerformClick());
-				script.On("DialogForm", d =>
-				{
-					DialogScript.All(d).OfType<ComboBox>().Single(c => c.DropDownStyle == ComboBoxStyle.DropDown && c.GetType() == typeof(ComboBox)).Text = notes;
-					DialogScript.Press(d, "Open");
-				});
+				// To the folder first: the folder Mono's dialog remembers may be gone.
+				FileDialog(script, "Open", session.Addin.Folder, "notes.txt");
 				script.When(() => W<Label>("m_LblAttachedFile").Text == "notes.txt", () => W<Button>("m_BtnAttachFile").PerformClick());
 				script.When(() => W<Button>("m_BtnAttachFile").Text == "Attach File...", () => W<Button>("m_BtnAttachFile").PerformClick());
-				script.On("DialogForm", d =>
-				{
-					DialogScript.All(d).OfType<ComboBox>().Single(c => c.DropDownStyle == ComboBoxStyle.DropDown && c.GetType() == typeof(ComboBox)).Text = notes;
-					DialogScript.Press(d, "Open");
-				});
+				FileDialog(script, "Open", session.Addin.Folder, "notes.txt");
 				ReportSession.FillConditionsAndSubmit(script);
 				script.Answer("submitted to OccRep", "OK");
 				session.SubmitReport(script);
@@ -240,11 +244,7 @@ namespace Bralador.Tests.Submission
 				using (var script = new DialogScript())
 				{
 					script.On<frmSaveReviewJson>(d => DialogScript.Press(d, "Save..."));
-					script.On("DialogForm", d =>
-					{
-						DialogScript.All(d).OfType<ComboBox>().Single(c => c.DropDownStyle == ComboBoxStyle.DropDown && c.GetType() == typeof(ComboBox)).Text = review;
-						DialogScript.Press(d, "Save");
-					});
+						FileDialog(script, "Save", review);
 					session.SubmitReport(script, "Save JSON");
 				}
 				TotaReport saved = TotaReportJson.Read(File.ReadAllText(review));
