@@ -153,7 +153,9 @@ namespace BraladorHost
 
 		private void AskForFrameFolder()
 		{
-			using (var dialog = new FolderBrowserDialog { Description = "The folder of a video's frames (image files, in file-name order)" })
+			// The sample frames of the repository are offered first.
+			string sample = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../IntegratingCameraFrames"));
+			using (var dialog = new FolderBrowserDialog { Description = "The folder of a video's frames (image files, in file-name order)", SelectedPath = Directory.Exists(sample) ? sample : "" })
 				if (dialog.ShowDialog(this) == DialogResult.OK)
 					FolderFrameHost.ShowIntegrationDetection(this, dialog.SelectedPath);
 		}
