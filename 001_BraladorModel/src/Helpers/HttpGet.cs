@@ -2,6 +2,7 @@ namespace Bralador.Model.Helpers
 {
     using System.IO;
     using System.Net;
+    using System.Runtime.Serialization.Json;
     using System.Text;
 
     /// <summary>
@@ -71,6 +72,24 @@ namespace Bralador.Model.Helpers
             {
                 if (answer != null)
                     answer.Close();
+            }
+        }
+
+        /// <summary>A DataContract JSON body as T; a blank body gives null.</summary>
+        public static T ReadJson<T>(string body) where T : class
+        {
+            if (string.IsNullOrWhiteSpace(body))
+                return null;
+            using (var stream = new MemoryStream(Encoding.UTF8.GetBytes(body)))
+                return (T)new DataContractJsonSerializer(typeof(T)).ReadObject(stream);
+        }
+
+        public static string WriteJson<T>(T value)
+        {
+            using (var stream = new MemoryStream())
+            {
+                new DataContractJsonSerializer(typeof(T)).WriteObject(stream, value);
+                return Encoding.UTF8.GetString(stream.ToArray());
             }
         }
 

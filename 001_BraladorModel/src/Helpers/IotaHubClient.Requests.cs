@@ -64,7 +64,7 @@ namespace Bralador.Model.Helpers
                 say("Asking IOTA Hub for the account of your OWC account ...");
                 try
                 {
-                    return ReadJson<IotaHubKey>(Send("POST", "api/v1/keys/owc", WriteJson(new OwcKeyRequest { OwcApiKey = owcApiKey.Trim(), Client = CLIENT_NAME }), false));
+                    return ReadJson<IotaHubKey>(Send("POST", "api/v1/keys/owc", HttpGet.WriteJson(new OwcKeyRequest { OwcApiKey = owcApiKey.Trim(), Client = CLIENT_NAME }), false));
                 }
                 catch (IotaHubException ex)
                 {
@@ -79,7 +79,7 @@ namespace Bralador.Model.Helpers
                 onSignIn(started);
             DateTime until = started.ExpiresUtc ?? DateTime.UtcNow.AddSeconds(started.ExpiresIn > 0 ? started.ExpiresIn : 600);
             TimeSpan interval = TimeSpan.FromSeconds(Math.Max(1, started.Interval));
-            string collect = WriteJson(new CollectRequest { RequestId = started.RequestId, CollectCode = started.CollectCode });
+            string collect = HttpGet.WriteJson(new CollectRequest { RequestId = started.RequestId, CollectCode = started.CollectCode });
             while (DateTime.UtcNow < until)
             {
                 // waited in short steps, so a cancel is seen soon
@@ -139,7 +139,7 @@ namespace Bralador.Model.Helpers
             if (draft == null)
             {
                 say("Creating the observation on IOTA Hub ...", 20);
-                draft = ReadJson<IotaHubObservation>(Send("POST", "api/v1/observations", WriteJson(report), true));
+                draft = ReadJson<IotaHubObservation>(Send("POST", "api/v1/observations", HttpGet.WriteJson(report), true));
             }
 
             for (int i = 0; i < report.Files.Count; i++)
@@ -232,19 +232,7 @@ namespace Bralador.Model.Helpers
 
         private static T ReadJson<T>(IotaHubResponse response) where T : class
         {
-            if (string.IsNullOrWhiteSpace(response.Body))
-                return null;
-            using (var stream = new MemoryStream(Encoding.UTF8.GetBytes(response.Body)))
-                return (T)new DataContractJsonSerializer(typeof(T)).ReadObject(stream);
-        }
-
-        private static string WriteJson<T>(T value)
-        {
-            using (var stream = new MemoryStream())
-            {
-                new DataContractJsonSerializer(typeof(T)).WriteObject(stream, value);
-                return Encoding.UTF8.GetString(stream.ToArray());
-            }
+            return HttpGet.ReadJson<T>(response.Body);
         }
     }
 }

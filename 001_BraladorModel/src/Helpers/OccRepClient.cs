@@ -122,7 +122,7 @@ namespace Bralador.Model.Helpers
 
             say("Submitting the observation to OccRep ...", 80);
             var body = new SubmitBody { Region = Region, Observation = observation, UploadId = upload.UploadId, Amend = amend };
-            OccRepReport submitted = (ReadJson<OccRepReport>(Send("POST", "api/reports", Encoding.UTF8.GetBytes(WriteJson(body)), "application/json")));
+            OccRepReport submitted = (ReadJson<OccRepReport>(Send("POST", "api/reports", Encoding.UTF8.GetBytes(HttpGet.WriteJson(body)), "application/json")));
             say("Submitted to OccRep.", 100);
             string message = submitted != null && submitted.SubmissionNo.HasValue && submitted.SubmissionNo.Value > 1
                 ? string.Format(CultureInfo.InvariantCulture, "The report was submitted to OccRep, amending the earlier one (submission {0}).", submitted.SubmissionNo.Value)
@@ -168,19 +168,7 @@ namespace Bralador.Model.Helpers
 
         private static T ReadJson<T>(OccRepResponse response) where T : class
         {
-            if (string.IsNullOrWhiteSpace(response.Body))
-                return null;
-            using (var stream = new MemoryStream(Encoding.UTF8.GetBytes(response.Body)))
-                return (T)new DataContractJsonSerializer(typeof(T)).ReadObject(stream);
-        }
-
-        private static string WriteJson<T>(T value)
-        {
-            using (var stream = new MemoryStream())
-            {
-                new DataContractJsonSerializer(typeof(T)).WriteObject(stream, value);
-                return Encoding.UTF8.GetString(stream.ToArray());
-            }
+            return HttpGet.ReadJson<T>(response.Body);
         }
 
         [DataContract]
