@@ -13,7 +13,7 @@ rm -f "$out/results.xml"
 home=$(mktemp -d)
 set +e
 HOME="$home" XDG_CONFIG_HOME="$home/.config" timeout -k 30 2400 \
-  xvfb-run -a mono "$runner" "$out/Bralador.Tests.dll" -noshadow -parallel none -xml "$out/results.xml" | tee "$out/results.txt"
+  xvfb-run -a mono "$runner" "$out/Bralador.Tests.dll" -noappdomain -parallel none -xml "$out/results.xml" | tee "$out/results.txt"
 status=${PIPESTATUS[0]}
 set -e
 rm -rf "$home"

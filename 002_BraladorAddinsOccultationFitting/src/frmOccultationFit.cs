@@ -24,6 +24,8 @@ namespace Bralador.Addins.OccultationFitting
 			zgcChart.IsEnableHZoom = true;
 			zgcChart.IsEnableVZoom = false;
 			zgcChart.IsEnableWheelZoom = true;
+			// The wheel zoom needs IsEnableHZoom, so no button may start a drag zoom.
+			zgcChart.ZoomButtons = MouseButtons.None;
 
 			zgcChart.Cursor = ChartCursor;
 			// Setting Cursor raises CursorChanged again, so this flag stops the handler from

@@ -25,6 +25,9 @@ namespace Bralador.Tests.Addin
 		// The windows of one test at a time: Mono's drawing isn't safe from two threads at once.
 		public const string COLLECTION = "The fit window";
 
+		/// <summary>The tests' own folder, with the host's files beside them (the runner's folder is another).</summary>
+		public static readonly string BinFolder = Path.GetDirectoryName(typeof(AddinSession).Assembly.Location);
+
 		public readonly string Folder;
 		public readonly string LightCurvePath;
 		public readonly HostSettings Settings;
@@ -35,10 +38,10 @@ namespace Bralador.Tests.Addin
 			Folder = Path.Combine(Path.GetTempPath(), "bralador-addin-" + Guid.NewGuid().ToString("N"));
 			Directory.CreateDirectory(Folder);
 			LightCurvePath = Path.Combine(Folder, "event.lc");
-			string sample = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Samples", "occultation.lc");
+			string sample = Path.Combine(BinFolder, "Samples", "occultation.lc");
 			File.WriteAllText(LightCurvePath, lightCurveText ?? File.ReadAllText(sample));
 			Settings = HostSettings.Load(Path.Combine(Folder, "settings.xml"));
-			var delays = new CameraDelays(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "camera-delays.txt"));
+			var delays = new CameraDelays(Path.Combine(BinFolder, "camera-delays.txt"));
 			frmMain main = null;
 			var host = new Host(Settings, () => main.LightCurve.GetInstrumentalDelayCameras());
 			Main = main = new frmMain(host, delays);
@@ -140,13 +143,15 @@ namespace Bralador.Tests.Addin
 			get { return ((IList)Get<object>("m_Events")).Count; }
 		}
 
-		/// <summary>The chart's point of the light curve's index-th data point.</summary>
-		public Point PointOf(int index)
+		/// <summary>The chart's point of the light curve's index-th data point, in pixels.</summary>
+		private PointF PointOf(int index)
 		{
 			GraphPane pane = Control<ZedGraphControl>("zgcChart").GraphPane;
+			// The scales as they stand now, as the mouse handlers read them; the last drawing may be of an older view.
+			pane.XAxis.Scale.SetupScaleData(pane, pane.XAxis);
+			pane.YAxis.Scale.SetupScaleData(pane, pane.YAxis);
 			PointPair p = pane.CurveList["Flux"].Points[index];
-			PointF at = pane.GeneralTransform(p.X, p.Y, CoordType.AxisXYScale);
-			return new Point((int)Math.Round(at.X), (int)Math.Round(at.Y));
+			return pane.GeneralTransform(p.X, p.Y, CoordType.AxisXYScale);
 		}
 
 		/// <summary>The whole light curve in the chart, as the user zooms out to it.</summary>
@@ -160,19 +165,35 @@ namespace Bralador.Tests.Addin
 			Pump(null, 50);
 		}
 
-		/// <summary>A press at one data point and a release at another, as the mouse gives them to the chart.</summary>
+		/// <summary>
+		/// A press at one data point, moves across the frames between and a release at another, as the
+		/// mouse gives them to the chart.
+		/// </summary>
 		public void Drag(int fromIndex, int toIndex)
 		{
-			var chart = Control<ZedGraphControl>("zgcChart");
-			Point from = PointOf(fromIndex), to = PointOf(toIndex);
-			Mouse(chart, "OnMouseDown", from);
-			Mouse(chart, "OnMouseUp", to);
-			Pump(null, 100);
+			Press(fromIndex, toIndex, 8);
 		}
 
 		public void Click(int index)
 		{
-			Drag(index, index);
+			Press(index, index, 0);
+		}
+
+		private void Press(int fromIndex, int toIndex, int moves)
+		{
+			var chart = Control<ZedGraphControl>("zgcChart");
+			// A click is at the pixel nearest the point; a drag starts at or before its first point
+			// and ends at or after its last, whatever the pixel's width in frames.
+			Point from = moves == 0 ? Point.Round(PointOf(fromIndex)) : Point.Truncate(PointOf(fromIndex));
+			Point to = moves == 0 ? from : Point.Ceiling(PointOf(toIndex));
+			Mouse(chart, "OnMouseDown", from);
+			for (int i = 1; i <= moves; i++)
+			{
+				Mouse(chart, "OnMouseMove", new Point(from.X + (to.X - from.X) * i / moves, from.Y + (to.Y - from.Y) * i / moves));
+				Application.DoEvents();
+			}
+			Mouse(chart, "OnMouseUp", to);
+			Pump(null, 100);
 		}
 
 		private static void Mouse(Control control, string method, Point at)

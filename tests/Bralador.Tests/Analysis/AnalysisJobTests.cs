@@ -75,7 +75,8 @@ namespace Bralador.Tests.Analysis
 				Choose("1-2-1-2", "User Assisted Fit");
 				doubleStar.PerformClick();
 				Assert.Contains("4 more to place", session.Get<Label>("m_LblHintsInstruction").Text);
-				session.Get<Button>("m_BtnRecenter").PerformClick();
+				// Zoomed in so far that a pixel is less than a twentieth of a frame
+				ShowFrames(session, 190, 250);
 				foreach (int step in new[] { 200, 210, 230, 240 })
 					session.Click(step);
 				session.Get<Button>("m_BtnHintsNext").PerformClick();
@@ -86,7 +87,7 @@ namespace Bralador.Tests.Analysis
 				WaitForStar2Test(session);
 
 				Assert.True(doubleStar.Checked);
-				Assert.Contains("Lines shown:    199.9 210.1 230.0 240.0", session.FitLog);
+				Assert.Contains("Lines shown:    200.0 210.0 230.0 240.0", session.FitLog);
 				Assert.Contains("Levels shown:   40% / 0% / 61%", session.FitLog);
 				Assert.StartsWith("R  02 14 14.18", session.Text("txtRTime"));
 			}

@@ -63,7 +63,7 @@ namespace Bralador.Tests.Identify
 		/// <summary>A stand-in Occult folder, as stubs/OccultUtilities/make_occult_folder.py lays it out.</summary>
 		private static string MakeOccultFolder(string folder)
 		{
-			string stub = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "..", "stubs", "OccultUtilities"));
+			string stub = Path.GetFullPath(Path.Combine(AddinSession.BinFolder, "..", "..", "..", "..", "..", "stubs", "OccultUtilities"));
 			foreach (string file in Directory.GetFiles(Path.Combine(stub, "data"), "*", SearchOption.AllDirectories))
 			{
 				string to = Path.Combine(folder, file.Substring(Path.Combine(stub, "data").Length + 1));

@@ -13,7 +13,7 @@ namespace Bralador.Tests.Reporting
 
         protected StandInFixture(string service, string setting)
         {
-            m_Server = StandInServer.Create(service, StandInData.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", "standins.txt")));
+            m_Server = StandInServer.Create(service, StandInData.Load(Path.Combine(Bralador.Tests.Addin.AddinSession.BinFolder, "data", "standins.txt")));
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;

@@ -35,7 +35,7 @@ namespace Bralador.Tests.Submission
 
 			OwcEvent owcEvent = OccultWatcherCloud.FindEvents(72, DateTime.UtcNow.Date.AddDays(-3), 2, false, "OWC-TEST-KEY").Single(e => e.Id == EVENT_ID);
 			DateTime start = DateTime.UtcNow.Date.AddDays(-3).Add(new TimeSpan(14, 22, 0));
-			string sample = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Samples", "occultation.lc"));
+			string sample = File.ReadAllText(Path.Combine(AddinSession.BinFolder, "Samples", "occultation.lc"));
 			sample = sample.Replace("2026-11-03T02:14:", start.ToString("yyyy-MM-dd'T'HH:mm:", CultureInfo.InvariantCulture));
 			Addin = new AddinSession(header == null ? sample : sample.Replace("Exposure:", header + "\nExposure:"));
 			Addin.Settings.OwcApiKey = apiKey;
