@@ -14,16 +14,16 @@ namespace BraladorHost
     {
         private static readonly string[] IMAGE_EXTENSIONS = { ".png", ".bmp", ".jpg", ".jpeg", ".gif", ".tif", ".tiff" };
 
+        // The form reads up to this many frames from the first one.
+        private const int FRAMES_READ = 70;
+
         private string[] m_Files;
         private int m_Width;
         private int m_Height;
 
-        public FolderFrameHost(string folder)
+        private FolderFrameHost(string[] files)
         {
-            m_Files = Directory.GetFiles(folder)
-                .Where(f => IMAGE_EXTENSIONS.Contains(Path.GetExtension(f).ToLowerInvariant()))
-                .OrderBy(f => Path.GetFileName(f), StringComparer.Ordinal)
-                .ToArray();
+            m_Files = files;
 
             using (Bitmap first = GetBitmap(FirstFrame))
             {
@@ -34,7 +34,15 @@ namespace BraladorHost
 
         public static void ShowIntegrationDetection(IWin32Window owner, string folder)
         {
-            new frmIntegrationDetectionTest(new FolderFrameHost(folder)).Show(owner);
+            string[] files = Directory.GetFiles(folder)
+                .Where(f => IMAGE_EXTENSIONS.Contains(Path.GetExtension(f).ToLowerInvariant()))
+                .OrderBy(f => Path.GetFileName(f), StringComparer.Ordinal)
+                .ToArray();
+            if (files.Length < FRAMES_READ)
+                MessageBox.Show(owner, string.Format("{0} holds {1} frames. The Integration Detection Test reads up to {2} frames, so the folder needs at least {2} image files.",
+                    folder, files.Length, FRAMES_READ), "Integration Detection Test", MessageBoxButtons.OK, MessageBoxIcon.Information);
+            else
+                new frmIntegrationDetectionTest(new FolderFrameHost(files)).Show(owner);
         }
 
         public IFramePlayer FramePlayer

@@ -28,6 +28,8 @@ namespace Bralador.Tests.Addin
 		/// <summary>The tests' own folder, with the host's files beside them (the runner's folder is another).</summary>
 		public static readonly string BinFolder = Path.GetDirectoryName(typeof(AddinSession).Assembly.Location);
 
+		private static readonly List<Timer> s_Answers = new List<Timer>();
+
 		public readonly string Folder;
 		public readonly string LightCurvePath;
 		public readonly HostSettings Settings;
@@ -85,17 +87,32 @@ namespace Bralador.Tests.Addin
 		/// <summary>Answers the next modal dialog of the type with the button of that text.</summary>
 		public static void Answer<TForm>(string button) where TForm : Form
 		{
-			var timer = new Timer { Interval = 100 };
+			WhenShown<TForm>(dialog => AllControls(dialog).OfType<Button>().Single(b => b.Text == button).PerformClick());
+		}
+
+		/// <summary>
+		/// Answers the next dialog of the type once it shows. A session's end stops the answers whose
+		/// dialog never came, so none is left to answer another test's dialog.
+		/// </summary>
+		public static void WhenShown<TForm>(Action<TForm> answer) where TForm : Form
+		{
+			var timer = new Timer { Interval = 50 };
 			timer.Tick += (s, e) =>
 			{
 				TForm dialog = Application.OpenForms.OfType<TForm>().FirstOrDefault(f => f.Visible);
 				if (dialog == null)
 					return;
-				timer.Stop();
-				timer.Dispose();
-				AllControls(dialog).OfType<Button>().Single(b => b.Text == button).PerformClick();
+				Stop(timer);
+				answer(dialog);
 			};
+			s_Answers.Add(timer);
 			timer.Start();
+		}
+
+		private static void Stop(Timer timer)
+		{
+			timer.Dispose();
+			s_Answers.Remove(timer);
 		}
 
 		public T Get<T>(string field)
@@ -226,6 +243,8 @@ namespace Bralador.Tests.Addin
 
 		public void Dispose()
 		{
+			foreach (Timer timer in s_Answers.ToList())
+				Stop(timer);
 			foreach (Form form in Application.OpenForms.Cast<Form>().ToList())
 				form.Close();
 			Pump(null, 100);

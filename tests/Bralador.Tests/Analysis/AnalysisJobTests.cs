@@ -279,18 +279,11 @@ namespace Bralador.Tests.Analysis
 		/// <summary>Answers the next Fit as Double Star dialog: the option, then the button.</summary>
 		private static void Choose(string option, string button)
 		{
-			var timer = new Timer { Interval = 50 };
-			timer.Tick += (s, e) =>
+			AddinSession.WhenShown<frmDoubleStarFit>(dialog =>
 			{
-				Form dialog = Application.OpenForms.OfType<frmDoubleStarFit>().FirstOrDefault(f => f.Visible);
-				if (dialog == null)
-					return;
-				timer.Stop();
-				timer.Dispose();
 				dialog.Controls.OfType<RadioButton>().Single(b => b.Text == option).Checked = true;
 				dialog.Controls.OfType<Button>().Single(b => b.Text == button).PerformClick();
-			};
-			timer.Start();
+			});
 		}
 	}
 }

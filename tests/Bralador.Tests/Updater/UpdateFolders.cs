@@ -5,6 +5,8 @@ namespace Bralador.Tests.Updater
     using System.IO;
     using System.IO.Compression;
     using System.Linq;
+    using System.Net;
+    using System.Net.Sockets;
     using System.Text;
     using System.Threading;
     using System.Windows.Forms;
@@ -22,6 +24,8 @@ namespace Bralador.Tests.Updater
         public readonly string Site;
         public readonly string Install;
         private readonly List<string> m_Elements = new List<string>();
+        private HttpListener m_Listener;
+        private string m_Location;
 
         public UpdateFolders()
         {
@@ -91,6 +95,43 @@ namespace Bralador.Tests.Updater
             return new UpdateEngine(Install, new FolderUpdateSource(Site)) { RetryPauseMs = 0 };
         }
 
+        /// <summary>
+        /// Serves the site's files on a loopback port, as the stand-in update site does; the updater's
+        /// window then reads them from that address.
+        /// </summary>
+        public void Serve()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            m_Location = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
+            probe.Stop();
+            m_Listener = new HttpListener();
+            m_Listener.Prefixes.Add(m_Location);
+            m_Listener.Start();
+            new Thread(() =>
+            {
+                try
+                {
+                    while (m_Listener.IsListening)
+                    {
+                        HttpListenerContext context = m_Listener.GetContext();
+                        string path = Path.Combine(Site, context.Request.Url.AbsolutePath.TrimStart('/'));
+                        if (File.Exists(path))
+                        {
+                            byte[] bytes = File.ReadAllBytes(path);
+                            context.Response.ContentLength64 = bytes.Length;
+                            context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                        }
+                        else
+                            context.Response.StatusCode = 404;
+                        context.Response.Close();
+                    }
+                }
+                catch (HttpListenerException) { }
+                catch (ObjectDisposedException) { }
+            }) { IsBackground = true }.Start();
+        }
+
         public string InstallFile(string localPath, string content)
         {
             var path = Path.Combine(Install, localPath);
@@ -117,14 +158,14 @@ namespace Bralador.Tests.Updater
         }
 
         /// <summary>
-        /// Shows the updater's window for Install, with the site as the update location, and
+        /// Shows the updater's window for Install, with the site (or its address) as the update location, and
         /// pumps messages until done says so (or 30 s pass). A message box is closed, so a failing
         /// job can't hang the run. Returns the status line.
         /// </summary>
         public string RunForm(Func<frmBraladorUpdate, bool> done, Action<frmBraladorUpdate> then = null)
         {
             var location = AutoUpdate.Properties.Settings.Default["UpdateLocation"];
-            AutoUpdate.Properties.Settings.Default["UpdateLocation"] = Site;
+            AutoUpdate.Properties.Settings.Default["UpdateLocation"] = m_Location ?? Site;
             var timer = new System.Windows.Forms.Timer() { Interval = 100 };
             try
             {
@@ -180,6 +221,8 @@ namespace Bralador.Tests.Updater
 
         public void Dispose()
         {
+            if (m_Listener != null)
+                m_Listener.Close();
             try { Directory.Delete(Root, true); }
             catch (IOException) { }
         }

@@ -10,7 +10,7 @@ namespace Bralador.Tests.Updater
 
     /// <summary>
     /// One test a job of the updater, through UpdaterOptions, frmBraladorUpdate and UpdateEngine
-    /// as Program joins them, with a folder as the update location.
+    /// as Program joins them, with the site's folder as the update location (the check: its address over HTTP).
     /// </summary>
     public class UpdaterJobTests
     {
@@ -22,6 +22,7 @@ namespace Bralador.Tests.Updater
                 int version = UpdateFolders.VersionOfVersionedFile;
                 folders.Manifest(version, folders.SiteFile("Bralador.exe", File.ReadAllBytes(UpdateFolders.VersionedFile)));
                 File.Copy(UpdateFolders.VersionedFile, Path.Combine(folders.Install, "Bralador.exe"));
+                folders.Serve();
 
                 string installed = null;
                 var status = folders.RunForm(form =>
