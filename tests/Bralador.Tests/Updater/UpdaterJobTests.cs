@@ -10,7 +10,8 @@ namespace Bralador.Tests.Updater
 
     /// <summary>
     /// One test a job of the updater, through UpdaterOptions, frmBraladorUpdate and UpdateEngine
-    /// as Program joins them, with the site's folder as the update location (the check: its address over HTTP).
+    /// as Program joins them, with the site's folder as the update location (the check and the fresh install:
+    /// its address, over HTTP).
     /// </summary>
     public class UpdaterJobTests
     {
@@ -72,6 +73,7 @@ namespace Bralador.Tests.Updater
                 folders.Manifest(36012,
                     folders.SiteFile("Bralador.exe", "program"),
                     folders.SiteFile("Notes.txt", "notes"));
+                folders.Serve();
 
                 var status = folders.RunForm(UpdateFolders.Checked);
 
