@@ -9,9 +9,9 @@ runner="$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
 out=tests/Bralador.Tests/bin/Release/net48
 rm -f "$out/results.xml"
 # The tests get a home of their own, so they neither read nor change the user's settings (Mono's registry,
-# ~/.config); a run that hangs is stopped after 40 minutes. They run in the runner's own AppDomain (Mono
-# could hang unloading another), and a crash in native code ends the run at once (Mono's gdb backtrace
-# of it can hang).
+# ~/.config); a run that hangs is stopped after 40 minutes. They run in the runner's default AppDomain, not
+# in one of their own (Mono could hang unloading it), and a crash in native code ends the run at once
+# (Mono's gdb backtrace of it can hang).
 home=$(mktemp -d)
 set +e
 HOME="$home" XDG_CONFIG_HOME="$home/.config" MONO_DEBUG=no-gdb-backtrace timeout -k 30 2400 \
