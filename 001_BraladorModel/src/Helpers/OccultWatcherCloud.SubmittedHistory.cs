@@ -9,8 +9,8 @@ using System.Threading;
 namespace Bralador.Model.Helpers
 {
 	/// <summary>
-	/// The list lives in one JSON file shared by every Bralador process. Each read, and each
-	/// read-modify-write, runs under a named system mutex.
+	/// The list lives in one JSON file shared by every Bralador process. Each read-modify-write
+	/// runs under a named system mutex, and so does each read unless the wait for it times out.
 	/// </summary>
 	public class SubmittedReports
 	{
@@ -40,7 +40,8 @@ namespace Bralador.Model.Helpers
 		/// <summary>Every known report, newest event first.</summary>
 		public List<SubmittedReport> Load()
 		{
-			return Locked(delegate { return Order(ReadFile().Reports); });
+			return Locked(delegate { return Order((ReadFile() ?? new SubmittedReportsFile()).Reports); })
+				?? Order((ReadFile() ?? new SubmittedReportsFile()).Reports);
 		}
 
 		/// <summary>
@@ -149,13 +150,16 @@ namespace Bralador.Model.Helpers
 
 		/// <summary>
 		/// Read, change and write run under one lock so an update from another process can't land
-		/// between the read and the write. Returns false when the write failed.
+		/// between the read and the write. Returns false when the list couldn't be locked, read or
+		/// written.
 		/// </summary>
 		private bool Update(System.Action<List<SubmittedReport>> change)
 		{
 			return Locked(delegate
 			{
 				SubmittedReportsFile file = ReadFile();
+				if (file == null)
+					return false;
 				change(file.Reports);
 				file.Reports = Order(file.Reports);
 				return WriteFile(file);
@@ -173,8 +177,8 @@ namespace Bralador.Model.Helpers
 		{
 			try
 			{
-				// A missing file, or one that can't be read or parsed, gives an empty list. Other
-				// exceptions propagate.
+				// A missing file gives an empty list, and one that can't be read or parsed gives
+				// null. Other exceptions propagate.
 				if (!File.Exists(m_Path))
 					return new SubmittedReportsFile();
 
@@ -194,7 +198,7 @@ namespace Bralador.Model.Helpers
 					throw;
 
 				System.Diagnostics.Trace.WriteLine("Bralador: the list of submitted reports couldn't be read: " + ex.Message);
-				return new SubmittedReportsFile();
+				return null;
 			}
 		}
 
@@ -246,6 +250,9 @@ namespace Bralador.Model.Helpers
 					{
 						owned = true;
 					}
+
+					if (!owned)
+						return default(T);
 
 					return action();
 				}

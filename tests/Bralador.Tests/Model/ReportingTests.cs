@@ -53,6 +53,11 @@ namespace Bralador.Tests.Model
                 // The same id reported to IOTA Hub is another report.
                 Assert.True(reports.RecordSubmitted("NorthAmerica", observation, new OccRepReport { Id = "R-7" }, null, null));
                 Assert.Equal(new[] { "IotaHub", "OccRep" }, reports.Load().Where(x => x.ReportId == "R-7").Select(x => x.System).OrderBy(x => x));
+
+                // A list that can't be read is left as it is, not written over with the new entry.
+                File.WriteAllText(reports.FilePath, "{\"reports\":[");
+                Assert.False(reports.RecordSubmitted("Australasia", observation, new OccRepReport { Id = "R-8" }, null, null));
+                Assert.Equal("{\"reports\":[", File.ReadAllText(reports.FilePath));
             }
             finally
             {
