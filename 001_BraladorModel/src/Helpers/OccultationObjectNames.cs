@@ -16,7 +16,7 @@ namespace Bralador.Model.Helpers
         /// number.
         /// </summary>
         private static readonly Regex s_StarRegex = new Regex(
-            @"(?<![A-Za-z0-9])((UCAC2[ -]?|2UC ?)\d{1,8}|(UCAC[34][ -]?|[34]UC ?)\d{1,3}-\d{1,6}|TYC ?\d{1,4}-\d{1,5}-\d|HIP ?\d{1,6}|J\d{6}(\.\d{1,2})?[+-]\d{6}(\.\d{1,2})?)(?![\w+-]|\.\d)",
+            @"(?<![A-Za-z0-9])((UCAC2[ -]?|2UC ?)\d{1,8}|(UCAC[34][ -]?|[34]UC ?)\d{1,3}-\d{1,6}|TYC ?\d{1,4}-\d{1,5}-\d|HIP ?\d{1,6}|J(\d{6}(\.\d{1,2})?[+-]\d{6}(\.\d{1,2})?|\d{8}[+-]\d{7}))(?![\w+-]|\.\d)",
             RegexOptions.Compiled);
         private static readonly Regex s_UcacRegex = new Regex(@"^(?:UCAC(?<n>[234])[ -]?|(?<n>[234])UC ?)(?<id>.+)$", RegexOptions.Compiled);
         private static readonly Regex s_PrefixedRegex = new Regex(@"^(?<cat>TYC|HIP) ?(?<id>.+)$", RegexOptions.Compiled);

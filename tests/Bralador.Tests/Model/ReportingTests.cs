@@ -73,6 +73,7 @@ namespace Bralador.Tests.Model
             Assert.Equal("Ceres", names.AsteroidName);
             Assert.Equal("TYC 1234-567-8", names.StarName);
             Assert.Equal("(1) Ceres occults TYC 1234-567-8", names.ToString());
+            Assert.Equal("J12345678+1234567", OccultationObjectNames.Parse("(4) Vesta occults 2MASS J12345678+1234567").StarName);
 
             string prefix = ReportFileNames.FormatPrefix(new DateTime(2026, 3, 4), names.AsteroidNumber, names.AsteroidName, names.StarName, true, "Person, Anna");
             Assert.Equal("20260304_1_Ceres_TYC_1234-567-8+Person", prefix);
