@@ -200,8 +200,8 @@ namespace Bralador.Model.Numerical
 			// does not touch the real result.
 			var stepTime = new DoubleStarFitResult { BottomFlux = result.BottomFlux };
 			return firstIsStep
-				? !SecondDipInMiddle(ev, div.J, div.O2, true, stepTime)
-				: !SecondDipInMiddle(ev, div.O1, div.I, false, stepTime);
+				? !SecondDipInMiddle(ev, div.O1, div.I, false, stepTime)
+				: !SecondDipInMiddle(ev, div.J, div.O2, true, stepTime);
 		}
 
 		// Looks into a middle level for a split into two levels of which the
