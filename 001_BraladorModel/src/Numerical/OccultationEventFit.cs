@@ -362,7 +362,7 @@ namespace Bralador.Model.Numerical
 
 		public static void ComputeLevelsAndScore(FluxPoint[] points, OccultationEventFitResult result, FluxStatistic statistic = FluxStatistic.Mean)
 		{
-			FluxPoint[] valid = points.Where(p => p.IsValid).ToArray();
+			FluxPoint[] valid = points.Where(p => p.IsValid).OrderBy(p => p.FrameNo).ToArray();
 
 			double[] outOfEventFluxes = valid.Where(p => p.FrameNo < result.IngressFrameNo || p.FrameNo > result.EgressFrameNo).Select(p => p.Flux).ToArray();
 			double[] inEventFluxes = valid.Where(p => p.FrameNo >= result.IngressFrameNo && p.FrameNo <= result.EgressFrameNo).OrderBy(p => p.FrameNo).Select(p => p.Flux).ToArray();
