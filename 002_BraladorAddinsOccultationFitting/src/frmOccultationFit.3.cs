@@ -66,14 +66,14 @@ namespace Bralador.Addins.OccultationFitting
 		{
 			// A positive OWC magnitude drop takes precedence over the prediction's magnitudes.
 			if (m_OwcEvent != null && m_OwcEvent.MagDrop.HasValue && m_OwcEvent.MagDrop.Value > 0)
-				return 1 - Math.Pow(MAGNITUDE_MIN_MARK_PIXELS, -0.4 * m_OwcEvent.MagDrop.Value);
+				return 1 - Math.Pow(10, -0.4 * m_OwcEvent.MagDrop.Value);
 
 			// The star's magnitude is V, falling back to R, then B.
 			double? mag = m_Prediction != null ? m_Prediction.StarMagV ?? m_Prediction.StarMagR ?? m_Prediction.StarMagB : null;
 			if (mag.HasValue && m_Prediction.AsteroidMag.HasValue)
 			{
-				double starFlux = Math.Pow(MAGNITUDE_MIN_MARK_PIXELS, -0.4 * mag.Value);
-				double asteroidFlux = Math.Pow(MAGNITUDE_MIN_MARK_PIXELS, -0.4 * m_Prediction.AsteroidMag.Value);
+				double starFlux = Math.Pow(10, -0.4 * mag.Value);
+				double asteroidFlux = Math.Pow(10, -0.4 * m_Prediction.AsteroidMag.Value);
 				return starFlux / (starFlux + asteroidFlux);
 			}
 
@@ -133,7 +133,7 @@ namespace Bralador.Addins.OccultationFitting
 				{
 					// The asteroid's flux is what is left of Mag's flux once the star's is taken
 					// away. When nothing is left, no asteroid magnitude is derived.
-					double asteroidFlux = Math.Pow(MAGNITUDE_MIN_MARK_PIXELS, -0.4 * m_OwcEvent.Mag.Value) - Math.Pow(MAGNITUDE_MIN_MARK_PIXELS, -0.4 * starV2.Value);
+					double asteroidFlux = Math.Pow(10, -0.4 * m_OwcEvent.Mag.Value) - Math.Pow(10, -0.4 * starV2.Value);
 					if (asteroidFlux > 0)
 						starV = -2.5 * Math.Log10(asteroidFlux);
 				}
