@@ -249,7 +249,7 @@ namespace Bralador.Addins.OccultationFitting
                     var found = OccultationEventFinder.FindShortEvent(basePoints,
                         located.Concat(reanalyses).Concat(rejected), OccultationEventVerdict.Likely, args.Statistic);
                     if (found == null) break;
-                    if (PassesShortEventTest(args, located, found, basePoints))
+                    if (PassesShortEventTest(args, located.Concat(reanalyses).ToList(), found, basePoints))
                     {
                         reanalyses.Add(found);
                         break;
