@@ -551,7 +551,7 @@ namespace Bralador.Addins.OccultationFitting
                             && key == ShortEventTestSettingsKey(m_Settings.ShortEventTestRunningAverage, m_Settings.ShortEventTestComparisonsTicked);
                         if (results != null && stillCurrent)
                         {
-                            for (int i = 0; i < events.Count; i++)
+                            for (int i = 0; i < results.Count; i++)
                             {
                                 events[i].ShortEventTest = results[i];
                                 events[i].ShortEventTestKey = key;
