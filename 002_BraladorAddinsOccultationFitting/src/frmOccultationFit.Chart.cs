@@ -319,9 +319,9 @@ namespace Bralador.Addins.OccultationFitting
             double pixelsPerFlux = rect.Height / (max - min);
             // The pixel gap between the lines of a step.
             var gapPixels = new Func<double, double, double>(
-                (flux, step) => 0.4 * Math.Log(MAGNITUDE_MIN_MARK_PIXELS) * flux * step * pixelsPerFlux);
+                (flux, step) => 0.4 * Math.Log(10) * flux * step * pixelsPerFlux);
             // The flux a magnitude of the ladder lands on.
-            var fluxAt = new Func<double, double>(m => baseline * Math.Pow(MAGNITUDE_MIN_MARK_PIXELS, -0.4 * m));
+            var fluxAt = new Func<double, double>(m => baseline * Math.Pow(10, -0.4 * m));
             // The magnitude a flux is from the baseline.
             Func<double, double> mag = flux => -2.5 * Math.Log10(flux / baseline);
 

@@ -31,7 +31,7 @@ namespace Bralador.Addins.OccultationFitting
 		private const int RECENTER_BUTTON_SIZE = 22;
 		private const float AXIS_FONT_SIZE = 11f;
 		private const int FRAME_AXIS_MIN_LABEL_PIXELS = 60;
-		// The base of 10^(-0.4 m).
+		// The least pixel gap between two magnitude marks.
 		private const double MAGNITUDE_MIN_MARK_PIXELS = 10;
 		private const double MAGNITUDE_MIN_LABEL_PIXELS = 14;
 		private const double MAGNITUDE_UNIT_CLEARANCE = 20;
