@@ -199,7 +199,10 @@ namespace AutoUpdate.Engine
         public void Install(UpdatePlan plan)
         {
             // Rolls back a half-done earlier update before its backup folder is cleared below.
-            RecoverInterrupted();
+            if (!RecoverInterrupted())
+                throw new UpdateException("An earlier update couldn't be completed, and not every file " +
+                    "could be put back. Please close all programs, or restart the computer, " +
+                    "and run the updater again.", null);
             DeleteFolder(BACKUP_FOLDER);
 
             // Every download is checked again before anything moves. Failing here leaves the

@@ -98,6 +98,16 @@ namespace Bralador.Tests.Updater
                 Assert.StartsWith("The update couldn't be installed, and the previous version was put back.", failed.Message);
                 Assert.Equal(before, folders.InstallState().Where(f => !f.StartsWith(UpdateEngine.DOWNLOAD_FOLDER)).ToArray());
                 Assert.False(Directory.Exists(Path.Combine(folders.Install, UpdateEngine.BACKUP_FOLDER)));
+
+                // An earlier update whose original can't be put back (a folder stands at its
+                // place): the install stops and the original stays in the backup.
+                var original = Path.Combine(UpdateEngine.BACKUP_FOLDER, "files", "Notes.txt");
+                folders.InstallFile(original, "original notes");
+                folders.InstallFile(Path.Combine(UpdateEngine.BACKUP_FOLDER, "journal.txt"), "=Notes.txt\r\n*\r\n");
+                Directory.CreateDirectory(Path.Combine(folders.Install, "Notes.txt"));
+                var unrecovered = Assert.Throws<UpdateException>(() => engine.Install(plan));
+                Assert.StartsWith("An earlier update couldn't be completed", unrecovered.Message);
+                Assert.Equal("original notes", File.ReadAllText(Path.Combine(folders.Install, original)));
             }
         }
 
