@@ -62,7 +62,7 @@ namespace AutoUpdate.Engine
                     LocalPath + ").");
         }
 
-        private static string CheckLocalPath(string path)
+        internal static string CheckLocalPath(string path)
         {
             // Keeps each LocalPath inside the install folder. Empty, "." and ".." segments are
             // rejected, as is ':' (drive or stream). For example, "a\..\b" and "a\\b" are
@@ -140,7 +140,7 @@ namespace AutoUpdate.Engine
                     {
                         ServerPath = archived.Length > 0 ? archived : server,
                         Archived = archived.Length > 0,
-                        LocalPath = server
+                        LocalPath = ManifestFile.CheckLocalPath(server)
                     };
                     // Size and hash describe the unpacked file, because Fetch checks after
                     // unpacking.
