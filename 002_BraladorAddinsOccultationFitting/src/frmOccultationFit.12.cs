@@ -514,7 +514,7 @@ namespace Bralador.Addins.OccultationFitting
 
             // Other events are given room only when close enough to share the
             // window - otherwise they are simply outside it
-            double proximity = 3 * Math.Max(stepX, eventEnd - eventStart) + MAGNITUDE_MIN_MARK_PIXELS * stepX;
+            double proximity = 3 * Math.Max(stepX, eventEnd - eventStart) + 10 * stepX;
             foreach (var other in m_Events.Where(x => ds == null && x != m_Current && x.Result.Success))
             {
                 double otherStart = XOfPosition(other.Result.DPosition);
