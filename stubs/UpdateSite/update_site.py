@@ -24,7 +24,7 @@ import zipfile
 from xml.sax.saxutils import quoteattr
 
 ROOT = os.path.dirname(os.path.dirname(os.path.dirname(os.path.abspath(__file__))))
-UPDATER = os.path.join(ROOT, "003_AutoUpdate", "bin", "Release", "net48", "AutoUpdate.exe")
+UPDATER = os.path.join(ROOT, "AutoUpdate", "bin", "Release", "net48", "AutoUpdate.exe")
 SKIP = ("manifest.xml", "AutoUpdate.zip")
 
 
