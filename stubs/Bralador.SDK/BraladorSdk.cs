@@ -1,5 +1,5 @@
 // Stand-in for the main Bralador program's SDK (Bralador.SDK), which is not in this repository.
-// It holds only the interfaces, the enum and the members that the add-in 002 calls, and the plainest
+// It holds only the interfaces, the enum and the members that the add-in (Bralador.Addins.OccultationFitting) calls, and the plainest
 // contract by which a host creates an add-in and runs it on a light curve (IBraladorAddin).
 using System;
 using System.Windows.Forms;
